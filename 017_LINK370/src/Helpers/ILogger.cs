@@ -1,0 +1,10 @@
+namespace LINK370.Helpers
+{
+    public interface ILogger
+    {
+        /// <summary>
+        /// Takes one message string.
+        /// </summary>
+        void Write(string message);
+    }
+}

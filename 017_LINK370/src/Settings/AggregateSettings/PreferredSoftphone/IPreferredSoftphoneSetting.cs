@@ -1,0 +1,15 @@
+using System;
+using System.Collections.Generic;
+using DevicePluginInterface;
+
+namespace LINK370.Settings.AggregateSettings.PreferredSoftphone
+{
+    public interface IPreferredSoftphoneSetting
+    {
+        void SetAvailableSoftphones(List<SoftphoneInfo> spList);
+        /// <summary>
+        /// This maps a softphone name to its id.
+        /// </summary>
+        Guid ConvertNameToGuid(string preferredSoftphoneName);
+    }
+}

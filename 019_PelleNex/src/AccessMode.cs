@@ -1,0 +1,7 @@
+namespace PelleNex
+{
+    /// <summary>
+    /// Access direction allowed for a parameter; NoAccess is the zero default.
+    /// </summary>
+    public enum AccessMode {  NoAccess, ReadWrite, ReadOnly, WriteOnly };
+}

@@ -1,0 +1,14 @@
+namespace PelleNex
+{
+    /// <summary>
+    /// Public data type of a parameter value; Void is the zero default.
+    /// </summary>
+    public enum DataType
+    {
+        Void,
+        Boolean,
+        Integer,
+        String,
+        Binary
+    }
+}

@@ -1,0 +1,10 @@
+namespace PelleNex
+{
+    internal enum ReportType
+    {
+        None,
+        Input,
+        Output,
+        Feature
+    }
+}

@@ -1,0 +1,110 @@
+using DevicePluginInterface;
+using DevicePluginInterface.Settings;
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.ComponentModel.Composition;
+
+namespace SPEAK710.Settings
+{
+    /// <summary>
+    /// Settings used for stored devices without a connection. The device has no settings, so every
+    /// mutating call does nothing.
+    /// </summary>
+    public class SettingsOffline : ISettingsOffline
+    {
+        #region public properties
+        public List<SoftphoneInfo> AvailableSoftphones
+        {
+            get;
+            set;
+        }
+
+        public bool HasSettings
+        {
+            get
+            {
+                return false;
+            }
+        }
+
+        public List<int> ProtectedParameterIds
+        {
+            get;
+            set;
+        }
+
+        public ReadOnlyCollection<SettingsGroup> SettingsGroups
+        {
+            get
+            {
+                // A new empty read-only collection is built on every call.
+                var list = new List<SettingsGroup>();
+                var settingsGroups = new ReadOnlyCollection<SettingsGroup>(list);
+                return settingsGroups;
+            }
+        }
+
+        public bool SupportsResetSettingsToDefaultValues
+        {
+            get;
+            set;
+        }
+
+        public bool SupportsSettingsForCurrentFirmwareVersion
+        {
+            get
+            {
+                return false;
+            }
+        }
+        #endregion public properties
+
+        #region public methods
+        public void ApplySettings()
+        {
+            // Intentionally empty.
+        }
+
+        public bool HasUnsavedChanges()
+        {
+            return false;
+        }
+
+        public void Invoke(Guid id)
+        {
+            // Intentionally empty.
+        }
+
+        public void ResetSettingsToDefaultValues()
+        {
+            // Intentionally empty.
+        }
+
+        public void SetSetting(Guid id, IBaseSettingValue newValue)
+        {
+            // Intentionally empty.
+        }
+
+        /// <summary>
+        /// Never assigned here, so it is always null. The offline plug-in takes its version from
+        /// the identifier instead.
+        /// </summary>
+        public Version FirmwareVersion { get; }
+
+        public string AudioName { get; }
+
+        /// <summary>
+        /// Can be set but is never filled from any device.
+        /// </summary>
+        public string BluetoothName { get; set; }
+
+        public System.Guid SoftphoneInFocus { get; set; }
+
+        public void UpdateSettingsFromDevice()
+        {
+            // Intentionally empty.
+        }
+        #endregion public methods
+    }
+}
