@@ -20,7 +20,7 @@ namespace DevicePluginInterface
 		public bool IsSdkSoftphone { get; set; }
 
 		/// <summary />
-		public int VeldazoPreferredSoftphoneId { get; set; }
+		public int GnpPreferredSoftphoneId { get; set; }
 
 		/// <summary />
 		public SoftphoneInfo() {}

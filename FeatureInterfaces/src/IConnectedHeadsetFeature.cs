@@ -1,0 +1,10 @@
+namespace ConnectedHeadsetFeatureInterface
+{
+	/// <summary>
+	/// A base that tells whether its headset is connected.
+	/// </summary>
+	public interface IConnectedHeadsetFeature
+	{
+		bool IsHeadsetConnected { get; }
+	}
+}

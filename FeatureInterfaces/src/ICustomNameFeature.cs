@@ -1,0 +1,10 @@
+namespace CustomNameFeatureInterface
+{
+	/// <summary>
+	/// A device that carries a name its user gave it.
+	/// </summary>
+	public interface ICustomNameFeature
+	{
+		string CustomName { get; }
+	}
+}
