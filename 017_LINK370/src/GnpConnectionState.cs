@@ -13,5 +13,6 @@ namespace LINK370
         Connecting = 0x02,
         Connected = 0x03,
         Disconnecting = 0x04,
+        Offline = 0x05,
     }
 }

@@ -14,6 +14,7 @@ namespace LINK370.GnProtocolCommands
         GNP_PHONE_TARGET_HARD2,
         GNP_PHONE_TARGET_MOBILE2,
         GNP_PHONE_TARGET_MPHONELOCAL2,
-        GNP_PHONE_TARGET_NONE = 255 
+        GNP_PHONE_TARGET_NONE = 255,
+        Headset = GNP_PHONE_TARGET_SOFT // the slot the ringtone setting reads as target 0
     }
 }

@@ -3,8 +3,6 @@ using DevicePluginInterface.Settings;
 
 namespace LINK370.Settings.PluginSettingFramework
 {
-    public delegate void SettingValueHandler(object sender, IBaseSettingValue newValue);
-
     /// <summary>
     /// Setting is rebuilt as a new instance on every change, so each setter copies all other fields
     /// from the current DevicePluginSetting.

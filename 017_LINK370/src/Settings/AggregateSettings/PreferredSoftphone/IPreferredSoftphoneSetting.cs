@@ -1,10 +1,11 @@
 using System;
 using System.Collections.Generic;
 using DevicePluginInterface;
+using LINK370.Settings.PluginSettingFramework;
 
 namespace LINK370.Settings.AggregateSettings.PreferredSoftphone
 {
-    public interface IPreferredSoftphoneSetting
+    public interface IPreferredSoftphoneSetting : IPluginSetting
     {
         void SetAvailableSoftphones(List<SoftphoneInfo> spList);
         /// <summary>
