@@ -9,6 +9,7 @@ namespace PelleNex
         Event = 0x00,
         Read =  0x40,
         Write = 0x80,
-        Reply = 0xc0
+        Reply = 0xc0,
+        Undefined = Event
     };
 }

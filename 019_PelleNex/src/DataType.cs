@@ -9,6 +9,7 @@ namespace PelleNex
         Boolean,
         Integer,
         String,
-        Binary
+        Binary,
+        Undefined = Void, Int32 = Integer, Byte = 5, Int16 = 6
     }
 }

@@ -16,6 +16,7 @@ namespace PelleNex
         String,
         AsciiStringZeroTerminated,
         Utf8StringZeroTerminated,
-        Binary
+        Binary,
+        Undefined = Void
     }
 }

@@ -5,7 +5,7 @@ using System.Linq;
 using DevicePluginInterface;
 using DevicePluginInterface.Settings;
 using DeviceApi;
-using DeviceApi.Constants;
+using static DeviceApi.Constants;
 
 namespace LINK360
 {
