@@ -141,11 +141,11 @@ namespace LINK30_32_33_41
                             else if(softphoneInfos.Count > 0)
                             {
                                 //Assign the nonLync as default if there is any
-                                foreach (SoftphoneInfo softphone in softphoneInfos)
+                                foreach (SoftphoneInfo nonLyncSoftphone in softphoneInfos)
                                 {
-                                    if (!softphone.IsLyncSoftphone)
+                                    if (!nonLyncSoftphone.IsLyncSoftphone)
                                     {
-                                        spGuid = softphone.Id;
+                                        spGuid = nonLyncSoftphone.Id;
                                         break;
                                     }
                                 }
