@@ -51,7 +51,11 @@ namespace JpcsSdkDeviceService
                                 shutDownEvent.WaitOne();
                                 Application.Exit();
                             });
+                    // A second instance whose remoting channel fails (Mono keeps the named mutex to its own process) ends instead of waiting here.
+                    shutdownThread.IsBackground = true;
                     shutdownThread.Start();
+                    // Mono keeps the named shutdown event to its own process too: SIGINT (Ctrl+C) signals it.
+                    Console.CancelKeyPress += (sender, e) => { e.Cancel = true; EventWaitHandle.OpenExisting("Global\\ShutdownDeviceService").Set(); };
 
                     // Listen to incoming connections from applications using the remote .NET API
                     InitializeRemoting();
