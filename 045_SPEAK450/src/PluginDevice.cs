@@ -219,10 +219,10 @@ namespace SPEAK450
             if (device != null)
             {
                 XAttribute productID = device.Attribute("productId");
-                // Rewrites the placeholder productId with the dongle's product ID as "GN" plus
-                // four uppercase hex digits, so 4660 becomes "GN1234". If no element carries the
-                // placeholder, the document is used unchanged.
-                productID.SetValue(string.Format("GN{0:X04}", id.ParentDeviceProductId));
+                // Rewrites the placeholder productId with the dongle's product ID as "DRANOZA" plus
+                // four uppercase hex digits (the spelling the device layer matches), so 4660 becomes
+                // "DRANOZA1234". If no element carries the placeholder, the document is used unchanged.
+                productID.SetValue(string.Format("DRANOZA{0:X04}", id.ParentDeviceProductId));
             }
             // Write settings into file used for runtime configuration
             string settingsFileName = Path.Combine(
@@ -317,6 +317,7 @@ namespace SPEAK450
             // status is read.
             this.IsInFirmwareUpdateMode = true;
             this.CanStartFirmwareUpdate = true;
+            this.settings = new SettingsOffline();
         }
 
         /// <summary>
@@ -340,7 +341,7 @@ namespace SPEAK450
                                         Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
                                         SPEAK450_SETTINGS_FILE);
             this.obdeRexFactory = new ObdeRex.ObdeRexFactory();
-            obdeRexFactory.Initialize(fenlarioSettingsDoc, settingsFileName, isUsbHidDevice:false);
+            obdeRexFactory.Initialize(fenlarioSettingsDoc, settingsFileName, false);
 
             Logger.Write(string.Format("SPEAK450: Creating USB connected device instance. DevicePath: {0}", id.DevicePath));
             this.device = obdeRexFactory.CreateInstance(id.DevicePath);

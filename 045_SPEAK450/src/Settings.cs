@@ -153,13 +153,13 @@ namespace SPEAK450
             };
 
             // Settings generic to all connections BT/USB and FW version
-            deviceSettings[audioNameGuid] = new Setting(audioNameGuid, audioNameName, audioNameHelp, true, false, false, false, new StaticTextSettingValue(skuNo));
+            deviceSettings[audioNameGuid] = new Setting(audioNameGuid, audioNameName, audioNameHelp, true, false, false, false, new StaticTextSettingValue(spgeakerphoneAudioDeviceName));
             
             deviceSettings[fwVersionGuid] = new Setting(fwVersionGuid, fwVersionName, fwVersionHelp, true, false, false, false, new StaticTextSettingValue(device.FirmwareVersion.ToString(3)));
 
             deviceSettings[lyncCompliantGuid] = new Setting(lyncCompliantGuid, lyncCompliantName, lyncCompliantHelp, true, false, false, false, new StaticTextSettingValue("No"));
             
-            deviceSettings[skuNoGuid] = new Setting(skuNoGuid, skuNoName, skuNoHelp, true, false, false, false, new StaticTextSettingValue(spgeakerphoneAudioDeviceName));
+            deviceSettings[skuNoGuid] = new Setting(skuNoGuid, skuNoName, skuNoHelp, true, false, false, false, new StaticTextSettingValue(skuNo));
 
             // Downlevel models does not support the ringtone setting or are in BT mode.
             if (device.FirmwareVersion >= new Version("1.1.0") && pluginDevice.IsUsbConnected)

@@ -106,16 +106,16 @@ namespace Stealth
 
       //Configure GNAAAA to stealth
       XElement Root = dpdoc.Root;
-      // The placeholder entry's productId becomes "GN" plus the dongle's product ID as four
-      // uppercase hex digits. For example, 2403 becomes "GN0963". The rewrite happens before the
-      // factory is initialised with the document.
+      // The placeholder entry's productId becomes "DRANOZA" plus the dongle's product ID as four
+      // uppercase hex digits (the spelling the device layer matches). For example, 2403 becomes
+      // "DRANOZA0963". The rewrite happens before the factory is initialised with the document.
       if (Root != null)
       {
         XElement Element = Root.XPathSelectElement("./devices/device[@productId='GNAAAA']");
         if (Element != null)
         {
           XAttribute Atribute = Element.Attribute("productId");
-          Atribute.SetValue(string.Format("GN{0:X04}", id.ParentDeviceProductId));
+          Atribute.SetValue(string.Format("DRANOZA{0:X04}", id.ParentDeviceProductId));
         }
       }
 

@@ -3,9 +3,11 @@
 // line, builds an identifier for each simulated attached device (and for --offline / --update devices),
 // lets the first factory that accepts it create the plug-in, and then runs typed commands from stdin.
 // Usage: DeviceHost.exe <plug-in folder>... [--offline VID:PID[:serial[:firmware]]] [--update VID:PID]
-//        [--softphone name] [--device-value N:MAIN:SUB:HEXBYTES]    (ids hex; type "help" for the commands)
+//        [--softphone name] [--device-value N:MAIN:SUB:HEXBYTES] [--child-type N:MAJOR:SUB]
+//        (ids hex, types decimal; type "help" for the commands)
 // --device-value and the "device" command act on the simulated device N (the USB driver stand-in):
 // a value the device holds before the plug-ins start, and an event, removal or return of the device.
+// --child-type gives headset N (one behind a base) the major type and sub type the real host learns from the base.
 using System;
 using System.Collections.Generic;
 using System.ComponentModel.Composition.Hosting;
@@ -51,6 +53,7 @@ namespace DeviceHost
 			var softphones = new List<SoftphoneInfo>();
 			var extra = new List<Entry>();
 			var values = new List<string[]>();
+			var childTypes = new List<string[]>();
 			for (int i = 0; i < args.Length; i++)
 			{
 				if (args[i] == "--offline" && i + 1 < args.Length)
@@ -69,6 +72,8 @@ namespace DeviceHost
 				}
 				else if (args[i] == "--device-value" && i + 1 < args.Length)
 					values.Add(args[++i].Split(':'));
+				else if (args[i] == "--child-type" && i + 1 < args.Length)
+					childTypes.Add(args[++i].Split(':'));
 				else if (args[i] == "--softphone" && i + 1 < args.Length)
 				{
 					// The real host builds this list from the softphone parts; the id is derived from the name so it stays the same between runs.
@@ -92,6 +97,17 @@ namespace DeviceHost
 			List<SimulatedDevice> attached = SimulatedDeviceList.Load();
 			foreach (SimulatedDevice d in attached)
 				devices.Add(new Entry { Name = d.Name + " " + d.Path, Id = Identifier(d, attached) });
+			foreach (string[] t in childTypes)
+			{
+				var child = devices[int.Parse(t[0]) - 1].Id as ChildDeviceIdentifier;
+				if (child == null)
+				{
+					Console.Error.WriteLine("device {0} is not behind a base", t[0]);
+					return 1;
+				}
+				child.ChildDeviceMajorType = int.Parse(t[1]);
+				child.ChildDeviceSubType = int.Parse(t[2]);
+			}
 			// The driver stand-in knows the simulated devices once a driver instance has read the list.
 			using (new PelleNex.GNDeviceInterface(false, null, null, null, null, null, null, 0, 0))
 				foreach (string[] v in values)
