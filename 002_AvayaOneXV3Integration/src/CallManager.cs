@@ -159,7 +159,7 @@ namespace AvayaOneXV3Integration
                     if (softphone == null)
                     {
                         // End all calls if softphone is disconnected
-                        calls.AllCalls.ForEach(c => FromSoftphoneCallEnded(c.CallId));
+                        calls.AllCalls.ToList().ForEach(c => FromSoftphoneCallEnded(c.CallId));
                     }
                 }
             }

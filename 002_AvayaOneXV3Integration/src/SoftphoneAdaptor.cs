@@ -9,7 +9,7 @@ namespace AvayaOneXV3Integration
     using System.Linq;
     using System.Text;
     using System.Windows.Threading;
-    using AvayaOneXV3Integration.AvayaSDK.CallStateHelperClass;
+    using static AvayaOneXV3Integration.AvayaSDK.CallStateHelperClass;
 
     /// <summary>
     /// Handles Avaya One-X specifics and adapts it to the ISoftphone interface.

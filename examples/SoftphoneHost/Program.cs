@@ -1,0 +1,170 @@
+// Example host for the softphone integration parts: loads every ISoftphoneIntegrationPart from the
+// parts folder (MEF), runs them on a thread running a WindowsBase Dispatcher, starts them, hands them
+// the simulated headset and puts the first one in focus. It prints each part's integration state and
+// what the headset is made to do (its indicators, ringer and caller id display); typed commands press
+// the headset's buttons through the HID stand-in.
+using System;
+using System.ComponentModel;
+using System.ComponentModel.Composition.Hosting;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Threading;
+using GnProtocol;
+using SimulatedDevices;
+using SoftphoneIntegrationPartInterface;
+using UsbDeviceInfo;
+using UsbHidDeviceInterface;
+using Tel = UsbHidTelephonyDevice.TelephonyDevice;
+
+namespace SoftphoneHost
+{
+    public static class Program
+    {
+        private const int TelephonyPage = 0x0B;
+
+        private static readonly Dictionary<int, string> indicators = new Dictionary<int, string>
+        {
+            { 0x09, "mute" }, { 0x17, "off-hook" }, { 0x18, "ring" }, { 0x19, "message waiting" }, { 0x20, "hold" }, { 0x2A, "busylight" }
+        };
+
+        private static readonly Dictionary<int, bool> shown = new Dictionary<int, bool>();
+
+        private static readonly Dictionary<string, int> buttons = new Dictionary<string, int>
+        {
+            { "flash", 0x21 }, { "redial", 0x24 }, { "reject", 0x26 }, { "*", 0xBA }, { "#", 0xBB }
+        };
+
+        public static int Main(string[] args)
+        {
+            string folder = Path.GetFullPath(args.Length > 0 ? args[0] : AppDomain.CurrentDomain.BaseDirectory);
+            var headset = SimulatedDeviceList.Load().FirstOrDefault(d => d.UsagePages.Contains(TelephonyPage));
+            if (headset == null)
+            {
+                Console.WriteLine("No simulated headset with a HID telephony collection in {0}", SimulatedDeviceList.FileName);
+                return 1;
+            }
+            var paths = headset.UsagePages.Select(headset.TopLevelCollectionPath).ToList();
+            var gn = WatchHeadset(paths);
+
+            // The parts are made, started and given the headset on the thread that then runs the
+            // Dispatcher, so their DispatcherTimers tick there.
+            List<ISoftphoneIntegrationPart> parts = null;
+            var ready = new ManualResetEvent(false);
+            var thread = new Thread(() =>
+            {
+                try
+                {
+                    parts = new CompositionContainer(new DirectoryCatalog(folder, "*Integration*.dll")).GetExportedValues<ISoftphoneIntegrationPart>().ToList();
+                    Print("{0} softphone part(s) in {1}", parts.Count, folder);
+                    foreach (var part in parts)
+                    {
+                        var p = part;
+                        Print("{0} for {1}: installed={2}, state: {3}", p.Name, p.SoftphoneName, p.IsSoftphoneInstalled, p.CurrentIntegrationState);
+                        ((INotifyPropertyChanged)p).PropertyChanged += (s, e) =>
+                            Print("{0}: {1} = {2}", p.SoftphoneName, e.PropertyName, e.PropertyName.Contains("State") ? (object)p.CurrentIntegrationState : p.GetType().GetProperty(e.PropertyName)?.GetValue(p));
+                        p.ExceptionFromWorkerThread += (s, ex) => Print("{0}: worker exception: {1}", p.SoftphoneName, ex.Message);
+                        p.Start();
+                        p.DeviceAdded(paths);
+                    }
+                    if (parts.Count > 0)
+                        parts[0].SoftphoneInFocus = parts[0].Id;
+                }
+                finally
+                {
+                    ready.Set();
+                }
+                Dispatcher.Run();
+            }) { IsBackground = true };
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            ready.WaitOne();
+            if (parts == null || parts.Count == 0)
+                return 1;
+            Print("Headset {0} at {1}; {2} in focus.", headset.Name, headset.Path, parts[0].SoftphoneName);
+            Print("Commands: hook on|off, mute, flash, redial, reject, key DIGITS (0-9 * #), state, quit");
+
+            string line;
+            bool muted = false;
+            while ((line = Console.ReadLine()) != null && line.Trim() != "quit")
+            {
+                string[] w = line.Trim().Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+                if (w.Length == 0)
+                    continue;
+                try
+                {
+                    if (w[0] == "hook" && w.Length == 2 && (w[1] == "on" || w[1] == "off"))
+                        UsbHidDevice.UsbHidDevice.SimulateButtonInput(headset.Path, TelephonyPage, 0x20, w[1] == "off");
+                    else if (w[0] == "mute")
+                        UsbHidDevice.UsbHidDevice.SimulateButtonInput(headset.Path, TelephonyPage, 0x2F, muted = !muted);
+                    else if (buttons.ContainsKey(w[0]))
+                        Press(headset.Path, buttons[w[0]]);
+                    else if (w[0] == "key" && w.Length == 2 && w[1].All(c => char.IsDigit(c) || c == '*' || c == '#'))
+                        foreach (char c in w[1])
+                            Press(headset.Path, char.IsDigit(c) ? 0xB0 + (c - '0') : buttons[c.ToString()]);
+                    else if (w[0] == "state")
+                        parts.ForEach(p => Print("{0}: {1}", p.SoftphoneName, p.CurrentIntegrationState));
+                    else
+                        Print("unknown command: {0}", line.Trim());
+                }
+                catch (Exception ex)
+                {
+                    Print("error: {0}", ex.Message);
+                }
+            }
+            parts.ForEach(p => p.Stop());
+            gn.Dispose();
+            return 0;
+        }
+
+        private static void Press(string path, int usage)
+        {
+            UsbHidDevice.UsbHidDevice.SimulateButtonInput(path, TelephonyPage, usage, true);
+            UsbHidDevice.UsbHidDevice.SimulateButtonInput(path, TelephonyPage, usage, false);
+        }
+
+        /// <summary>
+        /// Opens the headset alongside the parts and prints what it is made to show: each change of
+        /// an indicator, and the caller id it keeps, read back once it rings.
+        /// </summary>
+        private static IDisposable WatchHeadset(List<string> paths)
+        {
+            var info = new UsbHidDeviceInfo(0, 0, null, null, null, null);
+            paths.ForEach(p => info.AddTopLevelCollection(new UsbHidDeviceInterfaceInfo { DevicePath = p }));
+            var device = new UsbHidDevice.UsbHidDevice(info);
+            var gn = device.TopLevelCollections.Any(t => t.MainUsagePage == 0xFF00) ? new GnProtocolOverUsbHid.GnProtocolOverUsbHid(device) : null;
+            byte address = (byte)(new[] { 0x245D, 0x245E, 0xA345, 0xA346 }.Contains(device.ProductId) ? 1 : 8);   // as 052: a base answers for its headset
+            foreach (var tlc in device.TopLevelCollections.Where(t => t.MainUsagePage == TelephonyPage))
+            {
+                tlc.ButtonInputReceived += (s, e) =>
+                {
+                    string name;
+                    bool was;
+                    if (e.UsageInfo.UsagePage != 0x08 || !indicators.TryGetValue(e.UsageInfo.Usage, out name)
+                        || (shown.TryGetValue(e.UsageInfo.Usage, out was) ? was : false) == e.Value)
+                        return;
+                    shown[e.UsageInfo.Usage] = e.Value;
+                    Print("headset: {0} {1}", name, e.Value ? "on" : "off");
+                    if (name == "ring" && e.Value && gn != null)
+                        Task.Run(() =>
+                        {
+                            Thread.Sleep(300);
+                            var reply = gn.SendGnProtocolPacketAndWaitForResponse(new GnpPacket { DestinationAddress = address, Type = GnpPacket.PacketType.Request, Command = Tel.GnDevice, Data = new[] { Tel.GnCallerId } });
+                            if (reply.Data.Length > 1)
+                                Print("headset display: {0}", Encoding.UTF8.GetString(reply.Data, 2, Math.Min(reply.Data[1], reply.Data.Length - 2)));
+                        });
+                };
+            }
+            return device;
+        }
+
+        private static void Print(string format, params object[] args)
+        {
+            lock (indicators)
+                Console.WriteLine("{0:HH:mm:ss} {1}", DateTime.Now, string.Format(format, args));
+        }
+    }
+}
