@@ -231,7 +231,7 @@ namespace SPEAK450
             obdeRexFactory = new ObdeRex.ObdeRexFactory();
             // The document, with any rewritten productId, goes to the factory together with a
             // settings file path under the user's application data folder.
-            obdeRexFactory.Initialize(fenlarioSettingsDoc, settingsFileName, false);
+            obdeRexFactory.Initialize(fenlarioSettingsDoc, settingsFileName, isUsbHidDevice:false);
 
             Logger.Write(string.Format("SPEAK450: Creating dongle device instance for {0}", id.ParentDeviceName));
             this.device = obdeRexFactory.CreateInstance(id.ParentDeviceUsbDevicePath);
@@ -341,7 +341,7 @@ namespace SPEAK450
                                         Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
                                         SPEAK450_SETTINGS_FILE);
             this.obdeRexFactory = new ObdeRex.ObdeRexFactory();
-            obdeRexFactory.Initialize(fenlarioSettingsDoc, settingsFileName, false);
+            obdeRexFactory.Initialize(fenlarioSettingsDoc, settingsFileName, isUsbHidDevice:false);
 
             Logger.Write(string.Format("SPEAK450: Creating USB connected device instance. DevicePath: {0}", id.DevicePath));
             this.device = obdeRexFactory.CreateInstance(id.DevicePath);
