@@ -49,6 +49,8 @@ namespace DeviceHost
 		{
 			// The plug-ins build pack:// image URIs; without WPF the scheme must be registered.
 			UriParser.Register(new GenericUriParser(GenericUriParserOptions.GenericAuthority), "pack", -1);
+			// The suite's installer makes the folder the plug-ins keep their PC-side settings in.
+			Directory.CreateDirectory(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Fenlario", "Direct"));
 			var catalog = new AggregateCatalog();
 			var softphones = new List<SoftphoneInfo>();
 			var extra = new List<Entry>();
