@@ -19,6 +19,8 @@ using System.Text.RegularExpressions;
 using AudioLinkFeatureInterface;
 using BatteryStatusFeatureInterface;
 using BluetoothDongleFeatureInterface;
+using BluetoothLowEnergyDongleFeatureInterface;
+using BluetoothLowEnergyDongleFeatureInterface.Types;
 using CommunicationLinkFeatureInterface;
 using ConnectedHeadsetFeatureInterface;
 using CustomNameFeatureInterface;
@@ -37,7 +39,9 @@ namespace DeviceHost
 	internal static class Program
 	{
 		private const string Help = "commands: list | show N | read N | set N SETTING VALUE | apply N | invoke N SETTING | reset N\n" +
-			"  features N | feature N CommunicationLink|AudioLink|AutoPairing true|false | wait MS | quit\n" +
+			"  password N (clear the device password) | features N | feature N CommunicationLink|AudioLink|AutoPairing true|false\n" +
+			"  bluetooth N pairing|clear|pairmode|connect|disconnect | bluetooth N search [MS] | bluetooth N pair|connect|disconnect|delete ADDRESS\n" +
+			"  wait MS | quit\n" +
 			"  device N event MAIN SUB HEXBYTES | device N remove | device N attach   (simulated device N)\n" +
 			"  (N = device number from list; SETTING = id or name; quote words with spaces)";
 
@@ -240,7 +244,9 @@ namespace DeviceHost
 						throw new InvalidOperationException("the plug-in does not support reset");
 					p.ResetSettingsToDefaultValues();
 					break;
+				case "password": p.ResetDevicePassword(); break;
 				case "features": Features(p); break;
+				case "bluetooth": Bluetooth(p, w[2], w.Length > 3 ? w[3] : null); break;
 				case "feature":
 					bool on = Bool(w[3]);
 					if (w[2] == "CommunicationLink" && p is ICommunicationLinkFeature) ((ICommunicationLinkFeature)p).CommunicationLink = on;
@@ -249,6 +255,45 @@ namespace DeviceHost
 					else throw new InvalidOperationException("the plug-in has no settable feature " + w[2]);
 					break;
 				default: Console.WriteLine(Help); break;
+			}
+		}
+
+		/// <summary>The dongle jobs: its pairing list, a search, and pairing, connecting or forgetting one address or the dongle's headset.</summary>
+		private static void Bluetooth(IDevicePlugin p, string job, string address)
+		{
+			var dongle = p as IBluetoothDongleFeature;
+			var le = p as IBluetoothLowEnergyDongleFeature;
+			if (dongle == null || le == null || !le.SupportsBluetoothDeviceScanner)
+				throw new InvalidOperationException("the plug-in is no Bluetooth dongle");
+			IBluetoothDeviceScannerFeature scanner = le.BluetoothDeviceScanner;
+			switch (address == null || job == "search" ? job : job + " address")
+			{
+				case "pairing":
+					Console.WriteLine("auto pairing {0}; headset connected {1}", dongle.AutoPairing, dongle.IsChildConnected);
+					foreach (BluetoothDeviceInfo d in scanner.PairingList)
+						Console.WriteLine("  {0} {1} {2} (GNP address {3})", d.BluetoothAddress, d.BluetoothName, d.ConnectionInfo.ConnectionState, d.ConnectionInfo.GnpAddress);
+					break;
+				case "search":
+					scanner.StartSearch(SearchType.Classic, scanner.DefaultSearchTimeout);
+					System.Threading.Thread.Sleep(address == null ? 1000 : int.Parse(address));
+					foreach (SearchResultInfo r in scanner.DeviceSearchResults)
+						Console.WriteLine("  found {0} {1} rssi {2}", r.BluetoothAddress, r.BluetoothName, r.Rssi);
+					Console.WriteLine("searching {0}", scanner.IsSearching);
+					break;
+				case "clear": dongle.ClearPairingList(); break;
+				case "pairmode": dongle.EnterPairingMode(); break;
+				case "connect": dongle.BluetoothConnect(); break;
+				case "disconnect": dongle.BluetoothDisconnect(); break;
+				case "pair address": le.PairAddress(address, false); break;
+				case "connect address": le.ConnectAddress(address, false); break;
+				case "delete address": le.DeletePairingListRecord(address); break;
+				case "disconnect address":
+					BluetoothDeviceInfo paired = scanner.PairingList.FirstOrDefault(d => d.BluetoothAddress == address);
+					if (paired == null)
+						throw new ArgumentException(address + " is not in the pairing list");
+					le.DisconnectAddress(address, false, paired.ConnectionInfo.GnpAddress);
+					break;
+				default: throw new ArgumentException("no Bluetooth job " + job);
 			}
 		}
 
