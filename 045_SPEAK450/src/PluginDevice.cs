@@ -317,7 +317,6 @@ namespace SPEAK450
             // status is read.
             this.IsInFirmwareUpdateMode = true;
             this.CanStartFirmwareUpdate = true;
-            this.settings = new SettingsOffline();
         }
 
         /// <summary>

@@ -203,6 +203,10 @@ namespace DeviceHost
 				int n = devices.IndexOf(e) + 1;
 				e.Plugin.PropertyChanged += (s, a) => { if (a.PropertyName != "Settings") Console.WriteLine("[#{0} {1} changed]", n, a.PropertyName); };
 				e.Plugin.ExceptionFromWorkerThread += (s, x, critical) => Console.WriteLine("[#{0} worker exception{1}: {2}]", n, critical ? " (critical)" : "", x.Message);
+				// A device in firmware update mode only offers the update: it has no settings.
+				var update = e.Plugin as IFirmwareUpdateFeature;
+				if (update != null && update.IsInFirmwareUpdateMode)
+					return;
 				e.Plugin.AvailableSoftphones = softphones;
 				e.Plugin.ProtectedParameterIds = new List<int>();
 				e.Plugin.UpdateSettingsFromDevice();
@@ -359,6 +363,8 @@ namespace DeviceHost
 			Console.WriteLine("product {0}; audio name {1}; serial {2}; firmware {3}; busy {4}; softphone in focus {5}",
 				p.ProductName, p.HasAudioName ? p.AudioName : "-", p.SupportsSerialNumber ? p.SerialNumber : "-",
 				p.SupportsFirmwareVersion ? p.FirmwareVersion + "" : "-", p.IsBusy, p.SoftphoneInFocus);
+			if (p.Settings == null)
+				return;
 			Console.WriteLine("image {0}; has settings {1}; for this firmware {2}; reset supported {3}; unsaved {4}",
 				p.ThumbnailImageUri, p.Settings.HasSettings, p.Settings.SupportsSettingsForCurrentFirmwareVersion, p.SupportsResetSettingsToDefaultValues, p.HasUnsavedChanges());
 			foreach (SettingsGroup g in (IEnumerable<SettingsGroup>)p.Settings.SettingsGroups ?? new SettingsGroup[0])

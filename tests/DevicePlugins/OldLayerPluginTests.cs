@@ -85,6 +85,9 @@ namespace Fenlario.Tests.DevicePlugins
 			Assert.True(factory.CanCreateInstance(id));
 			IDevicePlugin plugin = factory.CreateInstance(id);
 			plugins.Add(plugin);
+			// As a host does: a device in firmware update mode has no settings.
+			if ((plugin as FirmwareUpdateFeatureInterface.IFirmwareUpdateFeature)?.IsInFirmwareUpdateMode == true)
+				return plugin;
 			plugin.AvailableSoftphones = new List<SoftphoneInfo> { skype };
 			plugin.ProtectedParameterIds = new List<int>();
 			plugin.UpdateSettingsFromDevice();
