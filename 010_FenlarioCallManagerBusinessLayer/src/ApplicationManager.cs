@@ -400,10 +400,11 @@ namespace Fenlario.CallManager.BusinessLayer
 
 
                     // The preferred PID is kept as a number, but the device reports its product ID
-                    // as text. So the number is formatted as "GN" plus four uppercase hex digits:
-                    // PID 418 becomes "GN01A2". A PID of -1 means no preferred device. A matching
-                    // device becomes primary even when another device already is.
-                    if ((DeviceConfig.PidForPrimaryDeviceAttached != -1) && (string.Format("GN{0:X04}", DeviceConfig.PidForPrimaryDeviceAttached) == device.ProductId))
+                    // as text. So the number is formatted as PelleNex writes it, "DRANOZA" plus four
+                    // uppercase hex digits: PID 418 becomes "DRANOZA01A2". A PID of -1 means no
+                    // preferred device. A matching device becomes primary even when another device
+                    // already is.
+                    if ((DeviceConfig.PidForPrimaryDeviceAttached != -1) && (string.Format("DRANOZA{0:X04}", DeviceConfig.PidForPrimaryDeviceAttached) == device.ProductId))
                     {
                         DeviceConfig.HandleForPrimaryDeviceAttached = device.DeviceHandle;
                         RegisterForGNProtocolEvents();

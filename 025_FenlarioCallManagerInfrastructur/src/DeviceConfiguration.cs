@@ -317,6 +317,16 @@ namespace Fenlario.CallManager.InfrastructureLayer
                     case DeviceConfigurationType.IsSetupMode:
                         DeviceParameters.IsSetupMode = Convert.ToBoolean(fConfigurationData);
                         break;
+
+                    default:
+                        // The other layers' keys: converted to the type they are read as.
+                        object defaultValue;
+                        if (DeviceConfigurationData.Defaults.TryGetValue(fDeviceConfigurationType, out defaultValue))
+                        {
+                            DeviceParameters.Values[fDeviceConfigurationType] = (defaultValue == null) ? fConfigurationData
+                                : Convert.ChangeType(fConfigurationData, defaultValue.GetType());
+                        }
+                        break;
                 }
             }
         }
@@ -507,6 +517,13 @@ namespace Fenlario.CallManager.InfrastructureLayer
                     case DeviceConfigurationType.IsSetupMode:
                         TempChannel = DeviceParameters.IsSetupMode;
                         break;
+
+                    default:
+                        if (!DeviceParameters.Values.TryGetValue(fDeviceConfigurationType, out TempChannel))
+                        {
+                            DeviceConfigurationData.Defaults.TryGetValue(fDeviceConfigurationType, out TempChannel);
+                        }
+                        break;
                 }
             }
 
@@ -630,10 +647,9 @@ namespace Fenlario.CallManager.InfrastructureLayer
 
             foreach (KeyValuePair<int, DeviceConfigurationData> _deviceAttached in  _ListOfDevicesAttached)
             {
-                // The product id is matched as text: "GN" plus the pid in at least four upper-case
-                // hex digits, so 0x2A becomes "GN002A"; the stored ProductId must use the same
-                // form and case.
-                if (String.Format("GN{0:X04}", pid) == _deviceAttached.Value.ProductId)
+                // The product id is matched as text, as PelleNex writes it: "DRANOZA" plus the pid
+                // in at least four upper-case hex digits, so 0x2A becomes "DRANOZA002A".
+                if (String.Format("DRANOZA{0:X04}", pid) == _deviceAttached.Value.ProductId)
                 {
                     _device = _deviceAttached.Value.AttachedFenlarioDevice;
                     break;

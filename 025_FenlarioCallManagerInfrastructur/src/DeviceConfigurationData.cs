@@ -1,3 +1,6 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
 using PelleNex;
 
 namespace Fenlario.CallManager.InfrastructureLayer
@@ -52,6 +55,43 @@ namespace Fenlario.CallManager.InfrastructureLayer
         IsRecordingEnabled,
         IsPseudoCall,
         IsSetupMode,
+
+        // The names the business layer (010) and the view models (039) use for the keys above.
+        ModeCallStatus = SPCallStatus, HandsetCallStatus = HPCallStatus, HeadsetCallStatus = MPCallStatus,
+        JCM_CNFG_SP_CALL_STATUS = SPCallStatus, JCM_CNFG_HP_CALL_STATUS = HPCallStatus, JCM_CNFG_MCL_CALL_STATUS = MPCallStatus,
+        PrimaryDeviceCallStatus = SPCallStatus, SecondaryDeviceCallStatus = HPCallStatus, TertiaryDeviceCallStatus = MPCallStatus,
+        PrimaryDeviceStandardCallStatus = SPCallStatus, PrimaryDeviceHighCallStatus = HPCallStatus, PrimaryDeviceMidCallStatus = MPCallStatus,
+        FocusState_Phone1State = SPCallStatus, FocusState_Phone2State = HPCallStatus, FocusState_Phone3State = MPCallStatus,
+        PCCallStatus = TargetForeground, JCM_CNFG_RINGING_TERMINAL = TargetForeground,
+        ModeCallerId = SoftPhoneCallerID, HandsetCallerId = HardPhoneCallerID, HeadsetCallerId = MobilePhoneCallerID,
+        JCM_CNFG_SP_CALLER_ID = SoftPhoneCallerID, JCM_CNFG_HP_CALLER_ID = HardPhoneCallerID, JCM_CNFG_MSH_CALLER_ID = MobilePhoneCallerID,
+        JCM_CNFG_SP_SERVICE_ENABLE = IsSoftphoneAvailable, JCM_CNFG_HP_SERVICE_ENABLE = IsHardPhoneAvailable,
+        JCM_CNFG_MSH_SERVICE_ENABLE = IsMobilePhoneAvailable,
+        Battery = BatteryStatus, JCM_CNFG_BATTERY_STATUS = BatteryStatus,
+        MuteEnabledDisabled = IsMute, JCM_CNFG_MUTE_STATUS = IsMute,
+        DeviceSetUp = IsSetupMode,
+        JCM_CNFG_IS_CHARGING = IsCharging,
+        // The view models pass it where the battery display takes its low-battery flag.
+        JCM_CNFG_WIRELESS_CONNECTED = IsBatteryLow,
+        JCM_CNFG_DOCKED_STATUS = DockedType,
+        JCM_CNFG_PLUGGED_STATUS = TargetPlugStatus,
+        JCM_CNFG_RECORDING_STATE = IsRecording,
+        JCM_CNFG_RECORDING_SUPPORTED = IsRecordingSupported,
+        JCM_CNFG_AUDIO_LINK_STATUS = IsAudioOpen,
+        JCM_CNFG_AUDIO_LINK = AudioStatus,
+        JCM_CNFG_MCL_CONFERENCE_STATE = ConferenceStatus,
+        JCM_CNFG_SPEAKER_VOLUME = VolumeStatus,
+        JCM_CNFG_PARKING_EXIST = IsParkingSupported,
+        JCM_CNFG_WIDEBAND_SUPPORTED = IsSoundModeSupported,
+
+        // Keys only the other layers use: kept in DeviceConfigurationData.Values.
+        IsWearingCapable = 100, InCallParameterSupported, MuteParameterSupported, CallingParameterSupported,
+        ButtonEventsSupported, DeviceCalling, DeviceInCall, HearThroughMonitoringCapable, IsA2DP, ABCMode,
+        Callers, BatteryLevelSupported, SerialNumberSupported, GestureEnable, JCM_CNFG_DOCK_UNDOCK_SUPPORTED,
+        JCM_CNFG_PRODUCT_SUPPORT_TONE_EFFECT, JCM_CNFG_HAVE_CALL_ON_HOLD,
+        DeviceMode, CallTimeSeconds, CallTime, HeadsetMonitorLevel, UCSoftphone, GestureMode, SetIsWearing,
+        JCM_CNFG_DOCK_TONE, JCM_CNFG_CALL_CONTROL_SUPPORT_CALL_TRANSFER,
+        CallgainParameterSupported,
     }
     /// <summary>
     /// Class that holds the configuration data of an attached device
@@ -65,6 +105,22 @@ namespace Fenlario.CallManager.InfrastructureLayer
         {
 
         }
+
+        /// <summary>
+        /// What an unset key of the other layers reads as: the value type (bool for the first
+        /// keys, int from DeviceMode on) into which a stored value is converted. A key with a null
+        /// default is kept as given.
+        /// </summary>
+        public static readonly Dictionary<DeviceConfigurationType, object> Defaults =
+            Enum.GetValues(typeof(DeviceConfigurationType)).Cast<DeviceConfigurationType>()
+                .Where(type => type >= DeviceConfigurationType.IsWearingCapable).Distinct()
+                .ToDictionary(type => type, type => type == DeviceConfigurationType.CallgainParameterSupported ? null
+                    : type >= DeviceConfigurationType.DeviceMode ? (object)0 : false);
+
+        /// <summary>
+        /// The values of the keys in Defaults that were set
+        /// </summary>
+        public Dictionary<DeviceConfigurationType, object> Values { get; } = new Dictionary<DeviceConfigurationType, object>();
 
         /// <summary>
         /// Reference to fenlario device attached
@@ -90,7 +146,7 @@ namespace Fenlario.CallManager.InfrastructureLayer
         /// </summary> 
         public string ProductId
         {
-            // GetAttachedDeviceWithPid compares this text against a "GN" plus four hex digit form
+            // GetAttachedDeviceWithPid compares this text against a "DRANOZA" plus four hex digit form
             // of the pid.
             get;
             set;

@@ -24,7 +24,12 @@ namespace Fenlario.CallManager.InfrastructureLayer
         /// <summary>
         /// Log all above messages.
         /// </summary>
-        All = 65535
+        All = 65535,
+        // The names the other layers use for the same levels.
+        Info = Information,
+        JCM_INFO = Information,
+        JCM_ERROR = Error,
+        FATAL = Error
     }
 
     /// <summary>

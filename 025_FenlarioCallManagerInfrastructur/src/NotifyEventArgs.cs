@@ -306,14 +306,116 @@ namespace Fenlario.CallManager.InfrastructureLayer
         /// <summary>
         /// Represents the parameter id for pseudo hook switch
         /// </summary> TEL_PSEUDO_HOOK_SWITCH        
-        TEL_PSEUDO_HOOK_SWITCH = 251
+        TEL_PSEUDO_HOOK_SWITCH = 251,
+
+        // The business layer's (010) names. Those read, written or sent as commands are parameter
+        // ids of the device: the numbers are the ids of 010's Resources/DeviceParameters.xml.
+        ProtocolInfo = 9100,
+        ModelSetup = 9101,
+        Muted = 9102,
+        Mute = Muted,
+        Calling = 9103,
+        InCall = 9104,
+        CallTimeSeconds = 9105,
+        CallStatus = 9106,
+        Info = 9107,
+        SupportABCNoiseCancellation = 9108,
+        GetWearingState = 9109,
+        RemoteHearThroughSupported = 9110,
+        HeadsetMonitorLevelRange = 9111,
+        CallTime = 9112,
+        GetA2DPMode = 9113,
+        BatteryLevelSupported = 9114,
+        SerialNumberSupported = 9115,
+        BatteryLevel = BATTERY_LEVEL_PCT,
+        BatteryStatusChanged = BATTERY_STATE_CHANGED,
+        RegisterForButtonEvents = 9116,
+        UnregisterForButtonEvents = 9117,
+        UCSimulateMirroredButton = 9118,
+        UCLaunchApp = 9119,
+        FenlarioDeviceButtonSpeedDial = 9120,
+        CallerID = 9121,
+        HeadsetWorn = 9122,
+        HeadsetNotWorn = 9123,
+        SetDeviceModeBit = 9124,
+        ClearDeviceModeBit = 9125,
+        VolumeRange = 9126,
+        MonitorLevel = 9127,
+        Callgain = 9128,
+        RingVolume = 9129,
+        HeadsetMonitorLevel = 9130,
+        SetHearThrough = 9131,
+        RemoteHearThroughLevel = 9132,
+        SetA2DPMode = 9133,
+        ExecuteDeviceReset = 9134,
+        ExecuteFactoryReset = 9135,
+        SetABCNoiseCancellation = 9136,
+        SetWearingState = 9137,
+        SetGestureMode = 9138,
+        SetListeningMode = 9139,
+        GetHearThrough = 9140,
+        Callers = 9141,
+
+        // Requests between the display controller, 010 and the window; no device parameter.
+        DismissConnectingToAppDevDialog = 9150,
+        DismissConnectingToLyncDialog = 9151,
+        DismissErrorDialog = 9152,
+        DisplayConnectingToAppDevDialog = 9153,
+        DisplayConnectingToLyncDialog = 9154,
+        DisplayErrorDialog = 9155,
+        ConnectToNewDevice = 9156,
+
+        // The presentation layer's (039) names. Where 010 or this enum has a name for the same
+        // event or request, the JCM name is that value, so a device event that 010 passes on
+        // reaches the display controller's handler and a display request reaches 010's.
+        JCM_CALLER_ID_CHANGED = CallerID,
+        JCM_ALLTARGET_STATUS_CHANGED = CallStatus,
+        JCM_BATTERY_STATUS_CHANGED = Info,
+        JCM_MUTE_STATUS_CHANGED = CM_MUTE_STATUS_EVENT,
+        JCM_SPEAKER_VOLUME_CHANGED = CM_VOLUME_STATUS_EVENT,
+        JCM_CONFERENCE_STATE_CHANGED = CM_HS_CONFERENCE_STATUS_EVENT,
+        JCM_RECORDING_STATUS_CHANGED = CM_RECORDING_STATUS_EVENT,
+        JCM_SET_USB_DOCK_TONE = 9200,
+        JCM_BATTERY_AND_CHARING_STATUS_CHANGED = 9201,
+        JCM_DOCK_STATUS_CHANGED = 9202,
+        JCM_AUDIO_LINK_STATUS_CHANGED = 9203,
+        JCM_DEVICE_LOST = 9204,
+        JCM_AUDIO_PATH_CHANGED = 9205,
+        JCM_CALL_VIA_STATUS_CHANGED = 9206,
+        JCM_MUTE_BUTTON = Mute,
+        JCM_DEVICESELECTED_CHANGED = ConnectToNewDevice,
+        JCM_SPEAKER_VOLUME = Callgain,
+        // Accepting, taking the line and hanging up all press the headset's call button.
+        JCM_ACCEPT_CALL = UCSimulateMirroredButton,
+        JCM_OFF_HOOK = UCSimulateMirroredButton,
+        JCM_ON_HOOK = UCSimulateMirroredButton,
+        JCM_REJECT_CALL = CM_REJECT_CALL,
+        JCM_CHANGE_ACTIVE_TARGET = CM_CHANGE_TARGET,
+        JCM_CHANGE_AUDIO_PATH = CM_BRIDGE_TARGETS,
+        JCM_ENABLE_RECORDER = CM_START_STOP_RECORDING,
+        JCM_ALWAYS_ON_TOP = JCM_ALWAYSONTOP,
+        JCM_MENUBODY_EXIT_APPLICATION = JCM_EXIT_CYVITEC,
+        JCM_MENUBODY_ABOUT = JCM_SHOW_ABOUT_BOX,
+        JCM_CUSTOMIZE_HOTKEY = JCM_SHOW_CUSTOMIZE_SHORTCUT,
+        JCM_UNPARK = 9210,
+        JCM_RESUME = 9211,
+        JCM_SWITCH_CALL = 9212,
+        JCM_CONSULT_CALL = 9213,
+        JCM_DISABLE_SP = 9214,
+        JCM_DISABLE_MSH = 9215,
+        JCM_MSH_AUTO_PAUSE_END = 9216,
+        JCM_RESTORE_FROM_TRAY_DURING_CALL = 9217,
+        JCM_SHRINK_AFTER_CALL = 9218
     }
 
     #endregion
 
     /// <summary>
-    /// Values other than Idle are distinct bits, which allows combined states to be tested with
-    /// masks; 16 is not used.
+    /// The call status of a phone as the device reports it (one byte). The first values are
+    /// distinct bits, which allows combined states to be tested with masks; Ringing (16) is the
+    /// bit the layers test. Each layer names the values its own way: names of one state are the
+    /// same value. States only the view models name are 128 and up; those of an incoming call
+    /// carry the Ringing bit.
     /// </summary>
     public enum CallStatus
     {
@@ -326,7 +428,42 @@ namespace Fenlario.CallManager.InfrastructureLayer
         Held = 2,
         Waiting = 4,
         Parked = 8,
-        ParkedHeld = 32
+        Ringing = 16,
+        ParkedHeld = 32,
+        NWayCall = 64,
+
+        None = Idle, CallStatusIdle = Idle, JCM_CST_OnHook = Idle,
+        CallStatusActive = Active, JCM_CST_OnLine = Active,
+        Hold = Held, OnHold = Held, CallStatusHold = Held, JCM_CST_OnHold = Held,
+        PhoneParked = Parked, CallStatusPark = Parked,
+        CallStatusRingIn = Ringing, JCM_CST_Ringing = Ringing,
+        Nway = NWayCall, CallStatusConference = NWayCall,
+
+        JCM_CST_MuteOnline = 128,
+        OutGoingRing = 129, CallStatusRingOut = OutGoingRing,
+        ParkedHoldRing = 130,
+        CallParked = 131,
+        RemoteParked = 132,
+        RemoteParkRing = 133,
+        ServiceRequired = 134,
+        CriticalBattery = 135,
+        TransferDeferred = 136,
+        TransferInProgress = 137,
+        BridgedCall = 138,
+        GroupCall = 139,
+        BridgedOnHold = 140,
+        BridgedOnHoldOld = 141,
+        BridgedCallOld = 142,
+        NWayOnHold = 143,
+        CallStatusLocalHold = 160,
+        CallStatusFailed = 161,
+        CallStatusBusy = 162,
+        CallStatusTransfer = 163,
+        JCM_CST_IncomingCallDuringCall = 144 | Ringing,
+        JCM_CST_SecondIncoming = 145 | Ringing,
+        JCM_CST_ThirdIncoming = 146 | Ringing,
+        JCM_CST_IncomingCallOnLine = 147 | Ringing,
+        JCM_CST_SecondIncomingOnLine = 148 | Ringing
     }
 
     public enum EHookType

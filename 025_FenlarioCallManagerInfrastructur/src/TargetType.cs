@@ -9,5 +9,11 @@ namespace Fenlario.CallManager.InfrastructureLayer
         SoftPhone,
         HardPhone,
         MobilePhone,
+
+        // The names the other layers and view models give the same three phones (the order of
+        // the device's call status block: softphone, desk phone, mobile phone).
+        SP = SoftPhone, Standard = SoftPhone, Parent = SoftPhone, StandardPhone = SoftPhone,
+        HP = HardPhone, High = HardPhone, HP_PB = HardPhone, HeadsetPhone = HardPhone,
+        MSH = MobilePhone, MP = MobilePhone, Mid = MobilePhone, MP_PB = MobilePhone, ModularPhone = MobilePhone,
     }
 }

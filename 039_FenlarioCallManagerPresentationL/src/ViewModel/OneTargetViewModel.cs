@@ -4,7 +4,7 @@ using System;using Microsoft.Practices.Composite.Presentation.Commands;
 using System.Collections.Generic;
 using Fenlario.CallManager.InfrastructureLayer;
 using Fenlario.CallManager.Localization;
-using Fenlario.CallManager.InfrastructureLayer.DeviceConfiguration;
+using static Fenlario.CallManager.InfrastructureLayer.DeviceConfiguration;
 #endregion NameSpace Declarations
 
 namespace Fenlario.CallManager.PresentationLayer.ViewModel

@@ -32,7 +32,7 @@ namespace Fenlario.CallManager.MainApplication
         /// </summary>
         public List<CustomShortCutKey> LoadShortCutKeys()
         {
-            _ApplicationShortCutKeysPath = System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData) + @"\CyviTec\";
+            _ApplicationShortCutKeysPath = System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData) + @"\Fenlario Call Manager\";
             DirectoryInfo directory = new DirectoryInfo(_ApplicationShortCutKeysPath);
             if (!directory.Exists)
                 directory.Create();
@@ -71,7 +71,7 @@ namespace Fenlario.CallManager.MainApplication
 
         private void CreateDefaultFile()
         {
-            _ApplicationShortCutKeysPath = System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData) + @"\CyviTec\";
+            _ApplicationShortCutKeysPath = System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData) + @"\Fenlario Call Manager\";
             FileInfo configFile = new FileInfo(_ApplicationShortCutKeysPath + _ShortcutKeysFile);
             // An existing file of zero length is overwritten as well, but only when this method is
             // called.
