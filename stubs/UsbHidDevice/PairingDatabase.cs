@@ -1,8 +1,9 @@
 // Stand-in support: the pairing database and Bluetooth search of a simulated dongle. Headsets of the
 // simulated device list whose parent path is the dongle start paired and connected; a headset's
 // serial number (12 hex digits) is its Bluetooth address. The other Bluetooth headsets of the list
-// (EVOLVE 75 and SPEAK 710 product ids) that are not paired are found by a search. Changes are
-// pushed as GN protocol events.
+// (EVOLVE 75 and SPEAK 710 product ids) that are not paired are found by a search, which reports
+// them at once and completes half a second later (or when stopped). Changes are pushed as GN
+// protocol events.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -22,6 +23,7 @@ namespace UsbHidDevice
         private const byte Disconnected = 0x01, Connected = 0x03;
         private const byte BrEdr = 0x01, Le = 0x02, Linked = 0x04;
         private const byte SignalStrength = 0xC4; // every simulated headset is heard alike
+        private const int SearchMilliseconds = 500;
 
         private static readonly byte[] Subs = { StartSearch, StopSearch, Connect, Disconnect, GetDbRecord, DeleteDbRecord, PairingListReset, Pair, GetDbName };
 
@@ -131,6 +133,11 @@ namespace UsbHidDevice
                             sent.Add(Event(new byte[] { SearchResult, 0 }.Concat(found).Concat(new byte[] { 0x07, SignalStrength, identity[0], identity[1], 0, 0 }).ToArray()));
                             sent.Add(Event(new byte[] { SearchResultName, 0 }.Concat(found).Concat(new[] { (byte)name.Length }).Concat(name).ToArray()));
                         }
+
+                        // As a real inquiry, the search takes a while: a completion sent at once could
+                        // reach the host before it has marked the search started.
+                        dongle.Later(SearchMilliseconds, later => Handle(new[] { StopSearch }, later));
+                        break;
                     }
 
                     goto case StopSearch;

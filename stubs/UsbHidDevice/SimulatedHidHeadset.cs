@@ -7,6 +7,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using GnProtocol;
 using SimulatedDevices;
 using UsbHidDeviceInterface;
@@ -211,6 +212,21 @@ namespace UsbHidDevice
         private List<UsbHidDevice.TopLevelCollection> Collections(int mainUsagePage)
         {
             lock (this) return openers.SelectMany(o => o.OpenCollections).Where(t => t.MainUsagePage == mainUsagePage).ToList();
+        }
+
+        /// <summary>Device work done after a while on the device thread, as a frame is; the packets it adds are sent.</summary>
+        public void Later(int milliseconds, Action<List<GnpPacket>> work)
+        {
+            Task.Delay(milliseconds).ContinueWith(_ => Post(() =>
+            {
+                var sent = new List<GnpPacket>();
+                lock (this)
+                {
+                    work(sent);
+                }
+
+                sent.ForEach(Send);
+            }));
         }
 
         private void Post(Action action)

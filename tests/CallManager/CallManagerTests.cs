@@ -42,7 +42,8 @@ namespace Fenlario.Tests.CallManagerLayers
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", previousConfig);
 
             var ready = new ManualResetEvent(false);
-            new Thread(() => { dispatcher = Dispatcher.CurrentDispatcher; ready.Set(); Dispatcher.Run(); }) { IsBackground = true }.Start();
+            // A frame of its own: Mono's Dispatcher.Run() pushes one static frame, so a second thread's Run() throws while another runs.
+            new Thread(() => { dispatcher = Dispatcher.CurrentDispatcher; ready.Set(); Dispatcher.PushFrame(new DispatcherFrame()); }) { IsBackground = true }.Start();
             ready.WaitOne();
             Run(() =>
             {
@@ -108,7 +109,7 @@ namespace Fenlario.Tests.CallManagerLayers
         /// <summary>Waits until the condition, read on the dispatcher thread, holds.</summary>
         public void WaitFor(Func<bool> condition)
         {
-            for (int i = 0; i < 100 && !Run(condition); i++)
+            for (int i = 0; i < 400 && !Run(condition); i++)
                 Thread.Sleep(50);
             Assert.True(Run(condition));
         }
@@ -166,6 +167,9 @@ namespace Fenlario.Tests.CallManagerLayers
             session.WaitFor(() => Display.RingingViewVM.PhoneNumber == "55512");
 
             CallManagerSession.Device(CallManagerSession.Office, 0x07, 4, 0, 0, 0, 0);
+            // The button already showed off hook while ringing: wait for the idle status itself, stored after the caller id is cleared.
+            session.WaitFor(() => CallStatus.Idle.Equals(CallManagerSession.Config.GetDeviceConfigurationParameter(
+                CallManagerSession.Config.HandleForPrimaryDeviceAttached, DeviceConfigurationType.JCM_CNFG_SP_CALL_STATUS)));
             session.WaitFor(() => Display.PhoneViewVM.CallStateVM.Button240VM.Button240State == Button240Type.OffHook);
             // The caller id is cleared when the ringing ends.
             Assert.Equal("", session.Run(() => CallManagerSession.Config.GetDeviceConfigurationParameter(

@@ -115,6 +115,25 @@ namespace Fenlario.Tests.DevicePlugins
 			PelleNex.GNDeviceInterface.SendEvent(path, 0x20, 0x12, 0x03, 0x00, 0x01, 0x02);
 		}
 
+		/// <summary>
+		/// A MOTION OFFICE plug-in whose headset attaches after it is made, once the plug-in has handled the attach: it
+		/// reads its settings again on a task of its own, dropping edits made meanwhile.
+		/// </summary>
+		private IDevicePlugin MotionOfficeWithHeadset(string[] paths)
+		{
+			PelleNex.GNDeviceInterface.Remove(paths[1]);
+			var plugin = Create(motionOffice, Hid(0xB0E, 0x1060, paths[0]));
+			var refreshed = new ManualResetEventSlim();
+			plugin.PropertyChanged += (s, e) =>
+			{
+				if (e.PropertyName == "Settings" && ((ConnectedHeadsetFeatureInterface.IConnectedHeadsetFeature)plugin).IsHeadsetConnected)
+					refreshed.Set();
+			};
+			Assert.True(PelleNex.GNDeviceInterface.Attach(paths[1]));
+			Assert.True(refreshed.Wait(10000));
+			return plugin;
+		}
+
 		private static void WaitFor(Func<bool> condition)
 		{
 			for (int i = 0; i < 100 && !condition(); i++)
@@ -148,8 +167,7 @@ namespace Fenlario.Tests.DevicePlugins
 		{
 			string[] paths = Devices("0B0E|1060|1060E5F6A7B8", "0B0E|1063|1063A9B8C7D6|0");
 			MotionOfficeLists(paths[0]);
-			var plugin = Create(motionOffice, Hid(0xB0E, 0x1060, paths[0]));
-			WaitFor(() => ((ConnectedHeadsetFeatureInterface.IConnectedHeadsetFeature)plugin).IsHeadsetConnected);
+			var plugin = MotionOfficeWithHeadset(paths);
 			plugin.UpdateSettingsFromDevice();
 			Set(plugin, "Headset", "Sound profile", "Outdoor");
 			Set(plugin, "Headset", "Busylight", true);
@@ -162,8 +180,7 @@ namespace Fenlario.Tests.DevicePlugins
 			Assert.False(plugin.HasUnsavedChanges());
 			plugin.Dispose();
 
-			var again = Create(motionOffice, Hid(0xB0E, 0x1060, paths[0]));
-			WaitFor(() => ((ConnectedHeadsetFeatureInterface.IConnectedHeadsetFeature)again).IsHeadsetConnected);
+			var again = MotionOfficeWithHeadset(paths);
 			again.UpdateSettingsFromDevice();
 			Assert.Equal("Outdoor", Value(again, "Headset", "Sound profile"));
 			Assert.Equal("True", Value(again, "Headset", "Busylight"));

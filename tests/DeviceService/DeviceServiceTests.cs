@@ -132,8 +132,12 @@ namespace Fenlario.Tests.DeviceService
                 Assert.Equal(new[] { "17=True", "09=True", "20=True", "18=True", "2A=True" }, shown);
                 Assert.True(device.GetBooleanParameter(4015));
                 Assert.Equal("SPEAK 710", device.GetStringParameter(4));
-                byte[] callerId = gnp.SendGnProtocolPacketAndWaitForResponse(new GnpPacket { DestinationAddress = 8, Type = GnpPacket.PacketType.Request, Command = 0x0D, Data = new byte[] { 0x60 } }).Data;
-                Assert.Equal("+45 1234", Encoding.UTF8.GetString(callerId, 2, callerId[1]));
+                // The reply to the service's own caller id write (same command, sent to every opener) may still answer this read first.
+                WaitFor(() =>
+                {
+                    byte[] callerId = gnp.SendGnProtocolPacketAndWaitForResponse(new GnpPacket { DestinationAddress = 8, Type = GnpPacket.PacketType.Request, Command = 0x0D, Data = new byte[] { 0x60 } }).Data;
+                    return callerId.Length > 1 && Encoding.UTF8.GetString(callerId, 2, callerId[1]) == "+45 1234";
+                });
                 WaitFor(() => { lock (events) return events.Any(e => e.parameterId == 209 && (bool)e.newValue); });
                 device.Close(client);
             }

@@ -111,7 +111,7 @@ namespace Fenlario.Tests.Softphone
             s.StopSoftphone();
             WaitFor(() => s.Part.CurrentIntegrationState.Equals(new SoftphoneIntegrationPartInterface.IntegrationState(false, "Make sure Avaya Equinox is running and you are logged in")));
             s.StartSoftphone();
-            WaitFor(() => s.Part.CurrentIntegrationState.Connected, 30000);
+            s.WaitForConnection();
         }
     }
 }

@@ -65,12 +65,23 @@ namespace Fenlario.Tests.Softphone
                 Part.DeviceAdded(paths);
                 Part.SoftphoneInFocus = Part.Id;
                 ready.Set();
-                Dispatcher.Run();
+                // A frame of its own: Mono's Dispatcher.Run() pushes one static frame, so a second thread's Run() throws while another runs.
+                Dispatcher.PushFrame(new DispatcherFrame());
             }) { IsBackground = true };
             thread.SetApartmentState(ApartmentState.STA);
             thread.Start();
             ready.WaitOne();
+            WaitForConnection();
+        }
+
+        /// <summary>
+        /// Waits until the part is connected and has asked for the softphone's calls: the answer is handled on a
+        /// thread of its own, so one holding a call could otherwise come after, and undo, a change a test makes.
+        /// </summary>
+        public void WaitForConnection()
+        {
             WaitFor(() => Part.CurrentIntegrationState.Connected, 30000);
+            WaitForLine("GetCallsRequest");
         }
 
         public SoftphoneIntegrationPart Part { get; private set; }
