@@ -45,7 +45,7 @@ namespace DeviceHost
 			"  device N event MAIN SUB HEXBYTES | device N remove | device N attach   (simulated device N)\n" +
 			"  (N = device number from list; SETTING = id or name; quote words with spaces)";
 
-		private class Entry { public string Name; public DeviceIdentifier Id; public IDeviceFamilyFactoryPart Factory; public IDevicePlugin Plugin; }
+		private class Entry { public int Number; public string Name; public DeviceIdentifier Id; public IDeviceFamilyFactoryPart Factory; public IDevicePlugin Plugin; }
 
 		private static readonly List<Entry> devices = new List<Entry>();
 
@@ -102,7 +102,7 @@ namespace DeviceHost
 
 			List<SimulatedDevice> attached = SimulatedDeviceList.Load();
 			foreach (SimulatedDevice d in attached)
-				devices.Add(new Entry { Name = d.Name + " " + d.Path, Id = Identifier(d, attached) });
+				devices.Add(new Entry { Number = devices.Count + 1, Name = d.Name + " " + d.Path, Id = Identifier(d, attached) });
 			foreach (string[] t in childTypes)
 			{
 				var child = devices[int.Parse(t[0]) - 1].Id as ChildDeviceIdentifier;
@@ -118,6 +118,9 @@ namespace DeviceHost
 			using (new PelleNex.GNDeviceInterface(false, null, null, null, null, null, null, 0, 0))
 				foreach (string[] v in values)
 					Simulate(attached[int.Parse(v[0]) - 1].Path, new[] { "event", v[1], v[2], v.Length > 3 ? v[3] : "" });
+			// --offline / --update devices are numbered from 101, so the simulated devices' list can grow.
+			for (int i = 0; i < extra.Count; i++)
+				extra[i].Number = 101 + i;
 			devices.AddRange(extra);
 			foreach (Entry e in devices)
 				Attach(e, factories, softphones);
@@ -200,7 +203,7 @@ namespace DeviceHost
 				e.Plugin = e.Factory.CreateInstance(e.Id);
 				if (e.Plugin == null)
 					return;
-				int n = devices.IndexOf(e) + 1;
+				int n = e.Number;
 				e.Plugin.PropertyChanged += (s, a) => { if (a.PropertyName != "Settings") Console.WriteLine("[#{0} {1} changed]", n, a.PropertyName); };
 				e.Plugin.ExceptionFromWorkerThread += (s, x, critical) => Console.WriteLine("[#{0} worker exception{1}: {2}]", n, critical ? " (critical)" : "", x.Message);
 				// A device in firmware update mode only offers the update: it has no settings.
@@ -219,10 +222,9 @@ namespace DeviceHost
 
 		private static void List()
 		{
-			for (int i = 0; i < devices.Count; i++)
+			foreach (Entry e in devices)
 			{
-				Entry e = devices[i];
-				Console.WriteLine("#{0} {1} [{2}] -> {3}", i + 1, e.Name, e.Id.GetType().Name,
+				Console.WriteLine("#{0} {1} [{2}] -> {3}", e.Number, e.Name, e.Id.GetType().Name,
 					e.Factory == null ? "no plug-in" : string.Format("{0} {1}{2}", e.Factory.GetType().Assembly.GetName().Name, e.Factory.Id, e.Plugin == null ? " (not created)" : ": " + e.Plugin.ProductName));
 			}
 		}
@@ -233,7 +235,7 @@ namespace DeviceHost
 			if (w[0] == "wait") { System.Threading.Thread.Sleep(int.Parse(w[1])); return; }
 			if (w[0] == "help" || w.Length < 2) { Console.WriteLine(Help); return; }
 			if (w[0] == "device") { Simulate(SimulatedDeviceList.Load()[int.Parse(w[1]) - 1].Path, w.Skip(2).ToArray()); return; }
-			IDevicePlugin p = devices[int.Parse(w[1]) - 1].Plugin;
+			IDevicePlugin p = devices.Where(e => e.Number == int.Parse(w[1])).Select(e => e.Plugin).FirstOrDefault();
 			if (p == null)
 				throw new InvalidOperationException("no plug-in for device " + w[1]);
 			switch (w[0])
