@@ -245,7 +245,8 @@ namespace Fenlario.CallManager.BusinessLayer
                     return;
                 }
 
-                // Connect to the event handler, which gets GN protocol events
+                // Connect to the event handler, which gets GN protocol events (once: the device may be chosen again)
+                PrimaryDeviceAttached.ParameterChanged -= OnParameterChanged;
                 PrimaryDeviceAttached.ParameterChanged += OnParameterChanged;
 
                 // Update handle for display
@@ -1189,6 +1190,12 @@ namespace Fenlario.CallManager.BusinessLayer
                 case DeviceParameterID.DisplayConnectingToAppDevDialog:
                 case DeviceParameterID.DisplayConnectingToLyncDialog:
                 case DeviceParameterID.DisplayErrorDialog:
+                case DeviceParameterID.JCM_MENUBODY_ABOUT:
+                case DeviceParameterID.JCM_MENUBODY_EXIT_APPLICATION:
+                case DeviceParameterID.JCM_CUSTOMIZE_HOTKEY:
+                case DeviceParameterID.JCM_ALWAYS_ON_TOP:
+                case DeviceParameterID.JCM_RESTORE_FROM_TRAY_DURING_CALL:
+                case DeviceParameterID.JCM_SHRINK_AFTER_CALL:
                     logEventInfo = "DCEVENT- " + deviceEventType + " " + eventData; 
                     SendDataToStartupCallManager(deviceEventType, eventData);
                     break;

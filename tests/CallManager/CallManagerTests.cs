@@ -1,5 +1,6 @@
 extern alias cm;
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -65,6 +66,23 @@ namespace Fenlario.Tests.CallManagerLayers
                     Device(path, 0x0A, 2, 0, 0);
                 }
             });
+            Reset();
+        }
+
+        /// <summary>The state each test starts from: both headsets attached and listed, all phones idle, the MOTION OFFICE primary with its phone view.</summary>
+        public void Reset()
+        {
+            WaitFor(() => Display.MenuVM.DevicesConnected.Count == 2);
+            Run(() => Manager.UpdateDisplayStatusForDevice(0x1060));
+            // An event is sent only when needed: one that changes nothing could arrive during the next test.
+            Func<bool> idle = () => CallStatus.Idle.Equals(Config.GetDeviceConfigurationParameter(Config.HandleForPrimaryDeviceAttached, DeviceConfigurationType.JCM_CNFG_SP_CALL_STATUS));
+            if (!Run(idle))
+            {
+                Device(Office, 0x07, 4, 0, 0, 0, 0);
+                WaitFor(idle);
+            }
+            // Choosing the device (menu) reads it and shows the screen its state gives.
+            Run(() => Display.MenuVM.DeviceCommand.Execute(Handle(0x1060)));
             WaitFor(() => Display.Workspaces.Contains(Display.PhoneViewVM));
         }
 
@@ -109,7 +127,7 @@ namespace Fenlario.Tests.CallManagerLayers
         /// <summary>Waits until the condition, read on the dispatcher thread, holds.</summary>
         public void WaitFor(Func<bool> condition)
         {
-            for (int i = 0; i < 400 && !Run(condition); i++)
+            for (int i = 0; i < 100 && !Run(condition); i++)
                 Thread.Sleep(50);
             Assert.True(Run(condition));
         }
@@ -132,6 +150,7 @@ namespace Fenlario.Tests.CallManagerLayers
         public CallManagerTests(CallManagerSession session)
         {
             this.session = session;
+            session.Reset();
         }
 
         private DisplayController Display { get { return session.Display; } }
@@ -156,9 +175,9 @@ namespace Fenlario.Tests.CallManagerLayers
 
             // Call status (mode, handset, headset, PC): the softphone rings, then all idle again.
             CallManagerSession.Device(CallManagerSession.Office, 0x07, 4, (byte)CallStatus.Ringing, 0, 0, 0);
-            session.WaitFor(() => Display.PhoneViewVM.CallStateVM.Button120VM?.Button120State == Button120Type.OnHook);
-            Assert.Equal(CallStatus.JCM_CST_Ringing, session.Run(() => CallManagerSession.Config.GetDeviceConfigurationParameter(
+            session.WaitFor(() => CallStatus.JCM_CST_Ringing.Equals(CallManagerSession.Config.GetDeviceConfigurationParameter(
                 CallManagerSession.Config.HandleForPrimaryDeviceAttached, DeviceConfigurationType.JCM_CNFG_SP_CALL_STATUS)));
+            session.WaitFor(() => Display.PhoneViewVM.CallStateVM.Button120VM?.Button120State == Button120Type.OnHook);
 
             // Choosing the device again (menu) reads it: the ringing screen; the caller id (selector 0: softphone) then shows there.
             session.Run(() => Display.MenuVM.DeviceCommand.Execute(CallManagerSession.Handle(0x1060)));
@@ -211,6 +230,42 @@ namespace Fenlario.Tests.CallManagerLayers
             session.WaitFor(() => Display.StatusBarVM.MuteStatus);
             session.Run(() => Display.CallStateActiveControlCommand.Execute("UnMute"));
             Assert.False(session.Run(() => ApplicationManager.PrimaryDeviceAttached.GetBooleanParameter((int)DeviceParameterID.Muted)));
+        }
+
+        [Fact]
+        public void MenuAndShowDuringCallRequestsReachTheWindow()
+        {
+            // What 026's window receives: the request type and the data it compares.
+            var window = new List<string>();
+            EventHandler<NotifyEventArgs> received = (s, e) => window.Add(e.ParameterType + " " + e.EventData);
+            session.Manager.StartupCallManagerNotifyEvent += received;
+            try
+            {
+                foreach (string command in new[] { "About", "CustomizeShortcut", "AlwaysOnTop", "AlwaysOnTop", "Exit" })
+                    session.Run(() => Display.MenuVM.ChangeCommand.Execute(command));
+                Assert.Equal(new[] { DeviceParameterID.JCM_MENUBODY_ABOUT + " About", DeviceParameterID.JCM_CUSTOMIZE_HOTKEY + " CustomizeShortcut",
+                    DeviceParameterID.JCM_ALWAYS_ON_TOP + " AlwaysOnTop", DeviceParameterID.JCM_ALWAYS_ON_TOP + " AlwaysOnTop",
+                    DeviceParameterID.JCM_MENUBODY_EXIT_APPLICATION + " Exit" }, window);
+
+                // With show during call on, a lost device during a call restores the window and has it shrink after; when idle, hides it.
+                window.Clear();
+                CallManagerSession.Config.FenlarioShowCallManagerDuringCall = true;
+                CallManagerSession.Device(CallManagerSession.Office, 0x07, 4, (byte)CallStatus.Ringing, 0, 0, 0);
+                session.WaitFor(() => CallStatus.JCM_CST_Ringing.Equals(CallManagerSession.Config.GetDeviceConfigurationParameter(
+                    CallManagerSession.Config.HandleForPrimaryDeviceAttached, DeviceConfigurationType.JCM_CNFG_SP_CALL_STATUS)));
+                session.Run(() => Display.ProcessApplicationData(null, new NotifyEventArgs(DeviceParameterID.JCM_DEVICE_LOST, null)));
+                CallManagerSession.Device(CallManagerSession.Office, 0x07, 4, 0, 0, 0, 0);
+                session.WaitFor(() => CallStatus.Idle.Equals(CallManagerSession.Config.GetDeviceConfigurationParameter(
+                    CallManagerSession.Config.HandleForPrimaryDeviceAttached, DeviceConfigurationType.JCM_CNFG_SP_CALL_STATUS)));
+                session.Run(() => Display.ProcessApplicationData(null, new NotifyEventArgs(DeviceParameterID.JCM_DEVICE_LOST, null)));
+                Assert.Equal(new[] { DeviceParameterID.JCM_RESTORE_FROM_TRAY_DURING_CALL + " True", DeviceParameterID.JCM_SHRINK_AFTER_CALL + " True",
+                    DeviceParameterID.JCM_RESTORE_FROM_TRAY_DURING_CALL + " False" }, window);
+            }
+            finally
+            {
+                CallManagerSession.Config.FenlarioShowCallManagerDuringCall = false;
+                session.Manager.StartupCallManagerNotifyEvent -= received;
+            }
         }
 
         [Fact]
