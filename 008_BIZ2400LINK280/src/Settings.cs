@@ -6,6 +6,7 @@ using System.Linq;
 using System.Text;
 using DevicePluginInterface;
 using DevicePluginInterface.Settings;
+using DeviceApi;
 
 namespace BIZ2400_LINK280
 {
