@@ -337,11 +337,11 @@ namespace LINK180a
                                     spGuid = lyncSoftphone.Id;
                                 else if (softphoneInfos.Count > 0)
                                 {
-                                    foreach (SoftphoneInfo softphone in softphoneInfos)
+                                    foreach (SoftphoneInfo nonLyncSoftphone in softphoneInfos)
                                     {
-                                        if (!softphone.IsLyncSoftphone)
+                                        if (!nonLyncSoftphone.IsLyncSoftphone)
                                         {
-                                            spGuid = softphone.Id;
+                                            spGuid = nonLyncSoftphone.Id;
                                             break;
                                         }
                                     }
