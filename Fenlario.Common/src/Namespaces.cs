@@ -4,3 +4,4 @@ namespace Fenlario.Common.UpdateTool { internal static class NamespaceHolder { }
 namespace Fenlario.Common.StringHelper { internal static class NamespaceHolder { } }
 namespace Fenlario.Common.ResourceStringHelper { internal static class NamespaceHolder { } }
 namespace DebugLog { internal static class NamespaceHolder { } }
+namespace DevicePlugin { internal static class NamespaceHolder { } }
