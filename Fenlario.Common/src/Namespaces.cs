@@ -4,3 +4,5 @@ namespace Fenlario.Common.UpdateTool { internal static class NamespaceHolder { }
 namespace Fenlario.Common.StringHelper { internal static class NamespaceHolder { } }
 namespace Fenlario.Common.ResourceStringHelper { internal static class NamespaceHolder { } }
 namespace DebugLog { internal static class NamespaceHolder { } }
+namespace Device { internal static class NamespaceHolder { } }
+namespace GN.DeviceInterface { internal static class NamespaceHolder { } }

@@ -58,7 +58,7 @@ namespace DevicePluginInterface.Settings
 
 		/// <summary />
 		public Setting(Guid id, string name, string helpText, bool enabled, bool isProtected, bool canInvoke, bool includeInConfigurationFile, 
-			IBaseSettingValue value)
+			IBaseSettingValue baseSettingValue)
 		{
 			// The Id only has to be unique within one device plugin, so lookups by Id must stay
 			// scoped to the plugin that produced the setting.
@@ -73,7 +73,7 @@ namespace DevicePluginInterface.Settings
 			IsProtected = isProtected;
 			// Every property is set once here with a private setter, so a changed value needs a
 			// new Setting; the value's type selects the UI control.
-			Value = value;
+			Value = baseSettingValue;
 			// When true, applying the setting calls Invoke with this Id instead of storing a
 			// value; this is the usual case for a button value.
 			CanInvoke = canInvoke;
