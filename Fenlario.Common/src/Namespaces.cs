@@ -5,3 +5,5 @@ namespace Fenlario.Common.StringHelper { internal static class NamespaceHolder {
 namespace Fenlario.Common.ResourceStringHelper { internal static class NamespaceHolder { } }
 namespace DebugLog { internal static class NamespaceHolder { } }
 namespace DevicePlugin { internal static class NamespaceHolder { } }
+namespace Device { internal static class NamespaceHolder { } }
+namespace GN.DeviceInterface { internal static class NamespaceHolder { } }
