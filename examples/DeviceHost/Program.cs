@@ -27,6 +27,7 @@ using CustomNameFeatureInterface;
 using DeviceFamilyFactoryPartInterface;
 using DevicePluginInterface;
 using DevicePluginInterface.Settings;
+using DeviceSettingType.DeleteListSettingValue;
 using DiagnosticsDataFeatureInterface;
 using DockableHeadsetFeatureInterface;
 using FirmwareUpdateFeatureInterface;
@@ -305,8 +306,12 @@ namespace DeviceHost
 
 		private static void Simulate(string path, string[] w)
 		{
+			byte[] data = Enumerable.Range(0, (w.Length > 3 ? w[3] : "").Length / 2).Select(i => Convert.ToByte(w[3].Substring(2 * i, 2), 16)).ToArray();
 			bool done = w[0] == "remove" ? PelleNex.GNDeviceInterface.Remove(path) : w[0] == "attach" ? PelleNex.GNDeviceInterface.Attach(path)
-				: PelleNex.GNDeviceInterface.SendEvent(path, (byte)Hex(w[1]), (byte)Hex(w[2]), Enumerable.Range(0, (w.Length > 3 ? w[3] : "").Length / 2).Select(i => Convert.ToByte(w[3].Substring(2 * i, 2), 16)).ToArray());
+				: PelleNex.GNDeviceInterface.SendEvent(path, (byte)Hex(w[1]), (byte)Hex(w[2]), data);
+			// The HID headset stand-in of the newer plug-ins sends it too, as a GN protocol packet (the sub-command first).
+			if (w[0] == "event")
+				UsbHidDevice.UsbHidDevice.SimulateEvent(path, (byte)Hex(w[1]), new[] { (byte)Hex(w[2]) }.Concat(data).ToArray());
 			if (!done)
 				Console.WriteLine("simulated device {0}: not done", path);
 		}
@@ -337,6 +342,14 @@ namespace DeviceHost
 					throw new ArgumentException(string.Format("'{0}' is not one of: {1}", text, string.Join(" | ", list.Values)));
 				return new ListSettingValue(list.Values.ToList(), chosen);
 			}
+			var delete = s.Value as DeleteListSettingValue;
+			if (delete != null)
+			{
+				// The entry to delete.
+				if (!delete.Values.Contains(text))
+					throw new ArgumentException(string.Format("'{0}' is not one of: {1}", text, string.Join(" | ", delete.Values)));
+				return new DeleteListSettingValue(delete.Values.ToList(), text);
+			}
 			if (s.Value is BoolSettingValue)
 				return new BoolSettingValue(Bool(text));
 			var t = s.Value as TextSettingValue;
@@ -353,6 +366,7 @@ namespace DeviceHost
 		private static string Text(IBaseSettingValue v)
 		{
 			if (v is ListSettingValue) return string.Format("{0}   [{1}]", ((ListSettingValue)v).Value, string.Join(" | ", ((ListSettingValue)v).Values));
+			if (v is DeleteListSettingValue) return string.Format("[{0}]{1}", string.Join(" | ", ((DeleteListSettingValue)v).Values), ((DeleteListSettingValue)v).Value == null ? "" : " delete " + ((DeleteListSettingValue)v).Value);
 			if (v is BoolSettingValue) return ((BoolSettingValue)v).Value.ToString();
 			if (v is TextSettingValue) return "\"" + ((TextSettingValue)v).Value + "\"";
 			if (v is StaticTextSettingValue) return ((StaticTextSettingValue)v).Text;

@@ -22,7 +22,8 @@ namespace UsbHidDevice
         public const byte AttachEvent = 0x01, ConfigModePermission = 0x11, EndConfigMode = 0x12, AutoAudioDetection = 0x40;
         // Config
         public const byte LoginPassword = 0x01, SetDefault = 0x02, SoftphoneIntegration = 0x03, HsRinger = 0x04,
-            RfPower = 0x05, Powersave = 0x06, AutoPairing = 0x07, Panic = 0x10;
+            RfPower = 0x05, Powersave = 0x06, AutoPairing = 0x07, PublicMode = 0x08, SkuId = 0x09, SpeedNumber = 0x0A,
+            HsVoicePrompts = 0x0B, BluetoothName = 0x0C, ButtonConfiguration = 0x0D, Panic = 0x10;
         // Status
         public const byte HsBattery = 0x02;
 
@@ -34,6 +35,11 @@ namespace UsbHidDevice
             { Key(Config, RfPower), new byte[] { 1 } },
             { Key(Config, Powersave), new byte[] { 0 } },
             { Key(Config, AutoPairing), new byte[] { 1 } },
+            { Key(Config, PublicMode), new byte[] { 0 } },
+            { Key(Config, SkuId), LengthPrefixed(Encoding.ASCII.GetBytes("SKU-0001")) },
+            { Key(Config, SpeedNumber), new byte[] { 0 } },
+            { Key(Config, HsVoicePrompts), new byte[] { 1 } },
+            { Key(Config, ButtonConfiguration), new byte[] { 0 } },
             { Key(Config, Panic), new byte[20] },
             { Key(Device, AutoAudioDetection), new byte[] { 0 } },
             { Key(Status, HsBattery), new byte[] { 0, 100, 0, 0 } },
@@ -92,7 +98,7 @@ namespace UsbHidDevice
                 InConfigMode = false;
                 payload = new byte[0];
             }
-            else if (request.Command == Device && headset.PairingDatabase != null && Address == SimulatedHidHeadset.DongleAddress
+            else if (request.Command == Device && headset.PairingDatabase != null && Address != SimulatedHidHeadset.ChildAddress
                 && headset.PairingDatabase.Handles(sub))
             {
                 payload = headset.PairingDatabase.Handle(request.Data, sent);
@@ -122,6 +128,12 @@ namespace UsbHidDevice
             }
         }
 
+        /// <summary>A value the device changed by itself (and sends as an event): stored as a write of it is.</summary>
+        public void Store(byte command, byte[] data)
+        {
+            Parameter(new GnpPacket { Command = command, Data = data }, true);
+        }
+
         /// <summary>A stored parameter: a write stores the bytes after the sub-command, a read returns them.</summary>
         private byte[] Parameter(GnpPacket request, bool write)
         {
@@ -141,6 +153,8 @@ namespace UsbHidDevice
             }
 
             Defaults.TryGetValue(key, out var defaultValue);
+            // The Bluetooth name is the device's name until one is written.
+            defaultValue = key == Key(Config, BluetoothName) ? LengthPrefixed(Encoding.UTF8.GetBytes(device.Name)) : defaultValue;
             defaultValue = defaultValue ?? new byte[0];
             return keyed ? new[] { request.Data[1] }.Concat(defaultValue).ToArray() : defaultValue;
         }

@@ -3,7 +3,7 @@
 // serial number (12 hex digits) is its Bluetooth address. The other Bluetooth headsets of the list
 // (EVOLVE 75 and SPEAK 710 product ids) that are not paired are found by a search, which reports
 // them at once and completes half a second later (or when stopped). Changes are pushed as GN
-// protocol events.
+// protocol events. A SPEAK 710 on USB keeps a pairing list too (the LINK 370 dongles 0x245D of the list).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -28,6 +28,7 @@ namespace UsbHidDevice
         private static readonly byte[] Subs = { StartSearch, StopSearch, Connect, Disconnect, GetDbRecord, DeleteDbRecord, PairingListReset, Pair, GetDbName };
 
         private readonly SimulatedHidHeadset dongle;
+        private readonly byte address;
         private readonly List<Record> records;
         private bool searching;
 
@@ -39,10 +40,17 @@ namespace UsbHidDevice
         }
 
         public PairingDatabase(SimulatedHidHeadset dongle)
+            : this(dongle, SimulatedHidHeadset.DongleAddress, d => string.Equals(d.ParentPath, dongle.Device.Path, StringComparison.OrdinalIgnoreCase))
+        {
+        }
+
+        /// <summary>The pairing list of a device at a GNP address, holding the other devices of the list that are paired with it.</summary>
+        public PairingDatabase(SimulatedHidHeadset dongle, byte address, Func<SimulatedDevice, bool> paired)
         {
             this.dongle = dongle;
+            this.address = address;
             records = dongle.OtherDevices()
-                .Where(d => string.Equals(d.ParentPath, dongle.Device.Path, StringComparison.OrdinalIgnoreCase) && ToAddress(d.SerialNumber) != null)
+                .Where(d => paired(d) && ToAddress(d.SerialNumber) != null)
                 .Select(d => new Record { Address = ToAddress(d.SerialNumber), Device = d, State = Connected, TypeFlags = BrEdr })
                 .ToList();
         }
@@ -166,9 +174,9 @@ namespace UsbHidDevice
             return record.State == Connected && record.Device != null && record.Device == ConnectedChild() ? SimulatedHidHeadset.ChildAddress : (byte)0;
         }
 
-        private static GnpPacket Event(params byte[] data)
+        private GnpPacket Event(params byte[] data)
         {
-            return new GnpPacket { DestinationAddress = SimulatedHidHeadset.DongleAddress, Type = GnpPacket.PacketType.Event, Command = GnpNode.Device, Data = data };
+            return new GnpPacket { DestinationAddress = address, Type = GnpPacket.PacketType.Event, Command = GnpNode.Device, Data = data };
         }
 
         /// <summary>Major type and identifier a dongle reports for a headset product.</summary>

@@ -64,6 +64,11 @@ namespace UsbHidDevice
             {
                 PairingDatabase = new PairingDatabase(this);
             }
+            else if (IsSpeakerphone)
+            {
+                // A SPEAK 710 comes paired with the LINK 370 dongles (0x245D) of the list.
+                PairingDatabase = new PairingDatabase(this, UsbHeadsetAddress, d => d.ProductId == 0x245D);
+            }
 
             new Thread(() => { foreach (var action in work.GetConsumingEnumerable()) action(); }) { IsBackground = true, Name = "Simulated HID " + device.Path }.Start();
         }
@@ -71,6 +76,9 @@ namespace UsbHidDevice
         public SimulatedDevice Device { get; }
 
         public bool IsDongle { get; }
+
+        /// <summary>A SPEAK 710 (or its variants) on USB: it keeps its own pairing list.</summary>
+        public bool IsSpeakerphone => (Device.ProductId >= 0x2475 && Device.ProductId <= 0x2477) || Device.ProductId == 0x247C || Device.ProductId == 0x247D;
 
         public PairingDatabase PairingDatabase { get; }
 
@@ -178,7 +186,7 @@ namespace UsbHidDevice
                 return mainNode;
             }
 
-            var child = address == ChildAddress ? PairingDatabase?.ConnectedChild() : null;
+            var child = address == ChildAddress && IsDongle ? PairingDatabase?.ConnectedChild() : null;
             if (child == null)
             {
                 return null;
@@ -190,6 +198,21 @@ namespace UsbHidDevice
             }
 
             return node;
+        }
+
+        /// <summary>A GN protocol event the headset sends by itself, from its own address; the value is kept as the parameter's.</summary>
+        public void Event(byte command, byte[] data)
+        {
+            var packet = new GnpPacket { DestinationAddress = mainNode.Address, Type = GnpPacket.PacketType.Event, Command = command, Data = data };
+            Post(() =>
+            {
+                lock (this)
+                {
+                    mainNode.Store(command, data);
+                }
+
+                Send(packet);
+            });
         }
 
         private void Send(GnpPacket packet)

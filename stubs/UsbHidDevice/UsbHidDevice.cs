@@ -73,6 +73,22 @@ namespace UsbHidDevice
             headset.Input(usagePage, usage, value);
         }
 
+        /// <summary>
+        /// Simulates the headset sending a GN protocol event by itself (e.g. command 0x12, data
+        /// 02 flags percent 00 00: a battery status change); the headset keeps the data after the
+        /// sub-command as that parameter's value. devicePath as for SimulateButtonInput.
+        /// </summary>
+        public static void SimulateEvent(string devicePath, byte command, byte[] data)
+        {
+            var headset = SimulatedHidHeadset.Find(devicePath);
+            if (headset == null)
+            {
+                throw new IOException("No HID device at " + devicePath);
+            }
+
+            headset.Event(command, data);
+        }
+
         public void Dispose()
         {
             headset.Close(this);

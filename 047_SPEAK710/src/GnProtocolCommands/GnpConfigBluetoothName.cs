@@ -1,0 +1,37 @@
+using System.Linq;
+using System.Text;
+using GnProtocol;
+
+namespace SPEAK710.GnProtocolCommands
+{
+    /// <summary>
+    /// The speakerphone's Bluetooth name: command 0x13, sub-command 0x0C; the text is length-prefixed (Data[1] length, text from Data[2]).
+    /// </summary>
+    public static class GnpConfigBluetoothName
+    {
+        public static string Read(IGnProtocol gnProtocol, byte gnpDestinationAddress)
+        {
+            GnpPacket responsePacket = gnProtocol.SendGnProtocolPacketAndWaitForResponse(new GnpPacket
+            {
+                DestinationAddress = gnpDestinationAddress,
+                Type = GnpPacket.PacketType.Request,
+                Command = 0x13,
+                Data = new byte[] { 0x0C },
+            });
+
+            return Encoding.UTF8.GetString(responsePacket.Data, 2, responsePacket.Data[1]);
+        }
+
+        public static void Write(IGnProtocol gnProtocol, byte gnpDestinationAddress, string value)
+        {
+            byte[] text = Encoding.UTF8.GetBytes(value ?? string.Empty);
+            gnProtocol.SendGnProtocolPacketAndWaitForResponse(new GnpPacket
+            {
+                DestinationAddress = gnpDestinationAddress,
+                Type = GnpPacket.PacketType.Set,
+                Command = 0x13,
+                Data = new byte[] { 0x0C, (byte)text.Length }.Concat(text).ToArray(),
+            });
+        }
+    }
+}

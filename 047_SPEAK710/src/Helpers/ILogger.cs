@@ -1,0 +1,10 @@
+namespace SPEAK710.Helpers
+{
+    public interface ILogger
+    {
+        /// <summary>
+        /// Takes one message string.
+        /// </summary>
+        void Write(string message);
+    }
+}
