@@ -1,11 +1,10 @@
 namespace SPEAK710
 {
     /// <summary>
-    /// The speakerphone sub types a base reports (major type 8), as FamilyFactory names them.
+    /// The speakerphone sub type a base reports (major type 8) for the Elderix variant, as FamilyFactory names it.
     /// </summary>
     public enum SubTypes
     {
-        Device = FamilyFactory.GNP_ID_SUPER_MARIO_DEVICE,
         DeviceExternal = FamilyFactory.GNP_ID_SUPER_MARIO_ELDERIX_DEVICE,
     }
 }
