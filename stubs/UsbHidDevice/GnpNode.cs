@@ -17,12 +17,15 @@ namespace UsbHidDevice
         public const byte Ident = 0x02, Device = 0x0D, Status = 0x12, Config = 0x13;
 
         // Ident
-        public const byte IdentId = 0x01, IdentVersion = 0x03, IdentAudioName = 0x15;
+        public const byte IdentId = 0x01, IdentVersion = 0x03, IdentAudioName = 0x15, PairedMobilePhoneName = 0x1C;
         // Device
         public const byte AttachEvent = 0x01, ConfigModePermission = 0x11, EndConfigMode = 0x12, AutoAudioDetection = 0x40;
         // Config
         public const byte LoginPassword = 0x01, SetDefault = 0x02, SoftphoneIntegration = 0x03, HsRinger = 0x04,
             RfPower = 0x05, Powersave = 0x06, AutoPairing = 0x07, Panic = 0x10;
+        // Config, EVOLVE 75 (SkuId and HsVoicePrompts shared with the SPEAK 710)
+        public const byte SkuId = 0x09, HsVoicePrompts = 0x0B, Tone = 0x11, ButtonSounds = 0x12, MuteReminderTone = 0x13,
+            BusyLight = 0x14, AutoRejectMobileCall = 0x15, AudioProtection = 0x16, SideTone = 0x17, UsbAudio = 0x18, BluetoothName = 0x19;
         // Status
         public const byte HsBattery = 0x02;
 
@@ -37,13 +40,24 @@ namespace UsbHidDevice
             { Key(Config, Panic), new byte[20] },
             { Key(Device, AutoAudioDetection), new byte[] { 0 } },
             { Key(Status, HsBattery), new byte[] { 0, 100, 0, 0 } },
+            { Key(Ident, PairedMobilePhoneName), new byte[] { 0 } },
+            { Key(Config, SkuId), new byte[] { 0 } },
+            { Key(Config, HsVoicePrompts), new byte[] { 1 } },
+            { Key(Config, Tone), new byte[] { 0 } },
+            { Key(Config, ButtonSounds), new byte[] { 1 } },
+            { Key(Config, MuteReminderTone), new byte[] { 1 } },
+            { Key(Config, BusyLight), new byte[] { 1 } },
+            { Key(Config, AutoRejectMobileCall), new byte[] { 0 } },
+            { Key(Config, AudioProtection), new byte[] { 0 } },
+            { Key(Config, SideTone), new byte[] { 0 } },
+            { Key(Config, UsbAudio), new byte[] { 1 } },
         };
 
         // Parameters whose first data byte is part of the key (the ringer per phone target).
-        private static readonly int[] KeyedByFirstByte = { Key(Config, HsRinger) };
+        private static readonly int[] KeyedByFirstByte = { Key(Config, HsRinger), Key(Ident, PairedMobilePhoneName) };
 
-        // Kept over a set-default: the password and the panic log are no settings.
-        private static readonly int[] NotSettings = { Key(Config, LoginPassword), Key(Config, Panic) };
+        // Kept over a set-default: the password, the panic log, the battery and the paired phones are no settings.
+        private static readonly int[] NotSettings = { Key(Config, LoginPassword), Key(Config, Panic), Key(Status, HsBattery), Key(Ident, PairedMobilePhoneName) };
 
         private readonly SimulatedHidHeadset headset;
         private readonly SimulatedDevice device;
@@ -122,6 +136,13 @@ namespace UsbHidDevice
             }
         }
 
+        /// <summary>An event the node sends (data from the sub-command on): its data is also kept as the value read back.</summary>
+        public GnpPacket Event(byte command, byte[] data)
+        {
+            Parameter(new GnpPacket { Command = command, Data = data }, true);
+            return new GnpPacket { DestinationAddress = Address, Type = GnpPacket.PacketType.Event, Command = command, Data = data };
+        }
+
         /// <summary>A stored parameter: a write stores the bytes after the sub-command, a read returns them.</summary>
         private byte[] Parameter(GnpPacket request, bool write)
         {
@@ -141,6 +162,12 @@ namespace UsbHidDevice
             }
 
             Defaults.TryGetValue(key, out var defaultValue);
+            if (key == Key(Config, BluetoothName))
+            {
+                // Until one is given, the headset is known by its product name.
+                defaultValue = LengthPrefixed(Encoding.UTF8.GetBytes(device.Name));
+            }
+
             defaultValue = defaultValue ?? new byte[0];
             return keyed ? new[] { request.Data[1] }.Concat(defaultValue).ToArray() : defaultValue;
         }

@@ -73,6 +73,18 @@ namespace UsbHidDevice
             headset.Input(usagePage, usage, value);
         }
 
+        /// <summary>
+        /// Simulates the device sending a GN protocol event: command, then the data from the
+        /// sub-command on (e.g. 0x12 {0x02, flags, percent} battery; 0x02 {0x1C, index, length, name}
+        /// a paired mobile phone). The data after the sub-command is also kept as the value the
+        /// device answers later. A headset behind a dongle sends through the dongle. devicePath is
+        /// the device's path; false when the simulated device list has no such device.
+        /// </summary>
+        public static bool SimulateGnpEvent(string devicePath, byte command, byte[] data)
+        {
+            return SimulatedHidHeadset.SendEvent(devicePath, command, data);
+        }
+
         public void Dispose()
         {
             headset.Close(this);

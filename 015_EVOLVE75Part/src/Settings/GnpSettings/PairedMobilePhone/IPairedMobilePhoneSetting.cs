@@ -1,0 +1,12 @@
+using EVOLVE75_Part.Settings.PluginSettingFramework;
+
+namespace EVOLVE75_Part.Settings.GnpSettings.PairedMobilePhone
+{
+    public interface IPairedMobilePhoneSetting : IPluginSetting
+    {
+        /// <summary>
+        /// The device's index of the phone shown here (the index its name events carry).
+        /// </summary>
+        int DeviceIndex { get; set; }
+    }
+}
