@@ -305,11 +305,12 @@ namespace DeviceHost
 
 		private static void Simulate(string path, string[] w)
 		{
-			byte[] data = w[0] == "event" ? Enumerable.Range(0, (w.Length > 3 ? w[3] : "").Length / 2).Select(i => Convert.ToByte(w[3].Substring(2 * i, 2), 16)).ToArray() : null;
-			// An event goes to both driver stand-ins: the USB layer under PelleNex and the HID devices of the newer plug-ins.
+			byte[] data = Enumerable.Range(0, (w.Length > 3 ? w[3] : "").Length / 2).Select(i => Convert.ToByte(w[3].Substring(2 * i, 2), 16)).ToArray();
 			bool done = w[0] == "remove" ? PelleNex.GNDeviceInterface.Remove(path) : w[0] == "attach" ? PelleNex.GNDeviceInterface.Attach(path)
-				: PelleNex.GNDeviceInterface.SendEvent(path, (byte)Hex(w[1]), (byte)Hex(w[2]), data)
-					| UsbHidDevice.UsbHidDevice.SimulateGnpEvent(path, (byte)Hex(w[1]), new[] { (byte)Hex(w[2]) }.Concat(data).ToArray());
+				: PelleNex.GNDeviceInterface.SendEvent(path, (byte)Hex(w[1]), (byte)Hex(w[2]), data);
+			// The HID headset stand-in of the newer plug-ins sends it too, as a GN protocol packet (the sub-command first).
+			if (w[0] == "event")
+				UsbHidDevice.UsbHidDevice.SimulateEvent(path, (byte)Hex(w[1]), new[] { (byte)Hex(w[2]) }.Concat(data).ToArray());
 			if (!done)
 				Console.WriteLine("simulated device {0}: not done", path);
 		}

@@ -22,10 +22,10 @@ namespace UsbHidDevice
         public const byte AttachEvent = 0x01, ConfigModePermission = 0x11, EndConfigMode = 0x12, AutoAudioDetection = 0x40;
         // Config
         public const byte LoginPassword = 0x01, SetDefault = 0x02, SoftphoneIntegration = 0x03, HsRinger = 0x04,
-            RfPower = 0x05, Powersave = 0x06, AutoPairing = 0x07, Panic = 0x10;
-        // Config, EVOLVE 75 (SkuId and HsVoicePrompts shared with the SPEAK 710)
-        public const byte SkuId = 0x09, HsVoicePrompts = 0x0B, Tone = 0x11, ButtonSounds = 0x12, MuteReminderTone = 0x13,
-            BusyLight = 0x14, AutoRejectMobileCall = 0x15, AudioProtection = 0x16, SideTone = 0x17, UsbAudio = 0x18, BluetoothName = 0x19;
+            RfPower = 0x05, Powersave = 0x06, AutoPairing = 0x07, SkuId = 0x09, HsVoicePrompts = 0x0B, Panic = 0x10;
+        // Config, EVOLVE 75
+        public const byte Tone = 0x11, ButtonSounds = 0x12, MuteReminderTone = 0x13, BusyLight = 0x14, AutoRejectMobileCall = 0x15,
+            AudioProtection = 0x16, SideTone = 0x17, UsbAudio = 0x18, HeadsetBluetoothName = 0x19;
         // Status
         public const byte HsBattery = 0x02;
 
@@ -37,11 +37,7 @@ namespace UsbHidDevice
             { Key(Config, RfPower), new byte[] { 1 } },
             { Key(Config, Powersave), new byte[] { 0 } },
             { Key(Config, AutoPairing), new byte[] { 1 } },
-            { Key(Config, Panic), new byte[20] },
-            { Key(Device, AutoAudioDetection), new byte[] { 0 } },
-            { Key(Status, HsBattery), new byte[] { 0, 100, 0, 0 } },
-            { Key(Ident, PairedMobilePhoneName), new byte[] { 0 } },
-            { Key(Config, SkuId), new byte[] { 0 } },
+            { Key(Config, SkuId), LengthPrefixed(Encoding.ASCII.GetBytes("SKU-0001")) },
             { Key(Config, HsVoicePrompts), new byte[] { 1 } },
             { Key(Config, Tone), new byte[] { 0 } },
             { Key(Config, ButtonSounds), new byte[] { 1 } },
@@ -51,6 +47,10 @@ namespace UsbHidDevice
             { Key(Config, AudioProtection), new byte[] { 0 } },
             { Key(Config, SideTone), new byte[] { 0 } },
             { Key(Config, UsbAudio), new byte[] { 1 } },
+            { Key(Ident, PairedMobilePhoneName), new byte[] { 0 } },
+            { Key(Config, Panic), new byte[20] },
+            { Key(Device, AutoAudioDetection), new byte[] { 0 } },
+            { Key(Status, HsBattery), new byte[] { 0, 100, 0, 0 } },
         };
 
         // Parameters whose first data byte is part of the key (the ringer per phone target).
@@ -136,11 +136,10 @@ namespace UsbHidDevice
             }
         }
 
-        /// <summary>An event the node sends (data from the sub-command on): its data is also kept as the value read back.</summary>
-        public GnpPacket Event(byte command, byte[] data)
+        /// <summary>A value the device changed by itself (and sends as an event): stored as a write of it is.</summary>
+        public void Store(byte command, byte[] data)
         {
             Parameter(new GnpPacket { Command = command, Data = data }, true);
-            return new GnpPacket { DestinationAddress = Address, Type = GnpPacket.PacketType.Event, Command = command, Data = data };
         }
 
         /// <summary>A stored parameter: a write stores the bytes after the sub-command, a read returns them.</summary>
@@ -162,12 +161,8 @@ namespace UsbHidDevice
             }
 
             Defaults.TryGetValue(key, out var defaultValue);
-            if (key == Key(Config, BluetoothName))
-            {
-                // Until one is given, the headset is known by its product name.
-                defaultValue = LengthPrefixed(Encoding.UTF8.GetBytes(device.Name));
-            }
-
+            // The EVOLVE 75's Bluetooth name is the device's name until one is written.
+            defaultValue = key == Key(Config, HeadsetBluetoothName) ? LengthPrefixed(Encoding.UTF8.GetBytes(device.Name)) : defaultValue;
             defaultValue = defaultValue ?? new byte[0];
             return keyed ? new[] { request.Data[1] }.Concat(defaultValue).ToArray() : defaultValue;
         }

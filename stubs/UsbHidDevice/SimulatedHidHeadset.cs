@@ -170,37 +170,6 @@ namespace UsbHidDevice
             });
         }
 
-        /// <summary>
-        /// The device with this path sends a GN protocol event (a headset behind a dongle through the
-        /// dongle, when it is the connected one). False when the list has no such device.
-        /// </summary>
-        public static bool SendEvent(string devicePath, byte command, byte[] data)
-        {
-            var device = SimulatedDeviceList.Load().FirstOrDefault(d => string.Equals(d.Path, devicePath, StringComparison.OrdinalIgnoreCase));
-            var headset = device == null ? null : Find(device.ParentPath ?? device.Path);
-            if (headset == null)
-            {
-                return false;
-            }
-
-            headset.Post(() =>
-            {
-                GnpPacket packet;
-                lock (headset)
-                {
-                    var node = device.ParentPath == null ? headset.mainNode
-                        : string.Equals(headset.PairingDatabase?.ConnectedChild()?.Path, device.Path, StringComparison.OrdinalIgnoreCase) ? headset.NodeAt(ChildAddress) : null;
-                    packet = node?.Event(command, data);
-                }
-
-                if (packet != null)
-                {
-                    headset.Send(packet);
-                }
-            });
-            return true;
-        }
-
         /// <summary>The node answering at a GNP address: the base itself, or the connected headset behind a dongle.</summary>
         private GnpNode NodeAt(byte address)
         {
@@ -221,6 +190,21 @@ namespace UsbHidDevice
             }
 
             return node;
+        }
+
+        /// <summary>A GN protocol event the headset sends by itself, from its own address; the value is kept as the parameter's.</summary>
+        public void Event(byte command, byte[] data)
+        {
+            var packet = new GnpPacket { DestinationAddress = mainNode.Address, Type = GnpPacket.PacketType.Event, Command = command, Data = data };
+            Post(() =>
+            {
+                lock (this)
+                {
+                    mainNode.Store(command, data);
+                }
+
+                Send(packet);
+            });
         }
 
         private void Send(GnpPacket packet)

@@ -74,15 +74,19 @@ namespace UsbHidDevice
         }
 
         /// <summary>
-        /// Simulates the device sending a GN protocol event: command, then the data from the
-        /// sub-command on (e.g. 0x12 {0x02, flags, percent} battery; 0x02 {0x1C, index, length, name}
-        /// a paired mobile phone). The data after the sub-command is also kept as the value the
-        /// device answers later. A headset behind a dongle sends through the dongle. devicePath is
-        /// the device's path; false when the simulated device list has no such device.
+        /// Simulates the headset sending a GN protocol event by itself (e.g. command 0x12, data
+        /// 02 flags percent 00 00: a battery status change); the headset keeps the data after the
+        /// sub-command as that parameter's value. devicePath as for SimulateButtonInput.
         /// </summary>
-        public static bool SimulateGnpEvent(string devicePath, byte command, byte[] data)
+        public static void SimulateEvent(string devicePath, byte command, byte[] data)
         {
-            return SimulatedHidHeadset.SendEvent(devicePath, command, data);
+            var headset = SimulatedHidHeadset.Find(devicePath);
+            if (headset == null)
+            {
+                throw new IOException("No HID device at " + devicePath);
+            }
+
+            headset.Event(command, data);
         }
 
         public void Dispose()

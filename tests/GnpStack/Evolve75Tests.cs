@@ -224,8 +224,8 @@ namespace Fenlario.Tests.GnpStack
         private static void PhoneEvent(string tag, byte index, string name)
         {
             var bytes = System.Text.Encoding.UTF8.GetBytes(name);
-            Assert.True(UsbHidDevice.UsbHidDevice.SimulateGnpEvent(SimulatedEvolve75.Path(tag), 0x02,
-                new byte[] { 0x1C, index, (byte)bytes.Length }.Concat(bytes).ToArray()));
+            UsbHidDevice.UsbHidDevice.SimulateEvent(SimulatedEvolve75.Path(tag), 0x02,
+                new byte[] { 0x1C, index, (byte)bytes.Length }.Concat(bytes).ToArray());
         }
     }
 }
