@@ -17,13 +17,16 @@ namespace UsbHidDevice
         public const byte Ident = 0x02, Device = 0x0D, Status = 0x12, Config = 0x13;
 
         // Ident
-        public const byte IdentId = 0x01, IdentVersion = 0x03, IdentAudioName = 0x15;
+        public const byte IdentId = 0x01, IdentVersion = 0x03, IdentAudioName = 0x15, PairedMobilePhoneName = 0x1C;
         // Device
         public const byte AttachEvent = 0x01, ConfigModePermission = 0x11, EndConfigMode = 0x12, AutoAudioDetection = 0x40;
         // Config
         public const byte LoginPassword = 0x01, SetDefault = 0x02, SoftphoneIntegration = 0x03, HsRinger = 0x04,
             RfPower = 0x05, Powersave = 0x06, AutoPairing = 0x07, PublicMode = 0x08, SkuId = 0x09, SpeedNumber = 0x0A,
             HsVoicePrompts = 0x0B, BluetoothName = 0x0C, ButtonConfiguration = 0x0D, Panic = 0x10;
+        // Config, EVOLVE 75
+        public const byte Tone = 0x11, ButtonSounds = 0x12, MuteReminderTone = 0x13, BusyLight = 0x14, AutoRejectMobileCall = 0x15,
+            AudioProtection = 0x16, SideTone = 0x17, UsbAudio = 0x18;
         // Status
         public const byte HsBattery = 0x02;
 
@@ -40,16 +43,25 @@ namespace UsbHidDevice
             { Key(Config, SpeedNumber), new byte[] { 0 } },
             { Key(Config, HsVoicePrompts), new byte[] { 1 } },
             { Key(Config, ButtonConfiguration), new byte[] { 0 } },
+            { Key(Config, Tone), new byte[] { 0 } },
+            { Key(Config, ButtonSounds), new byte[] { 1 } },
+            { Key(Config, MuteReminderTone), new byte[] { 1 } },
+            { Key(Config, BusyLight), new byte[] { 1 } },
+            { Key(Config, AutoRejectMobileCall), new byte[] { 0 } },
+            { Key(Config, AudioProtection), new byte[] { 0 } },
+            { Key(Config, SideTone), new byte[] { 0 } },
+            { Key(Config, UsbAudio), new byte[] { 1 } },
+            { Key(Ident, PairedMobilePhoneName), new byte[] { 0 } },
             { Key(Config, Panic), new byte[20] },
             { Key(Device, AutoAudioDetection), new byte[] { 0 } },
             { Key(Status, HsBattery), new byte[] { 0, 100, 0, 0 } },
         };
 
         // Parameters whose first data byte is part of the key (the ringer per phone target).
-        private static readonly int[] KeyedByFirstByte = { Key(Config, HsRinger) };
+        private static readonly int[] KeyedByFirstByte = { Key(Config, HsRinger), Key(Ident, PairedMobilePhoneName) };
 
-        // Kept over a set-default: the password and the panic log are no settings.
-        private static readonly int[] NotSettings = { Key(Config, LoginPassword), Key(Config, Panic) };
+        // Kept over a set-default: the password, the panic log, the battery and the paired phones are no settings.
+        private static readonly int[] NotSettings = { Key(Config, LoginPassword), Key(Config, Panic), Key(Status, HsBattery), Key(Ident, PairedMobilePhoneName) };
 
         private readonly SimulatedHidHeadset headset;
         private readonly SimulatedDevice device;
