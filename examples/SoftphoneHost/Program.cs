@@ -58,7 +58,7 @@ namespace SoftphoneHost
             {
                 try
                 {
-                    parts = new CompositionContainer(new DirectoryCatalog(folder, "*Integration*.dll")).GetExportedValues<ISoftphoneIntegrationPart>().ToList();
+                    parts = new CompositionContainer(new DirectoryCatalog(folder, "*Integration*.dll")).GetExportedValues<ISoftphoneIntegrationPart>().OrderBy(p => p.Name, StringComparer.Ordinal).ToList();
                     Print("{0} softphone part(s) in {1}", parts.Count, folder);
                     foreach (var part in parts)
                     {
@@ -71,7 +71,7 @@ namespace SoftphoneHost
                         p.DeviceAdded(paths);
                     }
                     if (parts.Count > 0)
-                        parts[0].SoftphoneInFocus = parts[0].Id;
+                        parts.ForEach(p => p.SoftphoneInFocus = parts[0].Id);
                 }
                 finally
                 {
@@ -85,7 +85,7 @@ namespace SoftphoneHost
             if (parts == null || parts.Count == 0)
                 return 1;
             Print("Headset {0} at {1}; {2} in focus.", headset.Name, headset.Path, parts[0].SoftphoneName);
-            Print("Commands: hook on|off, mute, flash, redial, reject, key DIGITS (0-9 * #), state, quit");
+            Print("Commands: hook on|off, mute, flash, redial, reject, key DIGITS (0-9 * #), focus SOFTPHONE, state, quit");
 
             string line;
             bool muted = false;
@@ -105,6 +105,15 @@ namespace SoftphoneHost
                     else if (w[0] == "key" && w.Length == 2 && w[1].All(c => char.IsDigit(c) || c == '*' || c == '#'))
                         foreach (char c in w[1])
                             Press(headset.Path, char.IsDigit(c) ? 0xB0 + (c - '0') : buttons[c.ToString()]);
+                    else if (w[0] == "focus" && w.Length == 2)
+                    {
+                        // Every part is told which one is in focus, as the host tells them at start.
+                        var focus = parts.FirstOrDefault(p => p.SoftphoneName.StartsWith(w[1], StringComparison.OrdinalIgnoreCase));
+                        if (focus == null)
+                            Print("no part for softphone {0}", w[1]);
+                        else
+                            parts.ForEach(p => p.SoftphoneInFocus = focus.Id);
+                    }
                     else if (w[0] == "state")
                         parts.ForEach(p => Print("{0}: {1}", p.SoftphoneName, p.CurrentIntegrationState));
                     else
@@ -115,7 +124,11 @@ namespace SoftphoneHost
                     Print("error: {0}", ex.Message);
                 }
             }
-            parts.ForEach(p => p.Stop());
+            parts.ForEach(p =>
+            {
+                p.Stop();
+                Print("{0} stopped", p.SoftphoneName);
+            });
             gn.Dispose();
             return 0;
         }
