@@ -68,8 +68,9 @@ namespace SoftphoneHost
                             Print("{0}: {1} = {2}", p.SoftphoneName, e.PropertyName, e.PropertyName.Contains("State") ? (object)p.CurrentIntegrationState : p.GetType().GetProperty(e.PropertyName)?.GetValue(p));
                         p.ExceptionFromWorkerThread += (s, ex) => Print("{0}: worker exception: {1}", p.SoftphoneName, ex.Message);
                         p.Start();
-                        p.DeviceAdded(paths);
                     }
+                    // The headset is handed over once every part has started (a part may finish starting on a thread of its own).
+                    parts.ForEach(p => p.DeviceAdded(paths));
                     if (parts.Count > 0)
                         parts.ForEach(p => p.SoftphoneInFocus = parts[0].Id);
                 }

@@ -31,20 +31,28 @@ namespace Fenlario.Tests.Softphone
                     Assert.True(part.IsStarted);
                     Assert.True(File.Exists(marker));
 
+                    // The part keeps its marshaller only once the thread that made it carries on after the
+                    // start signal: until then a headset is dropped (and tried again here).
+                    AvayaSession.WaitFor(() =>
+                    {
+                        part.DeviceAdded(headset.Paths);
+                        lock (log.Lines) return log.Lines.Any(l => l.Contains("opened at"));
+                    });
                     part.DeviceAdded(new List<string>());
-                    part.DeviceAdded(headset.Paths);
                     part.SoftphoneInFocus = part.Id;
                     part.SoftphoneInFocus = Guid.NewGuid();
                     part.DeviceRemoved(headset.Paths);
                     part.DeviceAdded(headset.Paths);
                     Assert.True(Task.Run(() => part.Stop()).Wait(5000));
                     Assert.False(part.IsStarted);
+                    List<string> lines;
+                    lock (log.Lines) lines = log.Lines.ToList();
                     Assert.Equal(new[]
                     {
                         "headset GN9350 opened at " + TelephonyHeadset.Path, "always on top True", "always on top False",
                         "headset GN9350 closed", "headset GN9350 opened at " + TelephonyHeadset.Path, "headset GN9350 closed", "thread ends"
-                    }, log.Lines.Where(l => l.Contains(" ShoreTel: ")).Select(l => l.Substring(l.IndexOf(" ShoreTel: ") + 11)));
-                    Assert.Contains(log.Lines, l => l.Contains("Exception caught added"));
+                    }, lines.Where(l => l.Contains(" ShoreTel: ")).Select(l => l.Substring(l.IndexOf(" ShoreTel: ") + 11)));
+                    Assert.Contains(lines, l => l.Contains("Exception caught added"));
                 }
             }
             finally
