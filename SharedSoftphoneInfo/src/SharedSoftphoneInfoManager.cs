@@ -97,8 +97,15 @@ namespace SharedSoftphoneInfo
                 seen = now;
                 SharedInfoUpdated?.Invoke(this, EventArgs.Empty);
             }
-            if (!disposed)
-                poll.Change(PollInterval, Timeout.Infinite);
+            try
+            {
+                if (!disposed)
+                    poll.Change(PollInterval, Timeout.Infinite);
+            }
+            catch (ObjectDisposedException)
+            {
+                // Disposed while this look was under way.
+            }
         }
 
         private Record Read()
