@@ -750,12 +750,12 @@ namespace PRO920_930
                                             int currentRingtone = headsetRingtoneTypesetting.Values.IndexOf(headsetRingtoneTypesetting.Value);
                                             // Choosing "None" turns the alert ringtone off and
                                             // leaves ALERT_RINGTONE_TYPE as it was. Any other
-                                            // choice enables it and writes the list position as
-                                            // the type.
+                                            // choice enables it and writes the chosen entry's
+                                            // type id.
                                             device.SetParameter(GNP.ENABLE_ALERT_RINGTONE, headsetRingtoneTypesetting.Value != "None"); // None
                                             if (headsetRingtoneTypesetting.Value != "None")
                                             {
-                                                device.SetParameter(GNP.ALERT_RINGTONE_TYPE, currentRingtone);
+                                                device.SetParameter(GNP.ALERT_RINGTONE_TYPE, headsetRingtoneTypeSettingValues[currentRingtone]);
                                             }
                                         }
                                         unwrittenSettingIds.Remove(headsetRingtoneTypeGuid);
@@ -835,12 +835,11 @@ namespace PRO920_930
                             if (unwrittenSettingIds.Contains(baseRingtoneGuid))
                             {
                                 var setting = deviceSettings[baseRingtoneGuid].Value as ListSettingValue;
-                                // The base ringtone is written as its list position, not as the
-                                // type id from baseRingtoneTypeSettingValues. Invoke uses the type
-                                // id instead.
+                                // The base ringtone is written as the chosen entry's type id from
+                                // baseRingtoneTypeSettingValues, as Invoke does.
                                 int baseRingtoneTypeSelectedIndex = setting.Values.IndexOf(setting.Value);
 
-                                device.SetParameter(GNP.CALL_STATUS_MEDIUM_RING_TYPE, baseRingtoneTypeSelectedIndex);
+                                device.SetParameter(GNP.CALL_STATUS_MEDIUM_RING_TYPE, baseRingtoneTypeSettingValues[baseRingtoneTypeSelectedIndex]);
 
                                 unwrittenSettingIds.Remove(baseRingtoneGuid);
                             }

@@ -2745,7 +2745,7 @@ namespace PRO94X0Family
                             TARGET_SOFTPHONE_GUID, "00000000-0000-0000-0000-000000000000");
                         if (device.IsParameterSupported(HOST_COMMUNICATION_LINK_CONTROL))
                         {
-                            device.SetLocalParameter(ADVANCED_PERFORMANCE_MS_PID, 
+                            device.SetLocalParameter(ADVANCED_PERFORMANCE_UC_PID, 
                                 HOST_COMMUNICATION_LINK_CONTROL, false);
                             device.SetLocalParameter(ADVANCED_PERFORMANCE_NO_AUDIO_PID, 
                                 HOST_COMMUNICATION_LINK_CONTROL, false);
@@ -2761,7 +2761,7 @@ namespace PRO94X0Family
                         {
                             device.SetLocalParameter(ADVANCED_PERFORMANCE_MS_PID, 
                                 HOST_COMMUNICATION_LINK_CONTROL, false);
-                            device.SetLocalParameter(ADVANCED_PERFORMANCE_NO_AUDIO_PID, 
+                            device.SetLocalParameter(ADVANCED_PERFORMANCE_UC_PID, 
                                 HOST_COMMUNICATION_LINK_CONTROL, false);
                         }
                     }

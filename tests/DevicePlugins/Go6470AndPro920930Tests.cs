@@ -24,6 +24,7 @@ namespace Fenlario.Tests.DevicePlugins
 		private readonly string folder = Path.Combine(Path.GetTempPath(), "go6470pro9x0-" + Guid.NewGuid().ToString("N"));
 		private readonly List<IDevicePlugin> plugins = new List<IDevicePlugin>();
 		private static readonly SoftphoneInfo skype = new SoftphoneInfo { Id = Guid.NewGuid(), Name = "Skype" };
+		private static readonly SoftphoneInfo teams = new SoftphoneInfo { Id = Guid.NewGuid(), Name = "Teams" };
 
 		private static readonly IDeviceFamilyFactoryPart go6470 = Factory(typeof(GO6470.FamilyFactory).Assembly);
 		private static readonly IDeviceFamilyFactoryPart pro9x0 = Factory(typeof(PRO920_930.FamilyFactory).Assembly);
@@ -83,7 +84,7 @@ namespace Fenlario.Tests.DevicePlugins
 			plugins.Add(plugin);
 			if (((IFirmwareUpdateFeature)plugin).IsInFirmwareUpdateMode)
 				return plugin;
-			plugin.AvailableSoftphones = new List<SoftphoneInfo> { skype };
+			plugin.AvailableSoftphones = new List<SoftphoneInfo> { skype, teams };
 			plugin.ProtectedParameterIds = new List<int>();
 			plugin.UpdateSettingsFromDevice();
 			return plugin;
@@ -122,7 +123,7 @@ namespace Fenlario.Tests.DevicePlugins
 				new[] { "Base", "Touch screen backlight level", "8" },
 				new[] { "Base", "Touch screen language", "German (Germany)" },
 				new[] { "Base", "Wireless range", "Low" },
-				new[] { "Softphone (PC)", "Preferred softphone", "Skype" });
+				new[] { "Softphone (PC)", "Preferred softphone", "Teams" });
 		}
 
 		[Fact]
@@ -142,12 +143,17 @@ namespace Fenlario.Tests.DevicePlugins
 		[Fact]
 		public void Pro930SettingsAreWrittenToTheBaseInAndOutOfConfigurationModeAndReadByANewPlugin()
 		{
-			string path = Devices("1015|2.4.0")[0];
-			PelleNex.GNDeviceInterface.SendEvent(path, 0x20, 0x04, 14);
-			PelleNex.GNDeviceInterface.SendEvent(path, 0x20, 0x15, 0x03, 0x00, 0x01, 0x02);
-			RoundTrip(pro9x0, Hid(0xB0E, 0x1015, path),
+			// Both bases offer the ringtone types 0, 2, 4: the chosen entry's type id is written, not its list position.
+			string[] paths = Devices("1015|2.4.0", "1015|2.4.0");
+			PelleNex.GNDeviceInterface.SendEvent(paths[0], 0x20, 0x04, 14);
+			PelleNex.GNDeviceInterface.SendEvent(paths[1], 0x20, 0x04, 13);
+			foreach (string path in paths)
+				PelleNex.GNDeviceInterface.SendEvent(path, 0x20, 0x15, 0x03, 0x00, 0x02, 0x04);
+			PelleNex.GNDeviceInterface.SendEvent(paths[1], 0x20, 0x11, 0x04, 0x00, 0x01, 0x02, 0x08);
+			RoundTrip(pro9x0, Hid(0xB0E, 0x1015, paths[1]), new[] { "Headset", "Ringtone in headset", "Ringtone 4" });
+			RoundTrip(pro9x0, Hid(0xB0E, 0x1015, paths[0]),
 				new[] { "Headset", "Tone setting", "Treble" },
-				new[] { "Base", "Base ringtone", "Ringtone 1" },
+				new[] { "Base", "Base ringtone", "Ringtone 4" },
 				new[] { "Base", "Wireless range", "Very low" },
 				new[] { "Softphone (PC)", "Preferred softphone", "Standard softphone" });
 		}

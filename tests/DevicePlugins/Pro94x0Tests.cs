@@ -21,6 +21,7 @@ namespace Fenlario.Tests.DevicePlugins
 		private readonly string folder = Path.Combine(Path.GetTempPath(), "pro94x0-" + Guid.NewGuid().ToString("N"));
 		private readonly List<IDevicePlugin> plugins = new List<IDevicePlugin>();
 		private static readonly SoftphoneInfo skype = new SoftphoneInfo { Id = Guid.NewGuid(), Name = "Skype" };
+		private static readonly SoftphoneInfo teams = new SoftphoneInfo { Id = Guid.NewGuid(), Name = "Teams" };
 		private static readonly IDeviceFamilyFactoryPart factory =
 			new CompositionContainer(new AssemblyCatalog(typeof(PRO94X0Family.FamilyFactory).Assembly)).GetExportedValues<IDeviceFamilyFactoryPart>().Single();
 
@@ -71,7 +72,7 @@ namespace Fenlario.Tests.DevicePlugins
 			plugins.Add(plugin);
 			if (((IFirmwareUpdateFeature)plugin).IsInFirmwareUpdateMode)
 				return plugin;
-			plugin.AvailableSoftphones = new List<SoftphoneInfo> { skype };
+			plugin.AvailableSoftphones = new List<SoftphoneInfo> { skype, teams };
 			plugin.ProtectedParameterIds = new List<int>();
 			plugin.UpdateSettingsFromDevice();
 			return plugin;
@@ -102,7 +103,8 @@ namespace Fenlario.Tests.DevicePlugins
 			IDevicePlugin plugin = Create(Hid(0x1061, paths[0]));
 			Set(plugin, "Tone setting", "Bass");
 			Set(plugin, "Wireless range", "Low");
-			Set(plugin, "Preferred softphone", "Skype");
+			// Not the fallback (the first softphone offered), so the new plug-ins must read what was kept.
+			Set(plugin, "Preferred softphone", "Teams");
 			Set(plugin, "Manual control of PC audio from Direct Dashboard", true);
 			Assert.True(plugin.HasUnsavedChanges());
 			plugin.ApplySettings();
@@ -113,10 +115,10 @@ namespace Fenlario.Tests.DevicePlugins
 			IDevicePlugin again = Create(Hid(0x1061, paths[0]));
 			Assert.Equal("Bass", Value(again, "Tone setting"));
 			Assert.Equal("Low", Value(again, "Wireless range"));
-			Assert.Equal(skype.Id, again.SoftphoneInFocus);
+			Assert.Equal(teams.Id, again.SoftphoneInFocus);
 
 			IDevicePlugin sibling = Create(Hid(0x1062, paths[1]));
-			Assert.Equal("Skype", Value(sibling, "Preferred softphone"));
+			Assert.Equal("Teams", Value(sibling, "Preferred softphone"));
 			Assert.Equal("True", Value(sibling, "Manual control of PC audio from Direct Dashboard"));
 			Assert.True(((ICommunicationLinkFeature)sibling).ShowCommunicationLinkControl);
 		}
@@ -145,6 +147,21 @@ namespace Fenlario.Tests.DevicePlugins
 			IDevicePlugin unsupported = Create(Hid(0x1043, old));
 			Assert.False(unsupported.Settings.SupportsSettingsForCurrentFirmwareVersion);
 			Assert.Equal("Softphone (PC),Product Information", groups(unsupported));
+		}
+
+		[Fact]
+		public void AResetOnAnAdvancedBaseClearsTheLinkControlKeptForTheOtherTwoIds()
+		{
+			string[] paths = Bases(true, 0x1041, 0x1042, 0x1043);
+			foreach (string path in paths)
+				PelleNex.GNDeviceInterface.SendEvent(path, 0x41, 0x1B, 1, 0x09, 0x04);
+			IDevicePlugin plugin = Create(Hid(0x1042, paths[1]));
+			Set(plugin, "Preferred softphone", "Teams");
+			Set(plugin, "Manual control of PC audio from Direct Dashboard", true);
+			plugin.ApplySettings();
+			plugin.ResetSettingsToDefaultValues();
+			foreach (int i in new[] { 0, 2 })
+				Assert.Equal("False", Value(Create(Hid(0x1041 + i, paths[i])), "Manual control of PC audio from Direct Dashboard"));
 		}
 
 		[Fact]
