@@ -1,8 +1,9 @@
 // Example host for the softphone integration parts: loads every ISoftphoneIntegrationPart from the
 // parts folder (MEF), runs them on a thread running a WindowsBase Dispatcher, starts them, hands them
-// the simulated headset and puts the first one in focus. It prints each part's integration state and
-// what the headset is made to do (its indicators, ringer and caller id display); typed commands press
-// the headset's buttons through the HID stand-in.
+// every simulated headset with a telephony collection and puts the first part in focus. It prints each
+// part's integration state and what the headsets are made to do (their indicators, ringer and caller id
+// display); typed commands press the first attached headset's buttons through the HID stand-in, and
+// remove or attach a headset at the parts.
 using System;
 using System.ComponentModel;
 using System.ComponentModel.Composition.Hosting;
@@ -31,7 +32,7 @@ namespace SoftphoneHost
             { 0x09, "mute" }, { 0x17, "off-hook" }, { 0x18, "ring" }, { 0x19, "message waiting" }, { 0x20, "hold" }, { 0x2A, "busylight" }
         };
 
-        private static readonly Dictionary<int, bool> shown = new Dictionary<int, bool>();
+        private static readonly Dictionary<string, bool> shown = new Dictionary<string, bool>();
 
         private static readonly Dictionary<string, int> buttons = new Dictionary<string, int>
         {
@@ -41,18 +42,20 @@ namespace SoftphoneHost
         public static int Main(string[] args)
         {
             string folder = Path.GetFullPath(args.Length > 0 ? args[0] : AppDomain.CurrentDomain.BaseDirectory);
-            var headset = SimulatedDeviceList.Load().FirstOrDefault(d => d.UsagePages.Contains(TelephonyPage));
-            if (headset == null)
+            var headsets = SimulatedDeviceList.Load().Where(d => d.UsagePages.Contains(TelephonyPage)).ToList();
+            if (headsets.Count == 0)
             {
                 Console.WriteLine("No simulated headset with a HID telephony collection in {0}", SimulatedDeviceList.FileName);
                 return 1;
             }
-            var paths = headset.UsagePages.Select(headset.TopLevelCollectionPath).ToList();
-            var gn = WatchHeadset(paths);
+            var paths = headsets.Select(h => h.UsagePages.Select(h.TopLevelCollectionPath).ToList()).ToList();
+            var attached = headsets.Select(h => true).ToList();
+            var watched = paths.Select((p, i) => WatchHeadset(i + 1, p)).ToList();
 
             // The parts are made, started and given the headset on the thread that then runs the
             // Dispatcher, so their DispatcherTimers tick there.
             List<ISoftphoneIntegrationPart> parts = null;
+            Dispatcher dispatcher = null;
             var ready = new ManualResetEvent(false);
             var thread = new Thread(() =>
             {
@@ -69,13 +72,14 @@ namespace SoftphoneHost
                         p.ExceptionFromWorkerThread += (s, ex) => Print("{0}: worker exception: {1}", p.SoftphoneName, ex.Message);
                         p.Start();
                     }
-                    // The headset is handed over once every part has started (a part may finish starting on a thread of its own).
-                    parts.ForEach(p => p.DeviceAdded(paths));
+                    // The headsets are handed over once every part has started (a part may finish starting on a thread of its own).
+                    paths.ForEach(h => parts.ForEach(p => p.DeviceAdded(h)));
                     if (parts.Count > 0)
                         parts.ForEach(p => p.SoftphoneInFocus = parts[0].Id);
                 }
                 finally
                 {
+                    dispatcher = Dispatcher.CurrentDispatcher;
                     ready.Set();
                 }
                 Dispatcher.Run();
@@ -85,8 +89,10 @@ namespace SoftphoneHost
             ready.WaitOne();
             if (parts == null || parts.Count == 0)
                 return 1;
-            Print("Headset {0} at {1}; {2} in focus.", headset.Name, headset.Path, parts[0].SoftphoneName);
-            Print("Commands: hook on|off, mute, flash, redial, reject, key DIGITS (0-9 * #), focus SOFTPHONE, state, quit");
+            for (int i = 0; i < headsets.Count; i++)
+                Print("Headset {0}: {1} at {2}", i + 1, headsets[i].Name, headsets[i].Path);
+            Print("Buttons act on headset 1 ({0}); {1} in focus.", headsets[0].Name, parts[0].SoftphoneName);
+            Print("Commands: hook on|off, mute, flash, redial, reject, key DIGITS (0-9 * #), focus SOFTPHONE, remove N, attach N, state, quit");
 
             string line;
             bool muted = false;
@@ -97,7 +103,27 @@ namespace SoftphoneHost
                     continue;
                 try
                 {
-                    if (w[0] == "hook" && w.Length == 2 && (w[1] == "on" || w[1] == "off"))
+                    int n;
+                    var headset = headsets[Math.Max(0, attached.IndexOf(true))];
+                    if ((w[0] == "remove" || w[0] == "attach") && w.Length == 2)
+                    {
+                        if (!int.TryParse(w[1], out n) || n < 1 || n > headsets.Count)
+                            Print("error: no headset {0} (1 to {1})", w[1], headsets.Count);
+                        else
+                        {
+                            // Every part is told, on the parts' thread, as at start (Mono's Dispatcher.Invoke from another thread does not return).
+                            var done = new ManualResetEvent(false);
+                            dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() =>
+                            {
+                                parts.ForEach(p => { if (w[0] == "remove") p.DeviceRemoved(paths[n - 1]); else p.DeviceAdded(paths[n - 1]); });
+                                done.Set();
+                            }));
+                            done.WaitOne();
+                            attached[n - 1] = w[0] == "attach";
+                            Print("headset {0} {1}; buttons act on headset {2}", n, w[0] == "remove" ? "removed" : "attached", attached.Contains(true) ? attached.IndexOf(true) + 1 + " (" + headsets[attached.IndexOf(true)].Name + ")" : "1 (none attached)");
+                        }
+                    }
+                    else if (w[0] == "hook" && w.Length == 2 && (w[1] == "on" || w[1] == "off"))
                         UsbHidDevice.UsbHidDevice.SimulateButtonInput(headset.Path, TelephonyPage, 0x20, w[1] == "off");
                     else if (w[0] == "mute")
                         UsbHidDevice.UsbHidDevice.SimulateButtonInput(headset.Path, TelephonyPage, 0x2F, muted = !muted);
@@ -130,7 +156,7 @@ namespace SoftphoneHost
                 p.Stop();
                 Print("{0} stopped", p.SoftphoneName);
             });
-            gn.Dispose();
+            watched.ForEach(d => d.Dispose());
             return 0;
         }
 
@@ -141,10 +167,10 @@ namespace SoftphoneHost
         }
 
         /// <summary>
-        /// Opens the headset alongside the parts and prints what it is made to show: each change of
+        /// Opens headset N alongside the parts and prints what it is made to show: each change of
         /// an indicator, and the caller id it keeps, read back once it rings.
         /// </summary>
-        private static IDisposable WatchHeadset(List<string> paths)
+        private static IDisposable WatchHeadset(int number, List<string> paths)
         {
             var info = new UsbHidDeviceInfo(0, 0, null, null, null, null);
             paths.ForEach(p => info.AddTopLevelCollection(new UsbHidDeviceInterfaceInfo { DevicePath = p }));
@@ -158,17 +184,17 @@ namespace SoftphoneHost
                     string name;
                     bool was;
                     if (e.UsageInfo.UsagePage != 0x08 || !indicators.TryGetValue(e.UsageInfo.Usage, out name)
-                        || (shown.TryGetValue(e.UsageInfo.Usage, out was) ? was : false) == e.Value)
+                        || (shown.TryGetValue(number + name, out was) ? was : false) == e.Value)
                         return;
-                    shown[e.UsageInfo.Usage] = e.Value;
-                    Print("headset: {0} {1}", name, e.Value ? "on" : "off");
+                    shown[number + name] = e.Value;
+                    Print("headset {0}: {1} {2}", number, name, e.Value ? "on" : "off");
                     if (name == "ring" && e.Value && gn != null)
                         Task.Run(() =>
                         {
                             Thread.Sleep(300);
                             var reply = gn.SendGnProtocolPacketAndWaitForResponse(new GnpPacket { DestinationAddress = address, Type = GnpPacket.PacketType.Request, Command = Tel.GnDevice, Data = new[] { Tel.GnCallerId } });
                             if (reply.Data.Length > 1)
-                                Print("headset display: {0}", Encoding.UTF8.GetString(reply.Data, 2, Math.Min(reply.Data[1], reply.Data.Length - 2)));
+                                Print("headset {0} display: {1}", number, Encoding.UTF8.GetString(reply.Data, 2, Math.Min(reply.Data[1], reply.Data.Length - 2)));
                         });
                 };
             }

@@ -30,6 +30,20 @@ namespace Fenlario.Tests.Softphone
         }
 
         [Fact]
+        public void WhenTheCurrentHeadsetLeavesThePartDrivesTheOtherOne()
+        {
+            s.OnPartThread(() => s.Part.DeviceRemoved(s.Paths[0]));
+            string id = s.Incoming("Grace", 1);
+            Assert.False(s.Indicator(Ring));
+            s.Softphone("end " + id);
+            WaitFor(() => !s.Indicator(Ring, 1));
+            // The first headset comes back and the second leaves and returns, so the part drives the first again.
+            s.OnPartThread(() => s.Part.DeviceAdded(s.Paths[0]));
+            s.OnPartThread(() => s.Part.DeviceRemoved(s.Paths[1]));
+            s.OnPartThread(() => s.Part.DeviceAdded(s.Paths[1]));
+        }
+
+        [Fact]
         public void HookSwitchAnswersAndHangsUp()
         {
             s.Incoming("Bob");

@@ -19,42 +19,46 @@ using Tel = UsbHidTelephonyDevice.TelephonyDevice;
 namespace Fenlario.Tests.Softphone
 {
     /// <summary>
-    /// The Avaya part run as the example host runs it: made, started, given a simulated GN9350
-    /// headset and put in focus on a thread running a Dispatcher, with the "Avaya Equinox" stand-in
-    /// process serving its pipe. The headset's indicators are watched through a second opener of
-    /// the HID stand-in. The device list is chosen through a process-wide environment variable, so
+    /// The Avaya part run as the example host runs it: made, started, given two simulated GN9350
+    /// headsets (the first is the one it drives) and put in focus on a thread running a Dispatcher, with
+    /// the "Avaya Equinox" stand-in process serving its pipe. The headsets' indicators are watched through
+    /// a second opener of the HID stand-in. The device list is chosen through a process-wide environment variable, so
     /// this runs apart from the other tests that set it.
     /// </summary>
     public class AvayaSession : IDisposable
     {
-        public const string HeadsetPath = @"\\?\hid#vid_0b0e&pid_9350#softphone";
+        public const string HeadsetPath = @"\\?\hid#vid_0b0e&pid_9350#softphone", SecondHeadsetPath = @"\\?\hid#vid_0b0e&pid_9350#second";
         public const int Ring = 0x18, OffHook = 0x17, Mute = 0x09, Hold = 0x20;
 
         private readonly TcpListener machineLock = LockMachine();
         private readonly string file = Path.GetTempFileName();
         private readonly string previous = Environment.GetEnvironmentVariable(SimulatedDeviceList.EnvironmentVariable);
         private readonly List<string> output = new List<string>();
-        private readonly Dictionary<int, bool> indicators = new Dictionary<int, bool>();
-        private readonly UsbHidDevice.UsbHidDevice observer;
+        private readonly Dictionary<string, bool> indicators = new Dictionary<string, bool>();
+        private readonly List<UsbHidDevice.UsbHidDevice> observers;
+        private Dispatcher dispatcher;
         private readonly IGnProtocol gn;
         private Process softphone;
 
         public AvayaSession()
         {
-            File.WriteAllText(file, HeadsetPath + " | 0B0E | 9350 | FF00,0B | GN9350 | 1.10.0 | 9350AABBCCDD");
+            File.WriteAllText(file, HeadsetPath + " | 0B0E | 9350 | FF00,0B | GN9350 | 1.10.0 | 9350AABBCCDD\n" + SecondHeadsetPath + " | 0B0E | 9350 | FF00,0B | GN9350 | 1.10.0 | 9350A1A2A3A4");
             Environment.SetEnvironmentVariable(SimulatedDeviceList.EnvironmentVariable, file);
-            var device = SimulatedDeviceList.Load().Single();
-            var paths = device.UsagePages.Select(device.TopLevelCollectionPath).ToList();
+            Paths = SimulatedDeviceList.Load().Select(d => d.UsagePages.Select(d.TopLevelCollectionPath).ToList()).ToList();
 
-            var info = new UsbHidDeviceInfo(0, 0, null, null, null, null);
-            paths.ForEach(p => info.AddTopLevelCollection(new UsbHidDeviceInterfaceInfo { DevicePath = p }));
-            observer = new UsbHidDevice.UsbHidDevice(info);
-            gn = new GnProtocolOverUsbHid.GnProtocolOverUsbHid(observer);
-            observer.TopLevelCollections.Single(t => t.MainUsagePage == 0x0B).ButtonInputReceived += (s, e) =>
+            observers = Paths.Select((paths, i) =>
             {
-                if (e.UsageInfo.UsagePage == 0x08)
-                    lock (indicators) indicators[e.UsageInfo.Usage] = e.Value;
-            };
+                var info = new UsbHidDeviceInfo(0, 0, null, null, null, null);
+                paths.ForEach(p => info.AddTopLevelCollection(new UsbHidDeviceInterfaceInfo { DevicePath = p }));
+                var observer = new UsbHidDevice.UsbHidDevice(info);
+                observer.TopLevelCollections.Single(t => t.MainUsagePage == 0x0B).ButtonInputReceived += (s, e) =>
+                {
+                    if (e.UsageInfo.UsagePage == 0x08)
+                        lock (indicators) indicators[i + ":" + e.UsageInfo.Usage] = e.Value;
+                };
+                return observer;
+            }).ToList();
+            gn = new GnProtocolOverUsbHid.GnProtocolOverUsbHid(observers[0]);
 
             StartSoftphone();
             var ready = new ManualResetEvent(false);
@@ -62,8 +66,9 @@ namespace Fenlario.Tests.Softphone
             {
                 Part = new SoftphoneIntegrationPart();
                 Part.Start();
-                Part.DeviceAdded(paths);
+                Paths.ForEach(Part.DeviceAdded);
                 Part.SoftphoneInFocus = Part.Id;
+                dispatcher = Dispatcher.CurrentDispatcher;
                 ready.Set();
                 // A frame of its own: Mono's Dispatcher.Run() pushes one static frame, so a second thread's Run() throws while another runs.
                 Dispatcher.PushFrame(new DispatcherFrame());
@@ -85,6 +90,17 @@ namespace Fenlario.Tests.Softphone
         }
 
         public SoftphoneIntegrationPart Part { get; private set; }
+
+        /// <summary>Each headset's top-level collection paths, as the host hands them to the part.</summary>
+        public List<List<string>> Paths { get; private set; }
+
+        /// <summary>Runs an action on the part's thread, as the host does, and waits for it.</summary>
+        public void OnPartThread(Action action)
+        {
+            var done = new ManualResetEvent(false);
+            dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() => { action(); done.Set(); }));
+            done.WaitOne();
+        }
 
         /// <summary>
         /// The softphone's pipe is named per user, so one session per machine at a time: a session
@@ -140,14 +156,14 @@ namespace Fenlario.Tests.Softphone
             softphone.StandardInput.Flush();
         }
 
-        /// <summary>An incoming call from the softphone; returns its call id.</summary>
-        public string Incoming(string caller)
+        /// <summary>An incoming call from the softphone, rung on headset N (0: the first); returns its call id.</summary>
+        public string Incoming(string caller, int headset = 0)
         {
             int from = Lines;
             Softphone("incoming " + caller + " 5550100");
             var line = WaitForLine("sent update: call", from);
             string id = Regex.Match(line, @"call (\d+) ").Groups[1].Value;
-            WaitFor(() => Indicator(Ring));
+            WaitFor(() => Indicator(Ring, headset));
             return id;
         }
 
@@ -168,9 +184,9 @@ namespace Fenlario.Tests.Softphone
 
         public int Lines { get { lock (output) return output.Count; } }
 
-        public bool Indicator(int usage)
+        public bool Indicator(int usage, int headset = 0)
         {
-            lock (indicators) return indicators.TryGetValue(usage, out var on) && on;
+            lock (indicators) return indicators.TryGetValue(headset + ":" + usage, out var on) && on;
         }
 
         /// <summary>The caller id the headset keeps, read back from it.</summary>
@@ -215,7 +231,7 @@ namespace Fenlario.Tests.Softphone
             if (!softphone.HasExited)
                 StopSoftphone();
             gn.Dispose();
-            observer.Dispose();
+            observers.ForEach(o => o.Dispose());
             Environment.SetEnvironmentVariable(SimulatedDeviceList.EnvironmentVariable, previous);
             File.Delete(file);
             machineLock.Stop();
