@@ -120,7 +120,8 @@ namespace SoftphoneHost
                             }));
                             done.WaitOne();
                             attached[n - 1] = w[0] == "attach";
-                            Print("headset {0} {1}; buttons act on headset {2}", n, w[0] == "remove" ? "removed" : "attached", attached.Contains(true) ? attached.IndexOf(true) + 1 + " (" + headsets[attached.IndexOf(true)].Name + ")" : "1 (none attached)");
+                            int first = attached.IndexOf(true);
+                            Print("headset {0} {1}; buttons act on headset {2} ({3})", n, w[0] == "remove" ? "removed" : "attached", Math.Max(0, first) + 1, first < 0 ? "none attached" : headsets[first].Name);
                         }
                     }
                     else if (w[0] == "hook" && w.Length == 2 && (w[1] == "on" || w[1] == "off"))
