@@ -249,6 +249,9 @@ namespace AvayaOneXV3Integration
         {
             lock (lockObject)
             {
+                if (softphone == null)
+                    return;
+
                 string phoneNumber = headset.GetPhoneNumber(PhoneNumberId.Work);
 
                 if (!String.IsNullOrEmpty(phoneNumber))
@@ -790,6 +793,17 @@ namespace AvayaOneXV3Integration
                 {
                      if (headset == null || (!headset.IsCallOnHoldSupported))
                      {
+                         ICall heldCall = calls.FindCall(callId);
+                         if (heldCall != null && heldCall.CallState == CallState.OnHoldPending)
+                         {
+                             ICall nextHeld = calls.GetNextOnHoldCall();
+                             if (nextHeld != null && String.IsNullOrEmpty(heldCall.ConferenceId))
+                             {
+                                 softphone.ResumeHeldCall(nextHeld.CallId);
+                                 calls.SetCallState(nextHeld.CallId, CallState.InProgressPending);
+                             }
+                             calls.SetCallState(heldCall.CallId, CallState.OnLocalHold);
+                         }
                          return;
                      }
                     ICall call = calls.FindCall(callId);

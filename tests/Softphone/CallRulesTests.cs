@@ -57,6 +57,18 @@ namespace Fenlario.Tests.Softphone
         }
 
         [Fact]
+        public void FlashHoldsAndResumesOnAHeadsetWithoutHoldSupport()
+        {
+            manager.Headset = new Headset(done) { HoldSupported = false };
+            manager.Calls.PlaceCall("1", CallState.InProgress, CallDirection.IncomingCall);
+            manager.FromHeadsetFlash();
+            manager.FromSoftphoneCallOnHold("1");
+            Assert.Equal(CallState.OnLocalHold, manager.Calls.FindCall("1").CallState);
+            manager.FromHeadsetFlash();
+            Assert.Equal(new[] { "SetCallOnHold 1", "ResumeHeldCall 1" }, done);
+        }
+
+        [Fact]
         public void RejectWithoutARingingCallEndsTheHeldCalls()
         {
             manager.Calls.PlaceCall("3", CallState.OnLocalHold, CallDirection.IncomingCall);
@@ -105,7 +117,8 @@ namespace Fenlario.Tests.Softphone
             public Version FirmwareVersion { get { return new Version(1, 0); } }
             public int ProductId { get { return 0x9350; } }
             public bool IsLocked { get; private set; }
-            public bool IsCallOnHoldSupported { get { return true; } }
+            public bool HoldSupported = true;
+            public bool IsCallOnHoldSupported { get { return HoldSupported; } }
             public bool IsCallerIdSupported { get { return true; } }
             public bool IsSetBusylightSupported { get { return false; } }
             public bool IsBusylightOn { get { return false; } }
