@@ -74,6 +74,8 @@ namespace AvayaOneXV3Integration
                         currentDevice = null;
                         CallManager.Headset = null;
                     }
+                    ReSetEventHandlers();
+                    availableDevices.ForEach(d => d.Dispose());
                     availableDevices.Clear();
 
                     logger.Write("AVAYAONEXV3: Disconnected from Fenlario Device Service");
@@ -129,13 +131,17 @@ namespace AvayaOneXV3Integration
                     currentDevice = device;
                     CallManager.Headset = currentDevice;
                     // Handlers are attached on a worker thread, which blocks on deviceLock until
-                    // this method releases it. They are attached to every listed device, so a
-                    // device already subscribed gets a second subscription.
+                    // this method releases it. They are attached to every listed device.
                     new MethodInvoker(SetEventHandlers).BeginInvoke(null, null);
 
                     logger.Write(
                         string.Format("AVAYAONEXV3: HeadsetProvider.DeviceAdded - Call control device = '{0}', FW ver: {1}",
                                       device.Name, device.FirmwareVersion));
+                }
+                else
+                {
+                    device.StateChanged += OnDeviceStateEvent;
+                    device.ButtonInput += OnDeviceButtonInput;
                 }
             }
         }
@@ -208,7 +214,8 @@ namespace AvayaOneXV3Integration
                     "Setting state event handler for all devices");
 
                 // Attached to every listed device, not only the current one, so any headset can
-                // raise button input and take over.
+                // raise button input and take over. Detached first, so each device keeps one.
+                ReSetEventHandlers();
                 availableDevices.ForEach(d => d.StateChanged += OnDeviceStateEvent);
                 availableDevices.ForEach(d => d.ButtonInput += OnDeviceButtonInput);
             }

@@ -44,6 +44,18 @@ namespace Fenlario.Tests.Softphone
         }
 
         [Fact]
+        public void AHeadsetThatComesBackWhileAnotherIsCurrentAnswersForItself()
+        {
+            s.OnPartThread(() => s.Part.DeviceRemoved(s.Paths[0]));
+            s.OnPartThread(() => s.Part.DeviceAdded(s.Paths[0]));
+            s.Incoming("Heidi", 1);
+            int from = s.Lines;
+            s.Press(0x26);
+            s.WaitForLine("IgnoreRequest", from);
+            WaitFor(() => !s.Indicator(Ring, 1));
+        }
+
+        [Fact]
         public void HookSwitchAnswersAndHangsUp()
         {
             s.Incoming("Bob");
