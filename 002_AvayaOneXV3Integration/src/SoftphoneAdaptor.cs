@@ -37,6 +37,7 @@ namespace AvayaOneXV3Integration
         /// </summary>
         private readonly PhoneLine[] phoneLines = new PhoneLine[MAX_PHONELINES_ALLOWED];
         private readonly bool[] lineInUse = new bool[MAX_PHONELINES_ALLOWED];
+        private readonly object phoneLinesLock = new object();
 
         private readonly OnCallStatusDelegate onCallStatusDelegate;
         private readonly OnMuteStatusDelegate onMuteStatusDelegate;
@@ -108,9 +109,10 @@ namespace AvayaOneXV3Integration
                     }
 
                     logger.Write("AVAYAONEXV3: SoftphoneAdaptor.Reconnect - Softphone is NOT running");
-                    // The process is gone, so clear the found flag and detach from the call
-                    // manager.
+                    // The process is gone, so clear the found and connected flags and detach from
+                    // the call manager.
                     softphoneProcessFound = false;
+                    isAvayaConnected = false;
                     CallManager.Softphone = null;
                     // The raw NOTCONNECTED format string is passed. The receiver recognises it and
                     // fills in the softphone name.
@@ -130,6 +132,10 @@ namespace AvayaOneXV3Integration
                     {
                         avayaApi.Start(pipeName);
                     }
+                }
+                else
+                {
+                    hWndAvayaOneX = IntPtr.Zero;
                 }
             }
             catch (Exception ex)
@@ -469,12 +475,13 @@ namespace AvayaOneXV3Integration
 
         /// <summary>
         /// Merges a call list from the pipe into the six phone-line slots and reports each call to
-        /// the call manager. This runs on a thread-pool thread, so two updates can overlap. A null
+        /// the call manager. This runs on a thread-pool thread; updates are serialised by a lock. A null
         /// args or CallList throws and is only logged.
         /// </summary>
         private void OnCallStatusChangedDel(AvayaPipeAPI.CallStatusEventArgs args)
         {           
 
+            lock (phoneLinesLock)
             try
             {
                 // Process incomming or outgoing calls.Update our phone lines with states received from avaya pipe.
@@ -574,8 +581,9 @@ namespace AvayaOneXV3Integration
         {
             try
             {
-                // Only a registered connection is unregistered; otherwise this does nothing.
+                // Retries stop; only a registered connection is unregistered.
                 // Unregister is sent before the pipe API is stopped.
+                connectRetryTimer.Stop();
                 if (avayaApi != null && isAvayaConnected)
                 {
                     avayaApi.API_Unregister();
