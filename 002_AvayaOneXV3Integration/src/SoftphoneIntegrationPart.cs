@@ -163,7 +163,10 @@ namespace AvayaOneXV3Integration
                 {
                     logger.Write("AVAYAONEXV3: SoftphoneIntegrationPart.SoftphoneInFocus -  Avaya one-X is in focus");
                 }
-                headsetProvider.IsInFocus = isInFocus;
+                if (headsetProvider != null)
+                {
+                    headsetProvider.IsInFocus = isInFocus;
+                }
             }
         }
 
@@ -192,6 +195,17 @@ namespace AvayaOneXV3Integration
             }
 
             logger.Write("AVAYAONEXV3: SoftphoneIntegrationPart.Start - Starting AVAYAONEXV3 Integration thread");
+            if (headsetProvider == null)
+            {
+                headsetProvider = IocContainer.Container.Resolve<IHeadsetProvider>();
+            }
+            if (softphoneAdaptor == null)
+            {
+                softphoneAdaptor = IocContainer.Container.Resolve<ISoftphone>();
+                softphoneAdaptor.StatusMessageDelegate = UpdateSoftphoneStatus;
+                softphoneAdaptor.CallManager = callManager;
+                callManager.Softphone = softphoneAdaptor;
+            }
             // Signalled as the task body begins, so Start waits up to 10 seconds for the worker
             // thread to run. IsStarted becomes true even if the wait times out.
             var softphoneInterfaceStartedEvent = new AutoResetEvent(false);
