@@ -253,6 +253,7 @@ namespace BIZ1500_Part
                             }
                             else if (softphoneInfos.Count > 0)
                             {
+                                soTargetSoftphoneGuid = Guid.Empty;
                                 foreach (var softphoneInfo in softphoneInfos)
                                 {
                                     if (!softphoneInfo.IsLyncSoftphone)
@@ -262,7 +263,7 @@ namespace BIZ1500_Part
                                     }
                                 }
                                 // Guid.Empty here means the loop found no non-Lync entry, because
-                                // the stored value either failed to parse or was not in the list.
+                                // the variable is cleared before the loop.
                                 // For example, two Lync entries and nothing else reach this branch
                                 // and pick the first Lync softphone.
                                 if (soTargetSoftphoneGuid.Equals(Guid.Empty))
@@ -365,9 +366,16 @@ namespace BIZ1500_Part
                     this.deviceSettings[enableSoftphoneGuid] = new Setting(this.enableSoftphoneGuid, enableSoftphoneSettingName, enableSoftphoneSettingHelp, this.enableSoftphoneSettingEnabled, isEnableSoftphoneIntegrationSettingProtected, false, true, new BoolSettingValue(enableSoftphoneIntegration));
 
                     var targetSoftphoneGuidString = device.GetStringParameter(10005, -1);
-                    // Unlike the softphone list setter, a malformed stored id throws here and
-                    // aborts the whole refresh.
-                    soTargetSoftphoneGuid = new Guid(targetSoftphoneGuidString);
+                    // As in the softphone list setter, a malformed stored id is only logged and
+                    // leaves Guid.Empty.
+                    try
+                    {
+                        soTargetSoftphoneGuid = new Guid(targetSoftphoneGuidString);
+                    }
+                    catch (Exception exception)
+                    {
+                        Logger.Write("BIZ1500: Invalid TARGET_SOFTPHONE_GUID value - exception: " + exception);
+                    }
                     // The preferred softphone can be edited only while integration is on, whatever
                     // its own protection state.
                     this.preferredSoftphoneSettingEnabled = enableSoftphoneIntegration;
@@ -460,7 +468,8 @@ namespace BIZ1500_Part
                         // The displayed name is mapped back to an id by matching names, so the
                         // first softphone with that name wins; names in the list are expected to
                         // be unique.
-                        var soTargetSoftphoneGuid = this.availableSoftphoneInfos.Where(softphoneInfo => softphoneInfo.Name == setting.Value).FirstOrDefault().Id;
+                        var selectedInfo = this.availableSoftphoneInfos.Where(softphoneInfo => softphoneInfo.Name == setting.Value).FirstOrDefault();
+                        var soTargetSoftphoneGuid = selectedInfo != null ? selectedInfo.Id : this.standardSoftphoneGuid;
                         device.SetParameter(10005, soTargetSoftphoneGuid.ToString(), -1);
                         device.SetParameter(2404, this.ConvertSoftphoneGuidToProprietaryTelephonyControl(soTargetSoftphoneGuid), -1);
                         this.pluginDevice.SoftphoneInFocus = soTargetSoftphoneGuid;
