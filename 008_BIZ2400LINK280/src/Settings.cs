@@ -218,8 +218,8 @@ namespace BIZ2400_LINK280
                 List<string> topValues = new List<string>();
                 List<string> bottomValues = new List<string>();
 
-                // The four name arrays are assigned only in this branch. The button settings below
-                // index element 0 of them.
+                // The four name arrays are filled from the device in this branch. The button
+                // settings below index element 0 of them.
                 if (softphoneConfigs != null && softphoneConfigs.Length > 0)
                 {
                     int numItems = softphoneConfigs.Length;
@@ -231,32 +231,17 @@ namespace BIZ2400_LINK280
                     topValues.Add(device.GetStringParameter(softbuttonsStartIndex));
                     bottomValues.Add(device.GetStringParameter(softbuttonsStartIndex));
 
-                    // Each code the device reports is added to every button whose value array
-                    // allows it, in the device's order. For example, codes {4, 7, 8, 2, 1} give
+                    // Each button keeps the codes the device reports, in the order of its value
+                    // array with SB_NO_FUNCTION first. For example, codes {4, 7, 8, 2, 1} give
                     // left and right [none, 4, 7, 8], top [none, 2] and bottom [none, 1].
-                    for (int i = 0; i < numItems; i++)
-                    {
-                        //Every value that has a valid parameter should be added and it's actual hardware string name obtained
-                        if (rightSoftButtonSettingValues.Contains(softphoneConfigs[i]))
-                        {
-                            rightValues.Add(device.GetStringParameter(softbuttonsStartIndex + softphoneConfigs[i]));
-                        }
-
-                        if (leftSoftButtonSettingValues.Contains(softphoneConfigs[i]))
-                        {
-                            leftValues.Add(device.GetStringParameter(softbuttonsStartIndex + softphoneConfigs[i]));
-                        }
-
-                        if (topSoftButtonSettingValues.Contains(softphoneConfigs[i]))
-                        {
-                            topValues.Add(device.GetStringParameter(softbuttonsStartIndex + softphoneConfigs[i]));
-                        }
-
-                        if (bottomSoftButtonSettingValues.Contains(softphoneConfigs[i]))
-                        {
-                            bottomValues.Add(device.GetStringParameter(softbuttonsStartIndex + softphoneConfigs[i]));
-                        }
-                    }
+                    rightSoftButtonSettingValues = KeepReportedSoftButtonValues(rightSoftButtonSettingValues, softphoneConfigs);
+                    leftSoftButtonSettingValues = KeepReportedSoftButtonValues(leftSoftButtonSettingValues, softphoneConfigs);
+                    topSoftButtonSettingValues = KeepReportedSoftButtonValues(topSoftButtonSettingValues, softphoneConfigs);
+                    bottomSoftButtonSettingValues = KeepReportedSoftButtonValues(bottomSoftButtonSettingValues, softphoneConfigs);
+                    AddSoftButtonNames(rightValues, rightSoftButtonSettingValues);
+                    AddSoftButtonNames(leftValues, leftSoftButtonSettingValues);
+                    AddSoftButtonNames(topValues, topSoftButtonSettingValues);
+                    AddSoftButtonNames(bottomValues, bottomSoftButtonSettingValues);
 
                     //Create the name string arrays
                     rightSoftButtonSettingValueNames = rightValues.ToArray();
@@ -271,6 +256,12 @@ namespace BIZ2400_LINK280
                 // still created.
                 Logger.Write("BIZ2400_LINK280: SettingsInitialVersion constructor exception: " + ex);
             }
+
+            // Without names from the device, each code's number is shown as its name.
+            rightSoftButtonSettingValueNames = rightSoftButtonSettingValueNames ?? SoftButtonCodeNames(rightSoftButtonSettingValues);
+            leftSoftButtonSettingValueNames = leftSoftButtonSettingValueNames ?? SoftButtonCodeNames(leftSoftButtonSettingValues);
+            topSoftButtonSettingValueNames = topSoftButtonSettingValueNames ?? SoftButtonCodeNames(topSoftButtonSettingValues);
+            bottomSoftButtonSettingValueNames = bottomSoftButtonSettingValueNames ?? SoftButtonCodeNames(bottomSoftButtonSettingValues);
 
             // After the help text the flags are, in order: Enabled, IsProtected, CanInvoke and
             // IncludeInConfigurationFile, the same order SetSetting copies them.
@@ -392,6 +383,24 @@ namespace BIZ2400_LINK280
             UpdateSettingsGroups();
         }
 
+        private static byte[] KeepReportedSoftButtonValues(byte[] values, byte[] reported)
+        {
+            return values.Where(v => v == SB_NO_FUNCTION || reported.Contains(v)).ToArray();
+        }
+
+        private void AddSoftButtonNames(List<string> names, byte[] values)
+        {
+            for (int i = 1; i < values.Length; i++)
+            {
+                names.Add(device.GetStringParameter(softbuttonsStartIndex + values[i]));
+            }
+        }
+
+        private static string[] SoftButtonCodeNames(byte[] values)
+        {
+            return values.Select(v => v.ToString()).ToArray();
+        }
+
         public override void SetSetting(Guid id, IBaseSettingValue newValue)
         {
             Logger.Write(string.Format("BIZ2400_LINK280: Change setting {0}", id));
@@ -498,9 +507,18 @@ namespace BIZ2400_LINK280
 
                     if (device.IsParameterSupported(10005))
                     {
-                        // new Guid throws FormatException on a malformed stored value. The outer
-                        // catch then logs and rethrows it.
-                        Guid spGuid = new Guid(device.GetStringParameter(10005));
+                        // A malformed stored value is logged and leaves spGuid as Guid.Empty,
+                        // which falls back to entry 0 below.
+                        string currentSoftphone = device.GetStringParameter(10005);
+                        Guid spGuid = Guid.Empty;
+                        try
+                        {
+                            spGuid = new Guid(currentSoftphone);
+                        }
+                        catch (Exception e)
+                        {
+                            Logger.Write("BIZ2400_LINK280: Invalid TARGET_SOFTPHONE_GUID value - exception: " + e);
+                        }
                         preferredSoftphoneSettingEnabled = true;
                         var softphones = availableSoftphoneInfos.Select(softphoneName => softphoneName.Name).ToList();
                         var currentSoftphoneInfo = availableSoftphoneInfos.Where(softphoneInfo => spGuid.Equals(softphoneInfo.Id)).FirstOrDefault();
@@ -811,7 +829,8 @@ namespace BIZ2400_LINK280
                         var setting = deviceSettings[preferredSoftphoneGuid].Value as ListSettingValue;
                         // The Guid is looked up by display name; if names repeat, the first match
                         // wins.
-                        var spGuid = availableSoftphoneInfos.Where(softphoneInfo => softphoneInfo.Name == setting.Value).FirstOrDefault().Id;
+                        var selectedInfo = availableSoftphoneInfos.Where(softphoneInfo => softphoneInfo.Name == setting.Value).FirstOrDefault();
+                        var spGuid = selectedInfo != null ? selectedInfo.Id : standardSoftphoneGuid;
                         // Both the proprietary telephony flag and the stored Guid are written, so
                         // the two stay consistent.
                         device.SetParameter(2404, ConvertSoftphoneGuidToProprietaryTelephonyControl(spGuid));
@@ -981,6 +1000,7 @@ namespace BIZ2400_LINK280
                             else if (softphoneInfos.Count > 0)
                             {
                                 // A UC softphone should be prioritized over Lync for other headsets than the -MS headsets
+                                spGuid = Guid.Empty;
                                 foreach (SoftphoneInfo item in softphoneInfos)
                                 {
                                     if (!(item.IsLyncSoftphone))
@@ -1019,6 +1039,7 @@ namespace BIZ2400_LINK280
                                                                          false,
                                                                          true,
                                                                          new ListSettingValue(softphones, currentSoftphoneName));
+                    UpdateSettingsGroups();
 
                     // This is written every time, even when the stored softphone was kept.
                     device.SetParameter(2404, ConvertSoftphoneGuidToProprietaryTelephonyControl(spGuid));
