@@ -174,10 +174,19 @@ namespace BIZ2400_LINK280
 
                 try
                 {
-                    // A stored value that is not a valid GUID throws here; it is logged and
-                    // rethrown, and the groups are not rebuilt.
-                    var targetSoftphoneValue = new Guid(device.GetStringParameter(
-                            (int) Biz2400_LINK280Constants.BIZ2400_TARGET_SOFTPHONE_GUID_PID, -1));
+                    // A stored value that is not a valid GUID is logged and leaves Guid.Empty,
+                    // which shows the standard softphone below.
+                    string strSP = device.GetStringParameter(
+                            (int) Biz2400_LINK280Constants.BIZ2400_TARGET_SOFTPHONE_GUID_PID, -1);
+                    Guid targetSoftphoneValue = Guid.Empty;
+                    try
+                    {
+                        targetSoftphoneValue = new Guid(strSP);
+                    }
+                    catch (Exception e)
+                    {
+                        Logger.Write("BIZ2400_LINK280: Invalid TARGET_SOFTPHONE_GUID value - exception: " + e);
+                    }
 
                     preferredSoftphoneSettingEnabled = true;
 
@@ -258,7 +267,8 @@ namespace BIZ2400_LINK280
                         Logger.Write("BIZ2400_LINK280: Entering configuration update mode");
 
                         var setting = deviceSettings[preferredSoftphoneGuid].Value as ListSettingValue;
-                        var targetSoftphoneValue = availableSoftphoneInfos.Where(softphoneInfo => softphoneInfo.Name == setting.Value).FirstOrDefault().Id;
+                        var selectedInfo = availableSoftphoneInfos.Where(softphoneInfo => softphoneInfo.Name == setting.Value).FirstOrDefault();
+                        var targetSoftphoneValue = selectedInfo != null ? selectedInfo.Id : standardSoftphoneGuid;
                         // The telephony-control mode is written before the target GUID, both
                         // derived from the same softphone.
                         device.SetParameter((int)Biz2400_LINK280Constants.BIZ2400_LYNC_PC_MODE_PID, ConvertSoftphoneGuidToProprietaryTelephonyControl(targetSoftphoneValue), -1);
@@ -343,6 +353,7 @@ namespace BIZ2400_LINK280
                             }
                             else if (softphones.Count > 0)
                             {
+                                spGuid = Guid.Empty;
                                 foreach (var item in softphones)
                                 {
                                     if (!item.IsLyncSoftphone)
@@ -380,6 +391,7 @@ namespace BIZ2400_LINK280
                         false, false, true,
                         new ListSettingValue(preferredSoftphoneSettingGuidValues,
                             preferredSoftphoneSettingValue));
+                    UpdateSettingsGroups();
 
                     // Tell headset whether or not to rely upon use of proprietary telephony control.
                     device.SetParameter(
