@@ -72,6 +72,7 @@ namespace CalranexJabberIntegration_Part
                 PropertyChangedEventHandler newHandler;
                 do
                 {
+                    handler = _propertyChangedEventHandler;
                     newHandler = (PropertyChangedEventHandler)Delegate.Combine(handler, value);
                 } while (Interlocked.CompareExchange(ref _propertyChangedEventHandler, newHandler, handler) != handler);
             }
@@ -81,6 +82,7 @@ namespace CalranexJabberIntegration_Part
                 PropertyChangedEventHandler newHandler;
                 do
                 {
+                    handler = _propertyChangedEventHandler;
                     newHandler = (PropertyChangedEventHandler)Delegate.Remove(handler, value);
                 } while (Interlocked.CompareExchange(ref _propertyChangedEventHandler, newHandler, handler) != handler);
             }
