@@ -72,8 +72,8 @@ namespace DIAL550
         private bool headsetRingtoneVolumeCanInvoke;
 
         private readonly Guid headsetRingtoneTypeGuid = new Guid("449D41EF-5829-4808-9E6D-0C38DD7C326E");
-        private readonly string[] headsetRingtoneTypeSettingValueNames;
-        private readonly int[] headsetRingtoneTypeSettingValues;
+        private readonly string[] headsetRingtoneTypeSettingValueNames = new string[0];
+        private readonly int[] headsetRingtoneTypeSettingValues = new int[0];
         const string headsetRingtoneTypeSettingName = "Ringtone type";
         const string headsetRingtoneTypeSettingHelp = "Select which ringtone will be played for incoming calls.";
         private bool headsetRingtoneTypeSettingEnabled;
@@ -191,7 +191,7 @@ namespace DIAL550
                             headsetRingtoneTypeSettingHelp,
                             headsetRingtoneTypeSettingEnabled, false, headsetRingtoneTypeCanInvoke, true,
                             new ListSettingValue(new List<String>(headsetRingtoneTypeSettingValueNames),
-                                                 headsetRingtoneTypeSettingValueNames[0]));
+                                                 headsetRingtoneTypeSettingValueNames.FirstOrDefault()));
 
             deviceSettings[enableMuteReminderGuid] =
                 new Setting(enableMuteReminderGuid, enableMuteReminderSettingName, enableMuteReminderSettingHelp,
@@ -380,7 +380,7 @@ namespace DIAL550
                                     headsetRingtoneTypeSettingHelp, headsetRingtoneTypeSettingEnabled, setProtected, headsetRingtoneTypeCanInvoke,
                                     true,
                                     new ListSettingValue(new List<string>(headsetRingtoneTypeSettingValueNames),
-                                                         headsetRingtoneTypeSettingValueNames[ringtoneTypeListIndex]));
+                                                         ringtoneTypeListIndex >= 0 ? headsetRingtoneTypeSettingValueNames[ringtoneTypeListIndex] : headsetRingtoneTypeSettingValueNames.FirstOrDefault()));
 
                     var muteReminderInterval = device.GetIntegerParameter(DeviceApi.Constants.MUTE_REMINDER_INTERVAL_PARAMETER_ID);
                     setProtected = ProtectedParameterIds.Contains(DeviceApi.Constants.MUTE_REMINDER_INTERVAL_PARAMETER_ID);
@@ -391,9 +391,17 @@ namespace DIAL550
                     //Application section
                     var softphoneGuidString =
                         device.GetStringParameter(DeviceApi.Constants.TARGET_SOFTPHONE_GUID_PARAMETER_ID);
-                    // This throws if the stored string is not a GUID. The error is logged and
-                    // rethrown, and the groups are not rebuilt.
-                    var currentSoftphoneGuid = new Guid(softphoneGuidString);
+                    // A stored string that is not a GUID is logged and leaves Guid.Empty, which
+                    // shows the standard softphone below.
+                    var currentSoftphoneGuid = Guid.Empty;
+                    try
+                    {
+                        currentSoftphoneGuid = new Guid(softphoneGuidString);
+                    }
+                    catch (Exception e)
+                    {
+                        Logger.Write("DIAL 550: Invalid TARGET_SOFTPHONE_GUID value - exception: " + e);
+                    }
 
                     setProtected = ProtectedParameterIds.Contains(DeviceApi.Constants.PREFERRED_SOFTPHONE_PARAMETER_ID);
                     preferredSoftphoneSettingEnabled = !setProtected;
@@ -504,7 +512,8 @@ namespace DIAL550
                         var targetSoftphone = deviceSettings[preferredSoftphoneGuid].Value as ListSettingValue;
                         // The name shown in the list is matched back to its entry, so softphone
                         // names must be unique for this lookup to find the right one.
-                        var targetSoftphoneGuid = availableSoftphoneInfos.Where(softphoneInfo => (softphoneInfo.Name == targetSoftphone.Value)).FirstOrDefault().Id;
+                        var selectedInfo = availableSoftphoneInfos.Where(softphoneInfo => (softphoneInfo.Name == targetSoftphone.Value)).FirstOrDefault();
+                        var targetSoftphoneGuid = selectedInfo != null ? selectedInfo.Id : standardSoftphoneGuid;
                         device.SetParameter(DeviceApi.Constants.PREFERRED_SOFTPHONE_PARAMETER_ID, ConvertSoftphoneGuidToPreferredSoftphoneId(targetSoftphoneGuid));
                         device.SetParameter(DeviceApi.Constants.TARGET_SOFTPHONE_GUID_PARAMETER_ID, targetSoftphoneGuid.ToString());
 
@@ -789,6 +798,7 @@ namespace DIAL550
                                 else if (spInfos.Count > 0)
                                 {
                                     //Find the first none "standard" softphone
+                                    spGuid = Guid.Empty;
                                     foreach (var spInfo in spInfos)
                                     {
                                         if (!spInfo.IsLyncSoftphone)

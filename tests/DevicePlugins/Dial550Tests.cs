@@ -44,6 +44,15 @@ namespace Fenlario.Tests.DevicePlugins
 		}
 
 		[Fact]
+		public void AHandsetWithAnEmptyRingtoneListOrAnUnlistedRingtoneTypeStillGetsItsSettings()
+		{
+			PelleNex.GNDeviceInterface.SendEvent(paths[0], 0x10, 0x42, 0x07);
+			Assert.Equal("Ringtone 1", Value(Create(Hid(0xB0E, 4177, paths[0]), Skype), "Ringtone type"));
+			PelleNex.GNDeviceInterface.SendEvent(paths[1], 0x10, 0x45, 0x00);
+			Assert.Empty(((DevicePluginInterface.Settings.ListSettingValue)Find(Create(Hid(0xB0E, 4178, paths[1]), Skype), "Ringtone type").Value).Values);
+		}
+
+		[Fact]
 		public void PreferredSoftphoneChosenOnOneProductIdIsReadOnTheOther()
 		{
 			IDevicePlugin plugin = Create(Hid(0xB0E, 4177, paths[0]), Skype);
