@@ -140,7 +140,10 @@ namespace EVOLVE75_Part
         {
             set
             {
-                settings.ProtectedParameterIds = value;
+                if (settings != null)
+                {
+                    settings.ProtectedParameterIds = value;
+                }
             }
         }
 
@@ -169,7 +172,7 @@ namespace EVOLVE75_Part
 
         public bool SupportsFirmwareVersion => true;
 
-        public bool SupportsResetSettingsToDefaultValues => settings.SupportsResetSettingsToDefaultValues;
+        public bool SupportsResetSettingsToDefaultValues => settings?.SupportsResetSettingsToDefaultValues ?? false;
 
         public bool SupportsSerialNumber { get; }
 
@@ -641,8 +644,7 @@ namespace EVOLVE75_Part
                         Data = new byte[] { 16 }
                     };
                     var response = gnProtocol.SendGnProtocolPacketAndWaitForResponse(request);
-                    var text = System.Text.Encoding.ASCII.GetString(response.Data, 1, response.Data.Length - 1);
-                    var bytes = System.Text.Encoding.ASCII.GetBytes(text);
+                    var bytes = response.Data.Skip(1).ToArray();
                     // The count is the first four bytes after the leading response byte. A reply
                     // too short for this or for the five words below makes BitConverter throw. The
                     // catch then leaves only the trailing empty line.

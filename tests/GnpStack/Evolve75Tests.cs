@@ -30,6 +30,8 @@ namespace Fenlario.Tests.GnpStack
                 Path("poweroff") + " | 0B0E | 2467 | FF00 | EVOLVE 75 | 1.28.0 | EV75OFF000AA",
                 Path("phones") + " | 0B0E | 097A | FF00 | EVOLVE 75 | 1.28.0 | EV75PHONESAA",
                 Path("audio") + " | 0B0E | 097A | FF00 | EVOLVE 75 | 1.28.0 | EV75AUDIO0AA",
+                Path("phones2") + " | 0B0E | 097A | FF00 | EVOLVE 75 | 1.28.0 | EV75PHONE2AA",
+                Path("panic") + " | 0B0E | 097A | FF00 | EVOLVE 75 | 1.28.0 | EV75PANIC0AA",
                 Dongle + " | 0B0E | 245D | FF00 | LINK 370 | 1.30.0 | 245DE7500001",
                 Path("child") + " | 0B0E | 097A | FF00 | EVOLVE 75 | 1.28.0 | 50C2ED750001 | " + Dongle,
             });
@@ -199,6 +201,28 @@ namespace Fenlario.Tests.GnpStack
                 PhoneEvent("phones", 3, "");
                 WaitFor(() => SimulatedEvolve75.Group(plugin, "Mobile Phone").Length == 1);
                 Assert.Equal("Work phone", ((StaticTextSettingValue)Find(plugin, "Connected mobile phone").Value).Text);
+            }
+        }
+
+        [Fact]
+        public void APhoneOnTheSecondSlotsIndexIsShownInTheFirstSlotWhileItIsEmpty()
+        {
+            using (var plugin = SimulatedEvolve75.Create("phones2"))
+            {
+                PhoneEvent("phones2", 1, "Anna");
+                WaitFor(() => ((StaticTextSettingValue)Find(plugin, "Connected mobile phone").Value).Text == "Anna");
+            }
+        }
+
+        [Fact]
+        public void ThePanicLogKeepsBytesAbove0x7F()
+        {
+            using (var plugin = SimulatedEvolve75.Create("panic"))
+            {
+                UsbHidDevice.UsbHidDevice.SimulateEvent(SimulatedEvolve75.Path("panic"), 0x13, new byte[] { 0x10, 0x81 }.Concat(new byte[19]).ToArray());
+                var diagnostics = (DiagnosticsDataFeatureInterface.IDiagnosticsDataFeature)plugin;
+                WaitFor(() => diagnostics.DiagnosticsData.Contains("Total error codes:129"));
+                Assert.Contains("0:0x00000081", diagnostics.DiagnosticsData);
             }
         }
 
