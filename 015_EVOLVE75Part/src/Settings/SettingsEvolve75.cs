@@ -334,11 +334,17 @@ namespace EVOLVE75_Part.Settings
                 {
                     if (GnpDeviceGetConfigModePermission.Read(gnProtocol, gnpDestinationAddress))
                     {
-                        foreach (var setting in settingsRequiringConfigMode)
+                        try
                         {
-                            setting.Write();
+                            foreach (var setting in settingsRequiringConfigMode)
+                            {
+                                setting.Write();
+                            }
                         }
-                        GnpDeviceEndConfigMode.Write(gnProtocol, gnpDestinationAddress);
+                        finally
+                        {
+                            GnpDeviceEndConfigMode.Write(gnProtocol, gnpDestinationAddress);
+                        }
                     }
                     else
                     {
@@ -548,7 +554,7 @@ namespace EVOLVE75_Part.Settings
                 {
                     pairedMobilePhoneSetting1.DeviceIndex = pairedMobilePhoneSetting2.DeviceIndex;
                     pairedMobilePhoneSetting1.SetValue(
-                        new StaticTextSettingValue(((StaticTextSettingValue)name2).Text));
+                        new StaticTextSettingValue(remoteName));
 
                     pairedMobilePhoneSetting2.DeviceIndex = deviceIndex;
                     pairedMobilePhoneSetting2.SetValue(new StaticTextSettingValue("None"));
