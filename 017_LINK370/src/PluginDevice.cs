@@ -761,7 +761,7 @@ namespace LINK370
         {
             get
             {
-                return this.settings.SupportsResetSettingsToDefaultValues;
+                return this.settings != null && this.settings.SupportsResetSettingsToDefaultValues;
             }
         }
 
@@ -864,7 +864,13 @@ namespace LINK370
         /// </summary>
         public List<int> ProtectedParameterIds
         {
-            set { this.settings.ProtectedParameterIds = value; }
+            set
+            {
+                if (this.settings != null)
+                {
+                    this.settings.ProtectedParameterIds = value;
+                }
+            }
         }
 
         /// <summary>
