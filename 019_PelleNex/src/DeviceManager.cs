@@ -298,6 +298,9 @@ namespace PelleNex
 								AdjustDeviceAttributes(deviceInfo, ref deviceAttributes);
 								AcceptAttachedDevice(deviceInfo, deviceAttributes);
 							}
+							else
+								lock (m_AttachedUnknownDevices)
+									m_AttachedUnknownDevices.Add(deviceInfo);
 						}
 					}
 					else
