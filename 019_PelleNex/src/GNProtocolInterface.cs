@@ -44,7 +44,7 @@ namespace PelleNex
 
         /// <summary>
         /// Maps a failing return code to a typed exception carrying the device handle. Transfer
-        /// progress codes, invalid parameter, and data in or out errors fall through without
+        /// progress codes and invalid parameter fall through without
         /// throwing, so callers must not rely on this method to abort for those codes.
         /// </summary>
         private void ThrowDeviceInterfaceException(GN_USB_RetCode status)
@@ -76,10 +76,11 @@ namespace PelleNex
                 case GN_USB_RetCode.USB_RC_TRANSFER_ONGOING:
                 case GN_USB_RetCode.USB_RC_TRANSFER_COMPLETED:
                 case GN_USB_RetCode.USB_RC_PARAMETER_INVALID:
+                    break;
                 case GN_USB_RetCode.USB_RC_DATA_IN_INVALID:
                 case GN_USB_RetCode.USB_RC_DATA_IN_ERROR:
                 case GN_USB_RetCode.USB_RC_DATA_OUT_ERROR:
-                    break;
+                    throw new DeviceTransferErrorException(m_DeviceHandle, "Transfer error");
             }
         }
 
@@ -325,9 +326,12 @@ namespace PelleNex
                         break;
                     case DeviceDataType.String:
                         outputCommand[3]++;
-                        // Each char is narrowed to a single byte by Array.Copy, so only characters
+                        // Each char is narrowed to a single byte, so only characters
                         // below 256 keep their value.
-                        Array.Copy(charsData, 0, outputCommand, gnpCommand.dataStart, dataLength);
+                        for (int i = 0; i < dataLength; i++)
+                        {
+                            outputCommand[gnpCommand.dataStart + i] = (Byte)charsData[i];
+                        }
                         break;
                     default:
                         break;
