@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.IO;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography.X509Certificates;
 
 namespace TelraVia
@@ -66,6 +67,7 @@ namespace TelraVia
                 // then returns false.
                 cert = X509Certificate.CreateFromSignedFile(filepathname);
                 cert2 = new X509Certificate2(cert);
+                if (!IsSignatureIntact(filepathname)) { return false; }
             } catch (Exception) { return false; }
 
 
@@ -85,6 +87,61 @@ namespace TelraVia
             }
 
             return result;
+        }
+
+        [StructLayout(LayoutKind.Sequential)]
+        private struct WinTrustFileInfo
+        {
+            public uint cbStruct;
+            public IntPtr pcwszFilePath;
+            public IntPtr hFile;
+            public IntPtr pgKnownSubject;
+        }
+
+        [StructLayout(LayoutKind.Sequential)]
+        private struct WinTrustData
+        {
+            public uint cbStruct;
+            public IntPtr pPolicyCallbackData;
+            public IntPtr pSIPClientData;
+            public uint dwUIChoice;
+            public uint fdwRevocationChecks;
+            public uint dwUnionChoice;
+            public IntPtr pFile;
+            public uint dwStateAction;
+            public IntPtr hWVTStateData;
+            public IntPtr pwszURLReference;
+            public uint dwProvFlags;
+            public uint dwUIContext;
+        }
+
+        [DllImport("wintrust.dll", CharSet = CharSet.Unicode)]
+        private static extern int WinVerifyTrust(IntPtr hwnd, [MarshalAs(UnmanagedType.LPStruct)] Guid pgActionID, ref WinTrustData pWVTData);
+
+        // Verifies that the file's Authenticode signature matches its contents.
+        private static bool IsSignatureIntact(string filepathname)
+        {
+            IntPtr path = IntPtr.Zero;
+            IntPtr pFile = IntPtr.Zero;
+            try {
+                path = Marshal.StringToHGlobalUni(filepathname);
+                WinTrustFileInfo fileInfo = new WinTrustFileInfo();
+                fileInfo.cbStruct = (uint)Marshal.SizeOf(typeof(WinTrustFileInfo));
+                fileInfo.pcwszFilePath = path;
+                pFile = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(WinTrustFileInfo)));
+                Marshal.StructureToPtr(fileInfo, pFile, false);
+
+                WinTrustData data = new WinTrustData();
+                data.cbStruct = (uint)Marshal.SizeOf(typeof(WinTrustData));
+                data.dwUIChoice = 2;    // no UI
+                data.dwUnionChoice = 1; // file
+                data.pFile = pFile;
+                Guid action = new Guid("00AAC56B-CD44-11d0-8CC2-00C04FC295EE");
+                return WinVerifyTrust(IntPtr.Zero, action, ref data) == 0;
+            } finally {
+                Marshal.FreeHGlobal(pFile);
+                Marshal.FreeHGlobal(path);
+            }
         }
 
         #endregion
