@@ -33,14 +33,14 @@ namespace TelraVia
                 if (headsetVersionCompare != 0)
                     return headsetVersionCompare;
 
-                // Components present on only one side are ignored, and only a component lower here
-                // than in obj changes the result.
-                foreach (var pair in ComponentVersions) 
+                // Components present on only one side are ignored, and the first shared component
+                // (in ComponentId order) that differs decides the result.
+                foreach (var pair in ComponentVersions.OrderBy(p => p.Key))
                 {
                     if (compVersionInfo.ComponentVersions.TryGetValue(pair.Key, out compHeadsetLatestVersion))
                     {
                         var compareVal = pair.Value.CompareTo(compHeadsetLatestVersion);
-                        if (compareVal < 0)
+                        if (compareVal != 0)
                         {
                             return compareVal;
                         }
