@@ -712,7 +712,7 @@ namespace GO6470
             }
 
             // This log is read only when the device reports support for the parameter.
-            if (this.device.IsParameterSupported((int)GNPParameters.STM_ERROR_LOG))
+            if (this.device != null && this.device.IsParameterSupported((int)GNPParameters.STM_ERROR_LOG))
             {
                 try
                 {
