@@ -178,7 +178,12 @@ namespace GO6470
 			{
 
 			    string currentSoftphoneGuidSettingValue = device.GetStringParameter(10005);
-				Guid spGuid = new Guid(currentSoftphoneGuidSettingValue);
+				Guid spGuid = Guid.Empty;
+				try {
+					spGuid = new Guid(currentSoftphoneGuidSettingValue);
+				} catch (Exception ex) {
+					Logger.Write("GO 6470: Invalid TARGET_SOFTPHONE_GUID value - exception: " + ex);
+				}
 
                 var availableSoftphonesSettingValues = availableSoftphoneInfos.Select(preferredSoftphoneSettingGuidValue => preferredSoftphoneSettingGuidValue.Name).ToList();
                 var softphoneSettingsInfo = availableSoftphoneInfos.FirstOrDefault(softphoneInfo => spGuid == softphoneInfo.Id);
@@ -286,6 +291,7 @@ namespace GO6470
 							else if (value.Count > 0)
 							{
 								// Or set to first installed softphone
+								currentSoftphoneGuid = Guid.Empty;
 								foreach (var softphoneInfo in value)
 								{
 									if (!softphoneInfo.IsLyncSoftphone)
@@ -325,6 +331,7 @@ namespace GO6470
                     // Setting value for "Preferred softphone"
                     deviceSettings[preferredSoftphoneGuid] = new Setting(preferredSoftphoneGuid, preferredSoftphoneSettingName, preferredSoftphoneSettingHelp, true, false, false, true,
                                                               new ListSettingValue(availableSoftphonesSettingValues, currentSoftphoneValue));
+                    UpdateSettingsGroups();
                 }
                 catch (Exception ex)
                 {
@@ -360,10 +367,10 @@ namespace GO6470
                     var setting = deviceSettings[preferredSoftphoneGuid].Value as ListSettingValue;
                     // The stored choice is a display name, so it is matched back to a GUID by
                     // name. If two softphones share a name, the first in the list wins. If no name
-                    // matches, FirstOrDefault returns null and .Id throws, which is logged and
-                    // rethrown.
-                    Guid softphoneInfoGuid = availableSoftphoneInfos.Where(softphoneInfo => softphoneInfo.Name == setting.Value)
-                                                                    .FirstOrDefault().Id;
+                    // matches, the standard softphone is taken.
+                    SoftphoneInfo selectedInfo = availableSoftphoneInfos.Where(softphoneInfo => softphoneInfo.Name == setting.Value)
+                                                                    .FirstOrDefault();
+                    Guid softphoneInfoGuid = selectedInfo != null ? selectedInfo.Id : standardSoftphoneGuid;
 
                     device.SetParameter(10005, softphoneInfoGuid.ToString());
                     pluginDevice.SoftphoneInFocus = softphoneInfoGuid;
