@@ -376,9 +376,9 @@ namespace GO6470
             this.deviceSettings[backlightLevelGuid] = new Setting(backlightLevelGuid, backlightLevelSettingName, backlightLevelSettingHelp, this.backlightLevelSettingEnabled, false, false, true, new ListSettingValue(new List<string>(this.backlightLevelSettingValueNames), this.backlightLevelSettingValueNames[0]));
             this.deviceSettings[dimDelayGuid] = new Setting(dimDelayGuid, dimDelaySettingName, dimDelaySettingHelp, this.dimDelaySettingEnabled, false, false, true, new ListSettingValue(new List<string>(this.dimDelaySettingValueNames), this.dimDelaySettingValueNames[0]));
             this.deviceSettings[langPackGuid] = new Setting(langPackGuid, langPackName, langPackHelp, true, false, false, false, new StaticTextSettingValue(deviceRegionName));
-            // The language list is empty when the device language table could not be read. Index 0
-            // of an empty names array is used as the initial value here.
-            this.deviceSettings[languageGuid] = new Setting(languageGuid, languageSettingName, languageSettingHelp, this.languageSettingEnabled, false, false, true, new ListSettingValue(new List<string>(this.languageSettingValueNames), this.languageSettingValueNames[0]));
+            // The language list is empty when the device language table could not be read. The
+            // first entry, or an empty name when there is none, is used as the initial value here.
+            this.deviceSettings[languageGuid] = new Setting(languageGuid, languageSettingName, languageSettingHelp, this.languageSettingEnabled, false, false, true, new ListSettingValue(new List<string>(this.languageSettingValueNames), this.languageSettingValueNames.FirstOrDefault() ?? string.Empty));
             this.deviceSettings[wirelessRangeGuid] = new Setting(wirelessRangeGuid, wirelessRangeSettingName, wirelessRangeSettingHelp, this.wirelessRangeSettingEnabled, false, false, true, new ListSettingValue(new List<string>(this.wirelessRangeSettingValueNames), this.wirelessRangeSettingValueNames[0]));
             this.deviceSettings[powerSaveModeGuid] = new Setting(powerSaveModeGuid, powerSaveModeSettingName, powerSaveModeSettingHelp, this.powerSaveModeSettingEnabled, false, false, true, new BoolSettingValue(false));
             
@@ -395,8 +395,9 @@ namespace GO6470
             this.deviceSettings[deskphoneRingtoneVolumeGuid] = new Setting(deskphoneRingtoneVolumeGuid, deskphoneRingtoneVolumeSettingName, deskphoneRingtoneVolumeSettingHelp, this.deskphoneRingtoneVolumeSettingEnabled, false, this.deskphoneRingtoneVolumeCanInvoke, true, new ListSettingValue(new List<string>(this.deskphoneRingtoneVolumeSettingValueNames), this.deskphoneRingtoneVolumeSettingValueNames[0]));
             this.deviceSettings[deskphoneOpenPhoneOnUndockGuid] = new Setting(deskphoneOpenPhoneOnUndockGuid, deskphoneOpenPhoneOnUndockSettingName, deskphoneOpenPhoneOnUndockSettingHelp, this.deskphoneOpenPhoneOnUndockSettingEnabled, false, false, true, new BoolSettingValue(false));
             // The hook lifter list starts empty and is filled only when EHOOK_TYPES_SUP is read
-            // successfully. Index 0 is used as the initial value.
-            this.deviceSettings[hookLifterGuid] = new Setting(hookLifterGuid, hookLifterSettingName, hookLifterSettingHelp, this.hookLifterSettingEnabled, false, false, true, new ListSettingValue(new List<string>(this.hookLifterSettingValueNames), this.hookLifterSettingValueNames[0]));
+            // successfully. The first entry, or an empty name when there is none, is used as the
+            // initial value.
+            this.deviceSettings[hookLifterGuid] = new Setting(hookLifterGuid, hookLifterSettingName, hookLifterSettingHelp, this.hookLifterSettingEnabled, false, false, true, new ListSettingValue(new List<string>(this.hookLifterSettingValueNames), this.hookLifterSettingValueNames.FirstOrDefault() ?? string.Empty));
             this.deviceSettings[micLevelGuid] = new Setting(micLevelGuid, micLevelSettingName, micLevelSettingHelp, this.micLevelSettingEnabled, false, false, true, new ListSettingValue(new List<string>(this.micLevelSettingValueNames), this.micLevelSettingValueNames[0]));
             this.deviceSettings[clearDialToneSwitchGuid] = new Setting(clearDialToneSwitchGuid, clearDialToneSwitchSettingName, clearDialToneSwitchSettingHelp, this.clearDialToneSwitchSettingEnabled, false, false, true, new ListSettingValue(new List<string>(this.clearDialToneSwitchSettingValueNames), this.clearDialToneSwitchSettingValueNames[0]));
 
@@ -542,7 +543,7 @@ namespace GO6470
                         tscLanguageIndex = 0;
                     }
 
-                    this.deviceSettings[languageGuid] = new Setting(languageGuid, languageSettingName, languageSettingHelp, this.languageSettingEnabled, isProtected, false, true, new ListSettingValue(new List<string>(this.languageSettingValueNames), this.languageSettingValueNames[tscLanguageIndex]));
+                    this.deviceSettings[languageGuid] = new Setting(languageGuid, languageSettingName, languageSettingHelp, this.languageSettingEnabled, isProtected, false, true, new ListSettingValue(new List<string>(this.languageSettingValueNames), this.languageSettingValueNames.ElementAtOrDefault(tscLanguageIndex) ?? string.Empty));
 
                     if (this.servicePackLevel > 0)
                     {
@@ -586,9 +587,18 @@ namespace GO6470
                     this.deviceSettings[enableWidebandAudioGuid] = new Setting(enableWidebandAudioGuid, enableWidebandAudioSettingName, enableWidebandAudioSettingHelp, this.enableWidebandAudioSettingEnabled, isProtected, false, true, new BoolSettingValue(wideband));
 
                     string preferredSoftphone = this.device.GetStringParameter((int)ParameterId.TARGET_SOFTPHONE_GUID);
-                    // The device string must parse as a GUID. A malformed value throws, and the
-                    // exception is logged and rethrown.
-                    Guid spGuid = new Guid(preferredSoftphone);
+                    // The device string should parse as a GUID. A malformed value is logged and
+                    // leaves spGuid as Guid.Empty.
+                    Guid spGuid = Guid.Empty;
+                    try
+                    {
+                        spGuid = new Guid(preferredSoftphone);
+                    }
+                    catch (Exception ex)
+                    {
+                        Logger.Write("GO 6470: Invalid TARGET_SOFTPHONE_GUID value - exception: " + ex);
+                    }
+
                     this.preferredSoftphoneSettingEnabled = sftEnable;
                     List<string> preferredSoftphoneSettingGuidValues = this.availableSoftphoneInfos.Select(preferredSoftphoneSettingGuidValue => preferredSoftphoneSettingGuidValue.Name).ToList();
                     
@@ -654,9 +664,10 @@ namespace GO6470
                     isProtected = this.IsParameterProtected((int)ParameterId.EHOOK_TYPE);
                     this.hookLifterSettingEnabled = (dhPresent && !isProtected) && !ehookTypeAuto;
                     // IndexOf returns -1 when the device type is missing from the supported list.
-                    // That index is then used directly into the names array.
+                    // The first entry, or an empty name when there is none, is then shown.
                     int dhHookLifterTypeIndex = Array.IndexOf(this.hookLifterSettingValues, dhHookLifterType);
-                    this.deviceSettings[hookLifterGuid] = new Setting(hookLifterGuid, hookLifterSettingName, hookLifterSettingHelp, this.hookLifterSettingEnabled, isProtected, false, true, new ListSettingValue(new List<string>(this.hookLifterSettingValueNames), this.hookLifterSettingValueNames[dhHookLifterTypeIndex]));
+                    string dhHookLifterTypeName = (dhHookLifterTypeIndex >= 0) ? this.hookLifterSettingValueNames[dhHookLifterTypeIndex] : (this.hookLifterSettingValueNames.FirstOrDefault() ?? string.Empty);
+                    this.deviceSettings[hookLifterGuid] = new Setting(hookLifterGuid, hookLifterSettingName, hookLifterSettingHelp, this.hookLifterSettingEnabled, isProtected, false, true, new ListSettingValue(new List<string>(this.hookLifterSettingValueNames), dhHookLifterTypeName));
 
                     int dhMicLevel = this.device.GetIntegerParameter((int)ParameterId.DH_MELLOW_LEVEL);
                     isProtected = this.IsParameterProtected((int)ParameterId.DH_MELLOW_LEVEL);
@@ -1125,7 +1136,8 @@ namespace GO6470
                             ListSettingValue setting = this.deviceSettings[preferredSoftphoneGuid].Value as ListSettingValue;
                             // The selection is matched back to its GUID by display name. Two
                             // softphones with the same name resolve to the first one in the list.
-                            Guid selectedSoftphoneGuid = this.availableSoftphoneInfos.Where(softphoneInfo => softphoneInfo.Name == setting.Value).FirstOrDefault().Id;
+                            var selectedInfo = this.availableSoftphoneInfos.Where(softphoneInfo => softphoneInfo.Name == setting.Value).FirstOrDefault();
+                            Guid selectedSoftphoneGuid = selectedInfo != null ? selectedInfo.Id : this.standardSoftphoneGuid;
 
                             // The device stores the preferred softphone twice: as a numeric id and
                             // as the softphone GUID string. Both are written together so that they
@@ -1482,6 +1494,7 @@ namespace GO6470
                             }
                             else if (softphoneInfos.Count > 0)
                             {
+                                spGuid = Guid.Empty;
                                 foreach (var unifiedCommunicationSoftphoneSdk in softphoneInfos)
                                 {
                                     if (!unifiedCommunicationSoftphoneSdk.IsLyncSoftphone)
