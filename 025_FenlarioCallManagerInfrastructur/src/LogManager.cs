@@ -75,7 +75,7 @@ namespace Fenlario.CallManager.InfrastructureLayer
         {
             // The log folder sits under the roaming application data folder; it is created here
             // once, so a folder deleted while the process runs is not recreated and OpenLogFile
-            // then fails with an exception other than UnauthorizedAccessException.
+            // then fails to open the file and the message is dropped.
             _ApplicationLogPath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData)
                                      + "\\Fenlario Call Manager\\";
             DirectoryInfo LocalFolder = new DirectoryInfo(_ApplicationLogPath);
@@ -267,6 +267,11 @@ namespace Fenlario.CallManager.InfrastructureLayer
                 catch (UnauthorizedAccessException)
                 {
                     // Request for access to the file is denied
+                    _LogFile = null;
+                }
+                catch (IOException)
+                {
+                    // File is in use or the log folder is missing
                     _LogFile = null;
                 }
 
@@ -507,7 +512,12 @@ namespace Fenlario.CallManager.InfrastructureLayer
                     // user will know the latest one.
                     // Perform Roll back
                     // Note : Use File.Move instead of File.Copy for optimum performance           
-                    FileInformation.MoveTo(_ApplicationLogPath + _FileNamePrefix + i.ToString() + _FileNameExtension);
+                    string LTargetFileName = _ApplicationLogPath + _FileNamePrefix + i.ToString() + _FileNameExtension;
+                    if (File.Exists(LTargetFileName))
+                    {
+                        File.Delete(LTargetFileName);
+                    }
+                    FileInformation.MoveTo(LTargetFileName);
                 }
             }
         }

@@ -304,5 +304,27 @@ namespace Fenlario.Tests.CallManagerLayers
                 log.UpdateLogSettings(4, 10);
             }
         }
+
+        [Fact]
+        public void LogRotatesPastAGapInTheNumberedFiles()
+        {
+            string folder = Path.Combine(session.LogFolder, "Fenlario Call Manager");
+            ILogManager log = LogManager.LogManagerInstance;
+            File.Delete(Path.Combine(folder, "GNCallMgr_1.log"));
+            File.WriteAllText(Path.Combine(folder, "GNCallMgr_2.log"), "two");
+            File.WriteAllText(Path.Combine(folder, "GNCallMgr_3.log"), "three");
+            log.UpdateLogSettings(4, 1);
+            try
+            {
+                log.LogMessage(LogLevel.Info, new string('x', 1024 * 1024));
+                log.LogMessage(LogLevel.Error, "after the rotation");
+                Assert.Equal("two", File.ReadAllText(Path.Combine(folder, "GNCallMgr_3.log")));
+                Assert.Contains("[ERROR] : after the rotation", File.ReadAllText(Path.Combine(folder, "GNCallMgr.log")));
+            }
+            finally
+            {
+                log.UpdateLogSettings(4, 10);
+            }
+        }
     }
 }
