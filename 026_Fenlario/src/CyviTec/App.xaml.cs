@@ -181,11 +181,9 @@ namespace CyviTec
                 Fenlario.CallManager.BusinessLayer.IApplicationManager lCallManagerBusinessLayer = lApplicationInstance.StartUpCallManagerInstance.CallManagerBusinessLayer;
                 
 
-                // The argument is parsed as a decimal integer; text that is not a number throws
-                // FormatException.
-                lCommandLinePidInt = Convert.ToInt32(fEventArgs.CommandLine[0]);
-
-                if (lCallManagerBusinessLayer != null)
+                // The argument is parsed as a decimal integer; text that is not a number leaves
+                // the window as it is.
+                if (int.TryParse(fEventArgs.CommandLine[0], out lCommandLinePidInt) && lCallManagerBusinessLayer != null)
                 {
                     if (lCallManagerBusinessLayer.UpdateDisplayStatusForDevice(lCommandLinePidInt))
                     {
