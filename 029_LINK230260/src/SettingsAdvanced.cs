@@ -296,6 +296,7 @@ namespace LINK230_260
                                 else if (availableSoftphones.Count > 0)// If some other softphone is installed select that one
                                 {
                                     // Takes the first non-Lync entry in the caller's order.
+                                    spGuid = Guid.Empty;
                                     foreach (SoftphoneInfo si in availableSoftphones)
                                     {
                                         if (!si.IsLyncSoftphone)
@@ -473,9 +474,17 @@ namespace LINK230_260
                     }
 
                     string targetSoftphone = device.GetStringParameter((int)CustomParameters.TARGET_SOFTPHONE_GUID);
-                    // Unlike the AvailableSoftphones setter, an unparsable GUID throws here and is
-                    // rethrown below.
-                    Guid spGuid = new Guid(targetSoftphone);
+                    // As in the AvailableSoftphones setter, an unparsable GUID is logged and leaves
+                    // Guid.Empty, which falls back to the first entry below.
+                    Guid spGuid = Guid.Empty;
+                    try
+                    {
+                        spGuid = new Guid(targetSoftphone);
+                    }
+                    catch (Exception ex)
+                    {
+                        Logger.Write("LINK 260: Invalid TARGET_SOFTPHONE_GUID value - exception: " + ex);
+                    }
 
                     List<string> availableSoftphonesStringList = availableSoftphoneInfos.Select(preferredSoftphoneSettingGuidValue => preferredSoftphoneSettingGuidValue.Name).ToList();
 
@@ -842,7 +851,8 @@ namespace LINK230_260
 
                         ListSettingValue setting = this.deviceSettings[this.preferredSoftphoneGuid].Value as ListSettingValue;
 
-                        Guid newSpGuid = this.availableSoftphoneInfos.Where(softphoneInfo => softphoneInfo.Name == setting.Value).FirstOrDefault().Id;
+                        var selectedInfo = this.availableSoftphoneInfos.Where(softphoneInfo => softphoneInfo.Name == setting.Value).FirstOrDefault();
+                        Guid newSpGuid = selectedInfo != null ? selectedInfo.Id : this.standardSoftphoneGuid;
 
                         device.SetParameter((int)CustomParameters.PREFERRED_SOFTPHONE, this.ConvertSoftphoneGuidToPreferredSoftphoneId(newSpGuid));
                         device.SetParameter((int)CustomParameters.TARGET_SOFTPHONE_GUID, newSpGuid.ToString());
@@ -960,12 +970,15 @@ namespace LINK230_260
 
                 // When the new tap value matches one of these names, the press action is disabled
                 // and reset to pressFunctions[0].
-                this.crossPressSettingEnabled = !(value == tabFunctions[9] || value == tabFunctionsWithPushToTalkSettingValueNames[9] || value == tabFunctions[10] || value == tabFunctions[11]);
+                bool crossPressProtected = this.IsParameterProtected((int)CustomParameters.PRESS_FUNCTION_SELECT_STANDARD);
+                bool crossPressAvailable = !(value == tabFunctions[9] || value == tabFunctionsWithPushToTalkSettingValueNames[9] || value == tabFunctions[10] || value == tabFunctions[11]);
+                this.crossPressSettingEnabled = !crossPressProtected && crossPressAvailable;
                 ListSettingValue crossPressSettingValue = this.deviceSettings[this.crossPressGuid].Value as ListSettingValue;
-                // A disabled press is reset to pressFunctions[0]. It is also queued for writing
-                // below, even if the user never edited it, so the device receives the same value.
-                this.deviceSettings[this.crossPressGuid] = new Setting(this.crossPressGuid, CrossPressSettingName, CrossPressSettingHelp, this.crossPressSettingEnabled, false, false, s.IncludeInConfigurationFile, new ListSettingValue(new List<string>(SettingsAdvanced.pressFunctions), this.crossPressSettingEnabled ? crossPressSettingValue.Value : SettingsAdvanced.pressFunctions[0]));
-                if (!unwrittenSettingIds.Contains(crossPressGuid))
+                // A disabled press is reset to pressFunctions[0]. Unless the press parameter is
+                // protected, it is also queued for writing below, even if the user never edited it,
+                // so the device receives the same value.
+                this.deviceSettings[this.crossPressGuid] = new Setting(this.crossPressGuid, CrossPressSettingName, CrossPressSettingHelp, this.crossPressSettingEnabled, crossPressProtected, false, s.IncludeInConfigurationFile, new ListSettingValue(new List<string>(SettingsAdvanced.pressFunctions), crossPressAvailable ? crossPressSettingValue.Value : SettingsAdvanced.pressFunctions[0]));
+                if (!crossPressProtected && !unwrittenSettingIds.Contains(crossPressGuid))
                 {
                     unwrittenSettingIds.Add(crossPressGuid);
                 }
@@ -976,10 +989,12 @@ namespace LINK230_260
                 string value = (newValue as ListSettingValue).Value;
 
                 // Same press-action rule as for the cross button.
-                this.trianglePressSettingEnabled = !(value == tabFunctions[9] || value == tabFunctionsWithPushToTalkSettingValueNames[9] || value == tabFunctions[10] || value == tabFunctions[11]);
+                bool trianglePressProtected = this.IsParameterProtected((int)CustomParameters.PRESS_FUNCTION_SELECT_TRIANGLE);
+                bool trianglePressAvailable = !(value == tabFunctions[9] || value == tabFunctionsWithPushToTalkSettingValueNames[9] || value == tabFunctions[10] || value == tabFunctions[11]);
+                this.trianglePressSettingEnabled = !trianglePressProtected && trianglePressAvailable;
                 ListSettingValue trianglePressSettingValue = this.deviceSettings[this.trianglePressGuid].Value as ListSettingValue;
-                this.deviceSettings[this.trianglePressGuid] = new Setting(this.trianglePressGuid, TrianglePressSettingName, TrianglePressSettingHelp, this.trianglePressSettingEnabled, false, false, s.IncludeInConfigurationFile, new ListSettingValue(new List<string>(SettingsAdvanced.pressFunctions), this.trianglePressSettingEnabled ? trianglePressSettingValue.Value : SettingsAdvanced.pressFunctions[0]));
-                if (!unwrittenSettingIds.Contains(trianglePressGuid))
+                this.deviceSettings[this.trianglePressGuid] = new Setting(this.trianglePressGuid, TrianglePressSettingName, TrianglePressSettingHelp, this.trianglePressSettingEnabled, trianglePressProtected, false, s.IncludeInConfigurationFile, new ListSettingValue(new List<string>(SettingsAdvanced.pressFunctions), trianglePressAvailable ? trianglePressSettingValue.Value : SettingsAdvanced.pressFunctions[0]));
+                if (!trianglePressProtected && !unwrittenSettingIds.Contains(trianglePressGuid))
                 {
                     unwrittenSettingIds.Add(trianglePressGuid);
                 }
@@ -990,10 +1005,12 @@ namespace LINK230_260
                 string value = (newValue as ListSettingValue).Value;
 
                 // Same press-action rule as for the cross button.
-                this.circlePressSettingEnabled = !(value == tabFunctions[9] || value == tabFunctionsWithPushToTalkSettingValueNames[9] || value == tabFunctions[10] || value == tabFunctions[11]);
+                bool circlePressProtected = this.IsParameterProtected((int)CustomParameters.PRESS_FUNCTION_SELECT_CIRCLE);
+                bool circlePressAvailable = !(value == tabFunctions[9] || value == tabFunctionsWithPushToTalkSettingValueNames[9] || value == tabFunctions[10] || value == tabFunctions[11]);
+                this.circlePressSettingEnabled = !circlePressProtected && circlePressAvailable;
                 ListSettingValue circlePressSettingValue = this.deviceSettings[this.circlePressGuid].Value as ListSettingValue;
-                this.deviceSettings[this.circlePressGuid] = new Setting(this.circlePressGuid, CirclePressSettingName, CirclePressSettingHelp, this.circlePressSettingEnabled, false, false, s.IncludeInConfigurationFile, new ListSettingValue(new List<string>(SettingsAdvanced.pressFunctions), this.circlePressSettingEnabled ? circlePressSettingValue.Value : SettingsAdvanced.pressFunctions[0]));
-                if (!unwrittenSettingIds.Contains(circlePressGuid))
+                this.deviceSettings[this.circlePressGuid] = new Setting(this.circlePressGuid, CirclePressSettingName, CirclePressSettingHelp, this.circlePressSettingEnabled, circlePressProtected, false, s.IncludeInConfigurationFile, new ListSettingValue(new List<string>(SettingsAdvanced.pressFunctions), circlePressAvailable ? circlePressSettingValue.Value : SettingsAdvanced.pressFunctions[0]));
+                if (!circlePressProtected && !unwrittenSettingIds.Contains(circlePressGuid))
                 {
                     unwrittenSettingIds.Add(circlePressGuid);
                 }
