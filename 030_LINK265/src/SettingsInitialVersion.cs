@@ -469,9 +469,17 @@ namespace LINK265
 
                     // TARGET_SOFTPHONE_GUID / PREFERRED_SOFTPHONE
                     string spGuidString = device.GetStringParameter(10005, -1);
-                    // new Guid throws on a malformed string. The catch below logs and rethrows it,
-                    // so the remaining settings are not read and the groups are not rebuilt.
-                    Guid spGuid = new Guid(spGuidString);
+                    // A malformed string is logged and leaves Guid.Empty, which falls back to the
+                    // first entry below.
+                    Guid spGuid = Guid.Empty;
+                    try
+                    {
+                        spGuid = new Guid(spGuidString);
+                    }
+                    catch (Exception ex)
+                    {
+                        Logger.Write("LINK 265: Invalid TARGET_SOFTPHONE_GUID value - exception: " + ex);
+                    }
 
                     // Make sure the device Softphone name is enabled to be changed
                     preferredSoftphoneSettingEnabled = true;
@@ -702,8 +710,9 @@ namespace LINK265
                         ListSettingValue setting = deviceSettings[preferredSoftphoneGuid].Value as ListSettingValue;
                         // Looks up the softphone by display name, so the first entry with a
                         // matching name wins.
-                        Guid spGuid = availableSoftphoneInfos
-                            .Where(softphoneInfo => softphoneInfo.Name == setting.Value).FirstOrDefault().Id;
+                        var selectedInfo = availableSoftphoneInfos
+                            .Where(softphoneInfo => softphoneInfo.Name == setting.Value).FirstOrDefault();
+                        Guid spGuid = selectedInfo != null ? selectedInfo.Id : standardSoftphoneGuid;
                         // Both the numeric preferred-softphone register and the GUID register are
                         // written, keeping them consistent.
                         // ConvertSoftphoneGuidToPreferredSoftphoneId gives the numeric code.
@@ -828,18 +837,21 @@ namespace LINK265
             }
 
             // Choosing a custom button for tap disables the press row and resets it to "No
-            // function". Any other choice re-enables it and keeps its previous value. The press
-            // row is queued as well, so its value reaches the device together with the tap change.
+            // function". Any other choice re-enables it, unless protected, and keeps its previous
+            // value. An unprotected press row is queued as well, so its value reaches the device
+            // together with the tap change.
             if (id == crossTapGuid)
             {
                 string value = (newValue as ListSettingValue).Value;
-                crossPressSettingEnabled = (value != tabFunctions[8]) && (value != tabFunctions[9]) && (value != tabFunctions[10]);
+                bool isPressProtected = IsParameterProtected(3670);
+                bool isPressAvailable = (value != tabFunctions[8]) && (value != tabFunctions[9]) && (value != tabFunctions[10]);
+                crossPressSettingEnabled = !isPressProtected && isPressAvailable;
                 ListSettingValue oldPressSetting = deviceSettings[crossPressGuid].Value as ListSettingValue;
                 deviceSettings[crossPressGuid] = new Setting(crossPressGuid, crossPressSettingName, crossPressSettingHelp, crossPressSettingEnabled,
-                                               false, false, oldSetting.IncludeInConfigurationFile,
-                                                 new ListSettingValue(new List<string>(pressFunctions), crossPressSettingEnabled ? oldPressSetting.Value : pressFunctions[0]));
+                                               isPressProtected, false, oldSetting.IncludeInConfigurationFile,
+                                                 new ListSettingValue(new List<string>(pressFunctions), isPressAvailable ? oldPressSetting.Value : pressFunctions[0]));
                 // As the 'Cross button press action' follows this configuration, it should also be marked for update to device.
-                if (!unwrittenSettingIds.Contains(crossPressGuid))
+                if (!isPressProtected && !unwrittenSettingIds.Contains(crossPressGuid))
                 {
                     unwrittenSettingIds.Add(crossPressGuid);
                 }
@@ -848,13 +860,15 @@ namespace LINK265
             if (id == triangleTapGuid)
             {
                 string value = (newValue as ListSettingValue).Value;
-                trianglePressSettingEnabled = (value != tabFunctions[8]) && (value != tabFunctions[9]) && (value != tabFunctions[10]);
+                bool isPressProtected = IsParameterProtected(3671);
+                bool isPressAvailable = (value != tabFunctions[8]) && (value != tabFunctions[9]) && (value != tabFunctions[10]);
+                trianglePressSettingEnabled = !isPressProtected && isPressAvailable;
                 ListSettingValue oldPressSetting = deviceSettings[trianglePressGuid].Value as ListSettingValue;
                 deviceSettings[trianglePressGuid] = new Setting(trianglePressGuid, trianglePressSettingName, trianglePressSettingHelp, trianglePressSettingEnabled,
-                                               false, false, oldSetting.IncludeInConfigurationFile,
-                                                 new ListSettingValue(new List<string>(pressFunctions), trianglePressSettingEnabled ? oldPressSetting.Value : pressFunctions[0]));
+                                               isPressProtected, false, oldSetting.IncludeInConfigurationFile,
+                                                 new ListSettingValue(new List<string>(pressFunctions), isPressAvailable ? oldPressSetting.Value : pressFunctions[0]));
                 // As the 'Triangle button press action' follows this configuration, it should also be marked for update to device.
-                if (!unwrittenSettingIds.Contains(trianglePressGuid))
+                if (!isPressProtected && !unwrittenSettingIds.Contains(trianglePressGuid))
                 {
                     unwrittenSettingIds.Add(trianglePressGuid);
                 }
@@ -1016,6 +1030,7 @@ namespace LINK265
                                 else if (listOfSoftphones.Count > 0)
                                 {
                                     // No softphone matches the preferred : Look for any softphone
+                                    spGuid = Guid.Empty;
                                     foreach (SoftphoneInfo softphoneInfo in listOfSoftphones)
                                     {
                                         if (!softphoneInfo.IsLyncSoftphone)

@@ -165,6 +165,38 @@ namespace Fenlario.Tests.DevicePlugins
 		}
 
 		[Fact]
+		public void AProtectedPressActionStaysLockedAndKeepsItsValueWhenTheTapActionChanges()
+		{
+			string[] paths = Devices("0265|1.1.0", "0260|1.6.0");
+			PelleNex.GNDeviceInterface.SendEvent(paths[1], 0x10, 0x50, 1);
+			foreach (var device in new[] { Tuple.Create(link265, 0x265, paths[0]), Tuple.Create(link230260, 0x260, paths[1]) })
+			{
+				RoundTrip(device.Item1, device.Item2, device.Item3, new Dictionary<string, object> { { "Cross button press action", "Answer/end call" } });
+				IDevicePlugin plugin = Create(device.Item1, device.Item2, device.Item3);
+				plugin.ProtectedParameterIds = new List<int> { 3670 };
+				plugin.UpdateSettingsFromDevice();
+				Set(plugin, "Cross button tap action", "Mute microphone");
+				Assert.True(Find(plugin, "Cross button press action").IsProtected);
+				Assert.False(Find(plugin, "Cross button press action").Enabled);
+				Assert.Equal("Answer/end call", Value(plugin, "Cross button press action"));
+				plugin.ApplySettings();
+				Assert.Equal("Answer/end call", Value(Create(device.Item1, device.Item2, device.Item3), "Cross button press action"));
+			}
+		}
+
+		[Fact]
+		public void AStoredSoftphoneThatIsNoLongerOfferedGivesWayToALyncOneWhenOnlyLyncSoftphonesAreOffered()
+		{
+			IDevicePlugin plugin = Create(biz1500, 0x1500, Devices("1500|1.2.0")[0]);
+			plugin.AvailableSoftphones = new List<SoftphoneInfo>
+			{
+				new SoftphoneInfo { Id = Guid.NewGuid(), Name = "Lync A", IsLyncSoftphone = true },
+				new SoftphoneInfo { Id = Guid.NewGuid(), Name = "Lync B", IsLyncSoftphone = true }
+			};
+			Assert.Equal("Lync A", Value(plugin, "Preferred softphone"));
+		}
+
+		[Fact]
 		public void TheProductIdChoosesLink230OrLink260SettingsAndTheNameTagComesWithFirmware150()
 		{
 			string[] paths = Devices("0230|1.4.9", "0230|1.5.0", "0260|1.4.9");
