@@ -149,9 +149,17 @@ namespace LINK350
             {
                 // Preferred softphone
                 var preferredSoftphoneGuidString = device.GetStringParameter(preferredSoftphoneGuidParameter);
-                // Throws on a malformed string; the exception is logged and rethrown to the caller
-                // rather than falling back as AvailableSoftphones does.
-                var preferredSoftphoneGuid = new Guid(preferredSoftphoneGuidString);
+                // A malformed string is logged and leaves Guid.Empty, as in AvailableSoftphones,
+                // so the first entry (the standard softphone) is shown below.
+                var preferredSoftphoneGuid = Guid.Empty;
+                try
+                {
+                    preferredSoftphoneGuid = new Guid(preferredSoftphoneGuidString);
+                }
+                catch (Exception ex)
+                {
+                    Logger.Write("LINK350: Invalid TARGET_SOFTPHONE_GUID value - exception: " + ex);
+                }
 
                 var softphoneNames = this.availableSoftphoneInfos.Select(preferredSoftphoneSettingGuidValue => preferredSoftphoneSettingGuidValue.Name).ToList();
                 var softphoneName = availableSoftphoneInfos.Where(softphoneInfo => preferredSoftphoneGuid.Equals(softphoneInfo.Id)).FirstOrDefault();
@@ -274,6 +282,7 @@ namespace LINK350
                             else if (availableSoftphones.Count > 0)
                             {
                                 // Assign first found preferred softphone, in order to mimic the HeadsetConnector heuristic.
+                                spGuid = Guid.Empty;
                                 foreach (var softphoneInfo in availableSoftphones)
                                 {
                                     // Skips Lync softphones so the first non-Lync entry is chosen;
@@ -320,6 +329,7 @@ namespace LINK350
                     var softphoneName = availableSoftphoneInfos.Where(softphoneInfo => spGuid.Equals(softphoneInfo.Id)).FirstOrDefault();
                     var selectedName = softphoneName != null ? softphoneName.Name : availableSoftphoneInfos[0].Name;
                     this.deviceSettings[this.preferredSoftphoneGuid] = new Setting(this.preferredSoftphoneGuid, preferredSoftphoneSettingName, preferredSoftphoneSettingHelp, true, false, false, true, new ListSettingValue(softphoneNames, selectedName));
+                    UpdateSettingsGroups();
                 }
                 catch (Exception ex)
                 {
@@ -359,7 +369,7 @@ namespace LINK350
                     // Matches by display name, so two softphones with the same name resolve to the
                     // first one in the list.
                     var selectedSoftphoneInfo = this.availableSoftphoneInfos.Where(softphoneInfo => softphoneInfo.Name == setting.Value).FirstOrDefault();
-                    Guid preferredSoftphoneGuid = selectedSoftphoneInfo.Id;
+                    Guid preferredSoftphoneGuid = selectedSoftphoneInfo != null ? selectedSoftphoneInfo.Id : this.standardSoftphoneGuid;
                     // The device is written before SoftphoneInFocus and the pending flag are
                     // updated; if the write throws, the setting stays pending and can be applied
                     // again.
