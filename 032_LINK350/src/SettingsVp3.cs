@@ -169,6 +169,7 @@ namespace LINK350
 
 			this.ProtectedParameterIds = new List<int>();
 			this.availableSoftphoneInfos = new List<SoftphoneInfo>() { new SoftphoneInfo{ Id = this.standardSoftphoneGuid, Name = standardSoftphoneName } };
+			this.supportedSoftphoneIds = new List<int>();
 
 			// Read all parameters which will not change during the lifeime of the plugin
 
@@ -188,7 +189,6 @@ namespace LINK350
 				fwVersionAndServicePackString = Utilities.GetValueAndServicePackString(fw_version_and_servicepack);
 
 				// Read supported Softphone Ids
-				this.supportedSoftphoneIds = new List<int>();
 				byte[] supported_softphones = device.GetByteArrayParameter(5059);
 				if (supported_softphones != null && supported_softphones.Length > 0)
 				{
@@ -504,9 +504,17 @@ namespace LINK350
 
 						// Read new target softphone from device
 						string targetSoftphoneId = device.GetStringParameter(10005);
-						// The device string must parse as a GUID; a parse failure here aborts the
-						// whole refresh and is rethrown.
-						Guid spGuid = new Guid(targetSoftphoneId);
+						// An unparsable device string is logged and leaves Guid.Empty, which is shown
+						// as the first list entry below.
+						Guid spGuid = Guid.Empty;
+						try
+						{
+							spGuid = new Guid(targetSoftphoneId);
+						}
+						catch (Exception e)
+						{
+							Logger.Write("LINK350: Invalid TARGET_SOFTPHONE_GUID value - exception: " + e);
+						}
 						this.preferredSoftphoneSettingEnabled = true;
 
 						List<String> list = this.availableSoftphoneInfos.Select(availableSoftphoneInfo => availableSoftphoneInfo.Name).ToList();
@@ -780,7 +788,7 @@ namespace LINK350
 								// the same name resolve to the first one in the list.
 								var softphoneInfo = this.availableSoftphoneInfos.Where(softphone => softphone.Name == setting.Value).FirstOrDefault();
 
-								Guid spGuid = softphoneInfo.Id;
+								Guid spGuid = softphoneInfo != null ? softphoneInfo.Id : this.standardSoftphoneGuid;
 								// The device gets both the numeric preferred softphone id and the
 								// softphone GUID as a string. The GUID is also mirrored to the
 								// other product id's local store, so both product variants agree.
@@ -1008,6 +1016,7 @@ namespace LINK350
 								spGuid = winSoftphone.Id;
 							else if (newAvailableSoftphones.Count > 0)
 							{
+								spGuid = Guid.Empty;
 								foreach (SoftphoneInfo softphone in newAvailableSoftphones)
 								{
 									if (softphone.IsLyncSoftphone == false)
