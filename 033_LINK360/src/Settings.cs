@@ -116,10 +116,10 @@ namespace LINK360
                 }
             };
 
+            supportedSoftphoneIds = new List<int>();
             try
             {
                 productionInfoValue = device.GetStringParameter(4);
-                supportedSoftphoneIds = new List<int>();
                 var supportedSoftphoneIdsRaw = device.GetByteArrayParameter((int)GnCustomParameterIds.ID_Get_Supported_Softphone_Ids);
                 if (supportedSoftphoneIdsRaw != null && supportedSoftphoneIdsRaw.Length > 0)
                 {
@@ -217,9 +217,17 @@ namespace LINK360
                     deviceSettings[enableCommunicationLinkControlGuid] = new Setting(enableCommunicationLinkControlGuid, enableCommunicationLinkControlSettingName, enableCommunicationLinkControlSettingHelp, enableCommunicationLinkControlSettingEnabled, false, false, true, new BoolSettingValue(showCommunicationLinkControl));
 
                     string preferredSoftphoneIdHex = device.GetStringParameter((int)GnCustomParameterIds.ID_Target_Softphone_GUID);
-                    // The Guid constructor throws on a malformed string. Unlike the
-                    // AvailableSoftphones setter, this method logs the exception and rethrows it.
-                    Guid spGuid = new Guid(preferredSoftphoneIdHex);
+                    // A malformed string is logged and treated as Guid.Empty, as in the
+                    // AvailableSoftphones setter, so the first entry is shown below.
+                    Guid spGuid = Guid.Empty;
+                    try
+                    {
+                        spGuid = new Guid(preferredSoftphoneIdHex);
+                    }
+                    catch(Exception ex)
+                    {
+                        Microsoft.Practices.EnterpriseLibrary.Logging.Logger.Write("LINK 360: Invalid TARGET_SOFTPHONE_GUID value - exception: " + ex);
+                    }
 
                     preferredSoftphoneSettingEnabled = true;
                     var availableSoftphones = availableSoftphoneInfos.Select(preferredSoftphoneSettingGuidValue => preferredSoftphoneSettingGuidValue.Name).ToList();
@@ -338,7 +346,8 @@ namespace LINK360
                             var setting = deviceSettings[preferredSoftphoneGuid].Value as ListSettingValue;
                             // The selected name is mapped back to its Guid by the first entry with
                             // that name, so softphone names in the list are expected to be unique.
-                            var spGuid = availableSoftphoneInfos.Where(softphoneInfo => softphoneInfo.Name == setting.Value).FirstOrDefault().Id;
+                            var selectedInfo = availableSoftphoneInfos.Where(softphoneInfo => softphoneInfo.Name == setting.Value).FirstOrDefault();
+                            var spGuid = selectedInfo != null ? selectedInfo.Id : standardSoftphoneGuid;
                             device.SetParameter((int)GnCustomParameterIds.ID_Preferred_Softphone, ConvertSoftphoneGuidToPreferredSoftphoneId(spGuid));
                             device.SetParameter((int)GnCustomParameterIds.ID_Target_Softphone_GUID, spGuid.ToString());
 
@@ -467,9 +476,12 @@ namespace LINK360
                             } while (device.GetIntegerParameter((int)GnCustomParameterIds.ID_Force_Reset) == 0);
                         }
                         catch (Exception) { }
-                        device.SendCommand(DeviceParameters.CMDID_LEAVE_CONFIG_MODE);
                     }
                     catch (Exception) { }
+                    finally
+                    {
+                        device.SendCommand(DeviceParameters.CMDID_LEAVE_CONFIG_MODE);
+                    }
                 }
                 else throw new Exception("The device is not in a state where settings can be reset. Make sure device is idle and try again.");
             }
@@ -551,6 +563,7 @@ namespace LINK360
                                 spGuid = defaultSoftphone.Id;
                             else if (receivedSoftphoneInfos.Count > 0)
                             {
+                                spGuid = Guid.Empty;
                                 foreach (var receivedSoftphoneInfo in receivedSoftphoneInfos)
                                 {
                                     if (!receivedSoftphoneInfo.IsLyncSoftphone)
@@ -586,6 +599,7 @@ namespace LINK360
                     var preferredSoftphone = preferredSoftphoneInfo != null ? preferredSoftphoneInfo.Name : availableSoftphoneInfos[0].Name;
 
                     deviceSettings[preferredSoftphoneGuid] = new Setting(preferredSoftphoneGuid, preferredSoftphoneSettingName, preferredSoftphoneSettingHelp, preferredSoftphoneSettingEnabled, false, false, true, new ListSettingValue(availableSoftphones, preferredSoftphone)); 
+                    UpdateSettingsGroups();
 
                     Int32 hidPreferredSoftphoneId = ConvertSoftphoneGuidToPreferredSoftphoneId(spGuid);
                     // The numeric preferred id is written only when it differs from what the
