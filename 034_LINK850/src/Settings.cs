@@ -140,9 +140,17 @@ namespace LINK850
             try
             {
                 var targetSoftphoneGuidString = device.GetStringParameter(Parameters.TARGET_SOFTPHONE_GUID);
-                // A malformed or missing value throws here. It is logged and rethrown below,
-                // leaving preferredSoftphoneSettingEnabled and the groups unchanged.
-                var targetSoftphoneGuid = new Guid(targetSoftphoneGuidString);
+                // A malformed or missing value is logged and leaves Guid.Empty, as in the
+                // AvailableSoftphones setter, so the first entry is shown below.
+                var targetSoftphoneGuid = Guid.Empty;
+                try
+                {
+                    targetSoftphoneGuid = new Guid(targetSoftphoneGuidString);
+                }
+                catch (Exception exc)
+                {
+                    Logger.Write("LINK850: Invalid TARGET_SOFTPHONE_GUID value - exception: " + exc);
+                }
                 preferredSoftphoneSettingEnabled = true;
 
                 /* Softphone list */
@@ -197,9 +205,9 @@ namespace LINK850
             {
                 var softphoneListSetting = deviceSettings[preferredSoftphoneGuid].Value as ListSettingValue;
                 // The choice is matched by display name. With duplicate names the first entry
-                // wins, and no match makes the next line throw, which is logged and rethrown.
+                // wins, and no match falls back to the standard softphone.
                 var selectedSoftphoneInfo = availableSoftphoneInfos.Where(softphoneInfo => softphoneInfo.Name == softphoneListSetting.Value).FirstOrDefault();
-                var sid = selectedSoftphoneInfo.Id;
+                var sid = selectedSoftphoneInfo != null ? selectedSoftphoneInfo.Id : standardSoftphoneGuid;
 
                 device.SetParameter(Parameters.TARGET_SOFTPHONE_GUID, sid.ToString());
 
@@ -304,6 +312,7 @@ namespace LINK850
                             {
                                 // Walks the caller's list, so the standard softphone is never
                                 // chosen here.
+                                targetSoftphoneGuid = Guid.Empty;
                                 foreach (var softphoneInfo in softphoneList)
                                 {
                                     if (!softphoneInfo.IsLyncSoftphone)
@@ -343,6 +352,7 @@ namespace LINK850
                     // list.
                     var currentTargetSoftphoneName = targetSoftphone != null ? targetSoftphone.Name : availableSoftphoneInfos[0].Name;
                     deviceSettings[preferredSoftphoneGuid] = new Setting(preferredSoftphoneGuid, preferredSoftphoneSettingName, preferredSoftphoneSettingHelp, preferredSoftphoneSettingEnabled, false, false, true, new ListSettingValue(list, currentTargetSoftphoneName));
+                    UpdateSettingsGroups();
                 }
                 catch (Exception exc)
                 {
