@@ -123,8 +123,8 @@ namespace MOTIONOFFICE
         private const string softphoneRingtoneTypeHelp = "Select ringtone for incoming calls.";
         private bool softphoneRingtoneTypeEnabled;
         private readonly Guid softphoneRingtoneTypeGuid = new Guid("C27A0FD8-A91C-4DB6-9F67-D2726A03C066");
-        private readonly string[] softphoneRingtoneTypeSettingValueNames;
-        private readonly int[] softphoneRingtoneTypeSettingValues;
+        private readonly string[] softphoneRingtoneTypeSettingValueNames = new string[0];
+        private readonly int[] softphoneRingtoneTypeSettingValues = new int[0];
 
         private readonly string[] backlightLevelSettingValueNames = new[] { "1 (Darkest)", "2", "3", "4", "5", "6", "7", "8", "9", "10 (Brightest)" };
 
@@ -608,7 +608,7 @@ namespace MOTIONOFFICE
                 false,
                 false,
                 true,
-                new ListSettingValue(new List<string>(this.softphoneRingtoneTypeSettingValueNames), this.softphoneRingtoneTypeSettingValueNames[0]));
+                new ListSettingValue(new List<string>(this.softphoneRingtoneTypeSettingValueNames), this.softphoneRingtoneTypeSettingValueNames.FirstOrDefault() ?? string.Empty));
 
             this.deviceSettings[this.dimDelayGuid] = new Setting(
                 this.dimDelayGuid,
@@ -638,7 +638,7 @@ namespace MOTIONOFFICE
                 false,
                 false,
                 true,
-                new ListSettingValue(new List<string>(this.languageSettingValueNames), this.languageSettingValueNames[0]));
+                new ListSettingValue(new List<string>(this.languageSettingValueNames), this.languageSettingValueNames.FirstOrDefault() ?? string.Empty));
 
             this.deviceSettings[this.wirelessRangeGuid] = new Setting(
                 this.wirelessRangeGuid,
@@ -761,7 +761,7 @@ namespace MOTIONOFFICE
                 false,
                 false,
                 true,
-                new ListSettingValue(new List<string>(this.hookLifterSettingValueNames), this.hookLifterSettingValueNames[0]));
+                new ListSettingValue(new List<string>(this.hookLifterSettingValueNames), this.hookLifterSettingValueNames.FirstOrDefault() ?? string.Empty));
 
             this.deviceSettings[this.micLevelGuid] = new Setting(
                 this.micLevelGuid,
@@ -1037,7 +1037,7 @@ namespace MOTIONOFFICE
                         isRingtonParameterProtected,
                         false,
                         true,
-                        new ListSettingValue(new List<string>(this.softphoneRingtoneTypeSettingValueNames), this.softphoneRingtoneTypeSettingValueNames[ringtoneTypeIndex]));
+                        new ListSettingValue(new List<string>(this.softphoneRingtoneTypeSettingValueNames), (ringtoneTypeIndex >= 0) ? this.softphoneRingtoneTypeSettingValueNames[ringtoneTypeIndex] : (this.softphoneRingtoneTypeSettingValueNames.FirstOrDefault() ?? string.Empty)));
 
                     var uiLedsBackLightVolumeParameter = this.device.GetIntegerParameter((int)GNServiceLib.GNP_BASE.GNP_PARAM_TYPE.GNP_PARAM_LED_BACKLIGHT);
                     var isUiLedsBackLightVolumeParameterProtected = this.IsParameterProtected((int)GNServiceLib.GNP_BASE.GNP_PARAM_TYPE.GNP_PARAM_LED_BACKLIGHT);
@@ -1102,7 +1102,7 @@ namespace MOTIONOFFICE
                         isLanguageLanguageParameterProtected,
                         false,
                         true,
-                        new ListSettingValue(new List<string>(this.languageSettingValueNames), this.languageSettingValueNames[languageIndex]));
+                        new ListSettingValue(new List<string>(this.languageSettingValueNames), this.languageSettingValueNames.ElementAtOrDefault(languageIndex) ?? string.Empty));
 
                     var wirelessRangeParameter = this.device.GetIntegerParameter((int)GNServiceLib.GNP_BASE.GNP_PARAM_TYPE.GNP_PARAM_WIRELESS_RANGE);
                     var isWirelessRangeParameterProtected = this.IsParameterProtected((int)GNServiceLib.GNP_BASE.GNP_PARAM_TYPE.GNP_PARAM_WIRELESS_RANGE);
@@ -1166,9 +1166,18 @@ namespace MOTIONOFFICE
                         true,
                         new BoolSettingValue(openPhoneLineOnUndockParameter));
 
-                    // The stored target softphone is parsed directly. A malformed string throws,
-                    // which aborts the refresh through the outer catch.
-                    var spGuid = new Guid(device.GetStringParameter((int)GNServiceLib.GNP_BASE.GNP_PARAM_TYPE.TARGET_SOFTPHONE_GUID));
+                    // The stored target softphone is parsed here. A malformed string is logged and
+                    // leaves spGuid as Guid.Empty.
+                    string targetSoftphoneGuid = device.GetStringParameter((int)GNServiceLib.GNP_BASE.GNP_PARAM_TYPE.TARGET_SOFTPHONE_GUID);
+                    var spGuid = Guid.Empty;
+                    try
+                    {
+                        spGuid = new Guid(targetSoftphoneGuid);
+                    }
+                    catch (Exception ex)
+                    {
+                        Logger.Write("MOTIONOFFICE: Invalid TARGET_SOFTPHONE_GUID value - exception: " + ex);
+                    }
 
                     this.preferredSoftphoneSettingEnabled = enableSoftphoneParameter;
                     var softphoneSettingValues = availableSoftphoneInfos.Select(preferreSoftphoneSettingGuidValue => preferreSoftphoneSettingGuidValue.Name).ToList();
@@ -1308,7 +1317,7 @@ namespace MOTIONOFFICE
                         isEhookManagementParameterProtected,
                         false,
                         true,
-                        new ListSettingValue(new List<string>(this.hookLifterSettingValueNames), this.hookLifterSettingValueNames[hookLifterIdx]));
+                        new ListSettingValue(new List<string>(this.hookLifterSettingValueNames), (hookLifterIdx >= 0) ? this.hookLifterSettingValueNames[hookLifterIdx] : (this.hookLifterSettingValueNames.FirstOrDefault() ?? string.Empty)));
 
                     var micLevelParameter = this.device.GetIntegerParameter((int)GNServiceLib.GNP_BASE.GNP_PARAM_TYPE.GNP_PARAM_HP_MICVOLUME);
                     var isMicLevelParameterProtected = this.IsParameterProtected((int)GNServiceLib.GNP_BASE.GNP_PARAM_TYPE.GNP_PARAM_HP_MICVOLUME);
@@ -1689,7 +1698,8 @@ namespace MOTIONOFFICE
                         var setting = this.deviceSettings[this.preferredSoftphoneGuid].Value as ListSettingValue;
                         // The softphone is found by display name. If two softphones share a name,
                         // the first one in the list wins.
-                        Guid spGuid = availableSoftphoneInfos.Where(softphoneInfo => softphoneInfo.Name == setting.Value).FirstOrDefault().Id;
+                        var selectedInfo = availableSoftphoneInfos.Where(softphoneInfo => softphoneInfo.Name == setting.Value).FirstOrDefault();
+                        Guid spGuid = selectedInfo != null ? selectedInfo.Id : standardSoftphoneGuid;
 
                         this.device.SetParameter((int)GNServiceLib.GNP_BASE.GNP_PARAM_TYPE.TARGET_SOFTPHONE_GUID, spGuid.ToString());
                         // Proprietary telephony control is off for the standard softphone and for
@@ -2298,6 +2308,7 @@ namespace MOTIONOFFICE
                                 // We have a list of all available softphone guids
                                 // Look for a softphone GUID within that list
                                 // that isn't Lync.  It will be the first one not Lync.
+                                spGuid = Guid.Empty;
                                 foreach (var softphoneGuidValue in softphoneInfos)
                                 {
                                     if (!softphoneGuidValue.IsLyncSoftphone)
