@@ -914,15 +914,16 @@ namespace Fenlario.CallManager.PresentationLayer
                     if ((((softPhoneCallStatus == CallStatus.JCM_CST_OnLine)) ||
                          ((softPhoneCallStatus == CallStatus.JCM_CST_OnHold)) ||
                          ((softPhoneCallStatus == CallStatus.JCM_CST_MuteOnline)))
-                        && (headPhoneCallStatus == CallStatus.JCM_CST_Ringing) || (mobilePhoneCallStatus == CallStatus.JCM_CST_Ringing))
+                        && ((headPhoneCallStatus == CallStatus.JCM_CST_Ringing) || (mobilePhoneCallStatus == CallStatus.JCM_CST_Ringing)))
                     {
                         callCollisionStatus = true;
                     }
                     break;
                 case TargetType.HP:
                     if ((((headPhoneCallStatus == CallStatus.JCM_CST_OnLine)) ||
-                         ((headPhoneCallStatus == CallStatus.JCM_CST_OnHold)))
-                        && (softPhoneCallStatus == CallStatus.JCM_CST_Ringing) || (mobilePhoneCallStatus == CallStatus.JCM_CST_Ringing))
+                         ((headPhoneCallStatus == CallStatus.JCM_CST_OnHold)) ||
+                         ((headPhoneCallStatus == CallStatus.JCM_CST_MuteOnline)))
+                        && ((softPhoneCallStatus == CallStatus.JCM_CST_Ringing) || (mobilePhoneCallStatus == CallStatus.JCM_CST_Ringing)))
                     {
                         callCollisionStatus = true;
                     }
@@ -931,7 +932,7 @@ namespace Fenlario.CallManager.PresentationLayer
                     if ((((mobilePhoneCallStatus == CallStatus.JCM_CST_OnLine)) ||
                          ((mobilePhoneCallStatus == CallStatus.JCM_CST_OnHold)) ||
                          ((mobilePhoneCallStatus == CallStatus.JCM_CST_MuteOnline)))
-                        && (softPhoneCallStatus == CallStatus.JCM_CST_Ringing) || (headPhoneCallStatus == CallStatus.JCM_CST_Ringing))
+                        && ((softPhoneCallStatus == CallStatus.JCM_CST_Ringing) || (headPhoneCallStatus == CallStatus.JCM_CST_Ringing)))
                     {
                         callCollisionStatus = true;
                     }
@@ -1398,7 +1399,7 @@ namespace Fenlario.CallManager.PresentationLayer
             {                
                 if (ListOfRingingViewStatus != null && ListOfRingingViewStatus.Count != 0)
                 {
-                    int ringingTarget = (int)(TargetType)Enum.Parse(typeof(TargetType), ListOfRingingViewStatus[1].ToString());
+                    int ringingTarget = (int)(TargetType)Enum.Parse(typeof(TargetType), ListOfRingingViewStatus[ListOfRingingViewStatus[0].ToString() == "Multiple" ? 2 : 1].ToString());
                     sendDataToApplicationManager(DeviceParameterID.JCM_REJECT_CALL, ringingTarget);
                 }
             }
