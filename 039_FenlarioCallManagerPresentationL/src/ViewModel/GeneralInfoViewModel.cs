@@ -75,8 +75,7 @@ namespace Fenlario.CallManager.PresentationLayer.ViewModel
                 _IsButtonVisible = value;
                 OnPropertyChanged("IsButtonVisible");
                 // Every assignment builds a new close button, even when the value is unchanged.
-                // AddButton writes the field directly, so no Button222VM change notification comes
-                // from here.
+                // AddButton raises the Button222VM change notification once the new button is set up.
                 AddButton(_IsButtonVisible);
             }
         }
@@ -102,6 +101,7 @@ namespace Fenlario.CallManager.PresentationLayer.ViewModel
             // on to the parent.
             _Button222VM = new Button222ViewModel("Close",fVisibility);
             _Button222VM.ParentViewModelNotifyEvent += new EventHandler<AppDataEventArgs>(this.DisplayControllerNofityExecute);
+            OnPropertyChanged("Button222VM");
         }
         #endregion //Commands
     }
