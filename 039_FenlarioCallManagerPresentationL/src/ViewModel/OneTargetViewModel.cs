@@ -112,8 +112,8 @@ namespace Fenlario.CallManager.PresentationLayer.ViewModel
         #region Constructors
 
         /// <summary>
-        /// Only this constructor creates the commands. The other constructor leaves both commands
-        /// null.
+        /// Creates the commands. The other constructor calls this one, so both commands are always
+        /// set.
         /// </summary>
         public OneTargetViewModel()
         {
@@ -123,7 +123,7 @@ namespace Fenlario.CallManager.PresentationLayer.ViewModel
         }
 
 
-        public OneTargetViewModel(TargetType fForegroundPhone, PhoneStates fForegroundPhoneState)
+        public OneTargetViewModel(TargetType fForegroundPhone, PhoneStates fForegroundPhoneState) : this()
         {
             ForegroundPhone = fForegroundPhone;
             ForegroundPhoneState = fForegroundPhoneState;
