@@ -161,14 +161,14 @@ namespace Fenlario.CallManager.PresentationLayer.ViewModel
                 lIsEnabled = true;
             }
 
-            _Button74VM1 = new Button74ViewModel(Button74Type.Close, true, true);
+            Button74VM1 = new Button74ViewModel(Button74Type.Close, true, true);
             _Button74VM1.ParentViewModelNotifyEvent+= new EventHandler<AppDataEventArgs>(this.HandleListViewItems);
 
-            _Button74VM2 = new Button74ViewModel(Button74Type.NavDown, true, lIsEnabled);
+            Button74VM2 = new Button74ViewModel(Button74Type.NavDown, true, lIsEnabled);
             _Button74VM2.ParentViewModelNotifyEvent += new EventHandler<AppDataEventArgs>(this.HandleListViewItems);
 
             // Scrolling up starts disabled because the window starts at the first option.
-            _Button74VM3 = new Button74ViewModel(Button74Type.NavUp, true, false);
+            Button74VM3 = new Button74ViewModel(Button74Type.NavUp, true, false);
             _Button74VM3.ParentViewModelNotifyEvent += new EventHandler<AppDataEventArgs>(this.HandleListViewItems);
         }
 
