@@ -107,12 +107,13 @@ namespace Fenlario.CallManager.PresentationLayer.ViewModel
                 case (int)TargetsCount.OnePhoneAttached:
                     NumberOfTargets = Targets.OneTarget;
                     // The child is rebuilt on the calling thread, but SetTargets is queued on the
-                    // dispatcher when the caller is on another thread. The queued call reads
-                    // TargetsVM[0] only when it runs, so a later count change before then would
-                    // make the cast fail.
+                    // dispatcher when the caller is on another thread. The child is taken from
+                    // TargetsVM[0] before queuing, so a later count change cannot alter what the
+                    // queued call uses.
+                    OneTargetViewModel lOneTarget = (OneTargetViewModel)TargetsVM[0];
                     if (Thread.CurrentThread != CurrentDispatcher.Thread)
                     {
-                        CurrentDispatcher.BeginInvoke(DispatcherPriority.Normal, (Action)(() => ((OneTargetViewModel)TargetsVM[0]).SetTargets(fPluggedStatus, fListOfTargetTypes)));
+                        CurrentDispatcher.BeginInvoke(DispatcherPriority.Normal, (Action)(() => lOneTarget.SetTargets(fPluggedStatus, fListOfTargetTypes)));
                     }
                     else
                     {
@@ -122,9 +123,10 @@ namespace Fenlario.CallManager.PresentationLayer.ViewModel
                 case (int)TargetsCount.TwoPhonesAttached:
                     NumberOfTargets = Targets.TwoTargets;
                     // Same thread rule as for one phone, with the two-phone child.
+                    TwoTargetsViewModel lTwoTargets = (TwoTargetsViewModel)TargetsVM[0];
                     if (Thread.CurrentThread != CurrentDispatcher.Thread)
                     {
-                        CurrentDispatcher.BeginInvoke(DispatcherPriority.Normal, (Action)(() => ((TwoTargetsViewModel)TargetsVM[0]).SetTargets(fPluggedStatus, fListOfTargetTypes)));
+                        CurrentDispatcher.BeginInvoke(DispatcherPriority.Normal, (Action)(() => lTwoTargets.SetTargets(fPluggedStatus, fListOfTargetTypes)));
                     }
                     else
                     {
@@ -134,9 +136,10 @@ namespace Fenlario.CallManager.PresentationLayer.ViewModel
                 case (int)TargetsCount.ThreePhonesAttached:
                     NumberOfTargets = Targets.ThreeTargets;
                     // Same thread rule as for one phone, with the three-phone child.
+                    ThreeTargetsViewModel lThreeTargets = (ThreeTargetsViewModel)TargetsVM[0];
                     if (Thread.CurrentThread != CurrentDispatcher.Thread)
                     {
-                        CurrentDispatcher.BeginInvoke(DispatcherPriority.Normal, (Action)(() => ((ThreeTargetsViewModel)TargetsVM[0]).SetTargets(fPluggedStatus, fListOfTargetTypes)));
+                        CurrentDispatcher.BeginInvoke(DispatcherPriority.Normal, (Action)(() => lThreeTargets.SetTargets(fPluggedStatus, fListOfTargetTypes)));
                     }
                     else
                     {
