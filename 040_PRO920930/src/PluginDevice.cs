@@ -793,7 +793,7 @@ namespace PRO920_930
             }
 
             // This list is read only when the device reports support for it.
-            if (device.IsParameterSupported((int)DeviceParameterId.TopLevel_USB_ErrorList))
+            if (device != null && device.IsParameterSupported((int)DeviceParameterId.TopLevel_USB_ErrorList))
             {
                 try
                 {
