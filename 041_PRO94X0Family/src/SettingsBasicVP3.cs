@@ -562,6 +562,8 @@ namespace PRO94X0Family
 
             this.protectedParameterIds = new List<int>();
 
+            this.supportedSoftphoneIds = new List<int>();
+
             // Until AvailableSoftphones is assigned, only the standard entry and the "None" entry
             // exist, with the standard entry first. The setter keeps the same order, standard
             // first and "None" last, and puts the host-supplied softphones in between.
@@ -628,8 +630,6 @@ namespace PRO94X0Family
                     this.hookLifterSettingValues = availableEhookIds.ToArray();
                     this.hookLifterSettingValueNames = availableEhookNames.ToArray();
                 }
-
-                this.supportedSoftphoneIds = new List<int>();
 
                 valueServicePack = device.GetByteArrayParameter(GnDeviceApiParameterId.SUPPORTED_SOFTPHONES, -1);
                 if (valueServicePack != null && valueServicePack.Length > 0)
@@ -802,7 +802,7 @@ namespace PRO94X0Family
 
             // Hook Lifer type
 
-            this.deviceSettings[this.hookLifterGuid] = new Setting(this.hookLifterGuid, hookLifterSettingName, hookLifterSettingHelp, this.hookLifterSettingEnabled, false, false, true, new ListSettingValue(new List<String>(this.hookLifterSettingValueNames), this.hookLifterSettingValueNames[0]));
+            this.deviceSettings[this.hookLifterGuid] = new Setting(this.hookLifterGuid, hookLifterSettingName, hookLifterSettingHelp, this.hookLifterSettingEnabled, false, false, true, new ListSettingValue(new List<String>(this.hookLifterSettingValueNames), this.hookLifterSettingValueNames.FirstOrDefault() ?? string.Empty));
 
             // Mic level
 
@@ -1047,9 +1047,17 @@ namespace PRO94X0Family
                     // Preferred Softphone:
 
                     var sTargetSoftphoneGuid = device.GetStringParameter(GnDeviceApiParameterId.TARGET_SOFTPHONE_GUID, -1);
-                    // If the stored string is not a valid GUID, the constructor throws. The
-                    // method's handler logs the exception and rethrows it.
-                    var preferredSoftphoneGUID = new Guid(sTargetSoftphoneGuid);
+                    // If the stored string is not a valid GUID, the exception is logged and
+                    // preferredSoftphoneGUID stays Guid.Empty.
+                    Guid preferredSoftphoneGUID = Guid.Empty;
+                    try
+                    {
+                        preferredSoftphoneGUID = new Guid(sTargetSoftphoneGuid);
+                    }
+                    catch (Exception ex)
+                    {
+                        Logger.Write("PRO 94X0: Invalid TARGET_SOFTPHONE_GUID value - exception: " + ex);
+                    }
 
                     isParameterProtected = false;
 
@@ -1148,8 +1156,13 @@ namespace PRO94X0Family
                     // detection is off.
                     this.hookLifterSettingEnabled = (!isParameterProtected) && (!isAutoHookLifterDetectionEnabled);
                     var indexOfEhookSetting = Array.IndexOf(this.hookLifterSettingValues, iValue);
+                    if (indexOfEhookSetting < 0)
+                    {
+                        // An id not in the list shows the first entry, as the constructor does.
+                        indexOfEhookSetting = 0;
+                    }
 
-                    this.deviceSettings[this.hookLifterGuid] = new Setting(this.hookLifterGuid, hookLifterSettingName, hookLifterSettingHelp, this.hookLifterSettingEnabled, isParameterProtected, false, true, new ListSettingValue(new List<String>(this.hookLifterSettingValueNames), this.hookLifterSettingValueNames[indexOfEhookSetting]));
+                    this.deviceSettings[this.hookLifterGuid] = new Setting(this.hookLifterGuid, hookLifterSettingName, hookLifterSettingHelp, this.hookLifterSettingEnabled, isParameterProtected, false, true, new ListSettingValue(new List<String>(this.hookLifterSettingValueNames), this.hookLifterSettingValueNames.ElementAtOrDefault(indexOfEhookSetting) ?? string.Empty));
 
                     // Handling of GNP_SWITCH_EHOOK_PROBING_ENABLE
 
@@ -1733,7 +1746,8 @@ namespace PRO94X0Family
                             // The softphone is found by its display name. This relies on the names
                             // in availableSoftphoneInfos being distinct, because the first match
                             // wins.
-                            var preferredProfileIdGuid = this.availableSoftphoneInfos.Where(softphoneInfo => softphoneInfo.Name == preferedSoftphone.Value).FirstOrDefault().Id;
+                            var preferredProfileInfo = this.availableSoftphoneInfos.Where(softphoneInfo => softphoneInfo.Name == preferedSoftphone.Value).FirstOrDefault();
+                            var preferredProfileIdGuid = preferredProfileInfo != null ? preferredProfileInfo.Id : standardSoftphoneGuid;
                             // PREFERRED_SOFTPHONE receives the numeric id for the device, while
                             // TARGET_SOFTPHONE_GUID keeps the full GUID. Both are written so they
                             // describe the same softphone.
@@ -2080,6 +2094,7 @@ namespace PRO94X0Family
                                     if (value.Count > 0)
                                     {
                                         // No device specific softphone, change to first non-Lync product in list.
+                                        spGuid = Guid.Empty;
                                         foreach (var item in value)
                                         {
                                             if (!item.IsLyncSoftphone)
