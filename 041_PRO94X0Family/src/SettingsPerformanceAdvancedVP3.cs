@@ -509,6 +509,9 @@ namespace PRO94X0Family
             deviceSettings = new Dictionary<Guid, Setting>();
             unwrittenSettingIds = new List<Guid>();
             protectedParameterIds = new List<int>();
+            supportedSoftphoneIds = new List<int>();
+            languageSettingValues = new int[0];
+            languageSettingValueNames = new string[0];
 
             string skuNo = "N/A";
             string fwSuffix = string.Empty;
@@ -800,7 +803,7 @@ namespace PRO94X0Family
                 true,
                 new ListSettingValue(
                     new List<string>(languageSettingValueNames),
-                    languageSettingValueNames[0]));
+                    (languageSettingValueNames.Length > 0) ? languageSettingValueNames[0] : string.Empty));
             string wirelessRangeHelp = (HasUltraLowWirelessRange()) ? wirelessRangeWithUltraLowSettingHelp : wirelessRangeSettingHelp;
             string[] wirelessRangeValueNames = (HasUltraLowWirelessRange()) ? wirelessRangeWithUltraLowSettingValueNames : wirelessRangeSettingValueNames;
             deviceSettings[wirelessRangeGuid] = new Setting(
@@ -1008,7 +1011,7 @@ namespace PRO94X0Family
                 true,
                 new ListSettingValue(
                     new List<string>(hookLifterSettingValueNames),
-                    hookLifterSettingValueNames[0]));
+                    hookLifterSettingValueNames.FirstOrDefault() ?? string.Empty));
             deviceSettings[micLevelGuid] = new Setting(
                 micLevelGuid,
                 micLevelSettingName,
@@ -1327,7 +1330,7 @@ namespace PRO94X0Family
                         true,
                         new ListSettingValue(
                             new List<string>(languageSettingValueNames),
-                            languageSettingValueNames[setIndex]));
+                            (languageSettingValueNames.Length > 0) ? languageSettingValueNames[setIndex] : string.Empty));
 
                     if (HasAcceptIncomingCallOnUndock())
                     {
@@ -1522,9 +1525,17 @@ namespace PRO94X0Family
                     }
 
                     string spGuidValue = device.GetStringParameter(TARGET_SOFTPHONE_GUID, -1);
-                    // A TARGET_SOFTPHONE_GUID string that is not a valid GUID throws here, which
-                    // aborts the whole read.
-                    Guid spGuid = new Guid(spGuidValue);
+                    // A TARGET_SOFTPHONE_GUID string that is not a valid GUID is logged and leaves
+                    // spGuid as Guid.Empty, so the rest of the read goes on.
+                    Guid spGuid = Guid.Empty;
+                    try
+                    {
+                        spGuid = new Guid(spGuidValue);
+                    }
+                    catch (Exception ex)
+                    {
+                        Logger.Write("PRO 94X0: Invalid TARGET_SOFTPHONE_GUID value - exception: " + ex);
+                    }
                     // The preferred softphone is never treated as protected on read, although
                     // SetSetting checks PREFERRED_SOFTPHONE.
                     isProtected = false;
@@ -1664,7 +1675,7 @@ namespace PRO94X0Family
                         true,
                         new ListSettingValue(
                             new List<string>(hookLifterSettingValueNames),
-                            hookLifterSettingValueNames[hookLifterIndex]));
+                            hookLifterSettingValueNames.ElementAtOrDefault(hookLifterIndex) ?? string.Empty));
 
                     autoHookLifterDetectionSettingEnabled = connectToDeskPhone && !isProtected;
                     deviceSettings[autoHookLifterDetectionGuid] = new Setting(
@@ -2259,7 +2270,8 @@ namespace PRO94X0Family
                             ListSettingValue setting = deviceSettings[preferredSoftphoneGuid].Value as ListSettingValue;
                             // The selected name is matched back to its GUID by name, so two
                             // softphones with the same name resolve to the first one.
-                            Guid selectedSoftphoneGuid = (availableSoftphoneInfos.Where(softphoneInfo => softphoneInfo.Name == setting.Value)).FirstOrDefault().Id;
+                            var selectedInfo = (availableSoftphoneInfos.Where(softphoneInfo => softphoneInfo.Name == setting.Value)).FirstOrDefault();
+                            Guid selectedSoftphoneGuid = selectedInfo != null ? selectedInfo.Id : standardSoftphoneGuid;
                             device.SetParameter(PREFERRED_SOFTPHONE, ConvertSoftphoneGuidToPreferredSoftphoneId(selectedSoftphoneGuid), -1);
                             device.SetParameter(TARGET_SOFTPHONE_GUID, selectedSoftphoneGuid.ToString(), -1);
                             // The same target GUID is copied to the local parameters of the two
@@ -2882,6 +2894,7 @@ namespace PRO94X0Family
                             {
                                 // If there's at least one non-Lync softphone registered with the headset,
                                 // then the first in order taken from the list of supported softphones shall be selected
+                                spGuid = Guid.Empty;
                                 foreach (SoftphoneInfo info in thirdpartySoftphoneInfos)
                                 {
                                     if (info.IsLyncSoftphone == false)
