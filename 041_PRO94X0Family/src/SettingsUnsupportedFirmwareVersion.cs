@@ -177,9 +177,17 @@ namespace PRO94X0Family
             {
                 // Get the preferred softphone stored on the device
                 string preferredSoftphoneGuidString = device.GetStringParameter(TARGET_SOFTPHONE_GUID);
-                // Unlike the AvailableSoftphones setter, a malformed stored value throws here and
-                // is rethrown after logging, so no settings or focus are updated.
-                System.Guid preferredSoftphoneGuid = new Guid(preferredSoftphoneGuidString);
+                // As in the AvailableSoftphones setter, a malformed stored value is logged and
+                // leaves Guid.Empty, so the standard softphone is shown.
+                System.Guid preferredSoftphoneGuid = System.Guid.Empty;
+                try
+                {
+                    preferredSoftphoneGuid = new Guid(preferredSoftphoneGuidString);
+                }
+                catch (Exception ex)
+                {
+                    Logger.Write("PRO 94X0: Invalid TARGET_SOFTPHONE_GUID value - exception: " + ex);
+                }
 
                 List<String> softphoneNames = availableSoftphoneInfos.Select(preferredSoftphoneSettingGuidValue => preferredSoftphoneSettingGuidValue.Name).ToList();
 
@@ -279,6 +287,7 @@ namespace PRO94X0Family
                             else if (softphoneInfos.Count > 0)
                             {
                                 // Use required by application integration plugin
+                                preferredSoftphoneGuid = System.Guid.Empty;
                                 foreach (SoftphoneInfo softphoneInfo in softphoneInfos)
                                 {
                                     if (!softphoneInfo.IsLyncSoftphone)
@@ -321,6 +330,8 @@ namespace PRO94X0Family
 
                     // Update settings
                     deviceSettings[this.preferredSoftphoneGuid] = new Setting(this.preferredSoftphoneGuid, preferredSoftphoneSettingName, preferredSoftphoneSettingHelp, true, false, false, true, new ListSettingValue(softphoneNames, preferredSoftphoneName));
+
+                    UpdateSettingsGroups();
                 }
                 catch (Exception e)
                 {
@@ -360,7 +371,8 @@ namespace PRO94X0Family
                     ListSettingValue setting = deviceSettings[preferredSoftphoneGuid].Value as ListSettingValue;
                     // Looks up the picked softphone by display name, so this only resolves when
                     // names in the list are distinct; the first match wins.
-                    System.Guid selectedSoftphoneGuid = availableSoftphoneInfos.Where(softphoneInfo => softphoneInfo.Name == setting.Value).FirstOrDefault().Id;
+                    SoftphoneInfo selectedInfo = availableSoftphoneInfos.Where(softphoneInfo => softphoneInfo.Name == setting.Value).FirstOrDefault();
+                    System.Guid selectedSoftphoneGuid = selectedInfo != null ? selectedInfo.Id : standardSoftphoneGuid;
 
                     // Store value to device
                     device.SetParameter(TARGET_SOFTPHONE_GUID, selectedSoftphoneGuid.ToString());
