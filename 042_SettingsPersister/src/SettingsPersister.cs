@@ -78,9 +78,9 @@ namespace SettingsPersister
         System.Xml.XmlElement node = null;
 
         // Only the first child with a matching name is followed; later duplicates are ignored.
-        foreach (System.Xml.XmlElement child in parent.ChildNodes) {
-          if (child.Name == key) {
-            node = child;
+        foreach (System.Xml.XmlNode child in parent.ChildNodes) {
+          if (child is System.Xml.XmlElement && child.Name == key) {
+            node = (System.Xml.XmlElement)child;
             break;
           }
         }

@@ -23,6 +23,8 @@ namespace Fenlario.Tests.SettingsPersisterTests
 		{
 			string file = Path.Combine(folder, "settings.xml");
 			var persister = new SettingsPersister.SettingsPersister(file);
+			// A key that holds a value can hold keys under it too.
+			persister.SetValue(new[] { "ui" }, "plain");
 			persister.SetValue(new[] { "ui", "width" }, 640);
 			persister.SetValue(new[] { "ui", "title" }, "first");
 			persister.SetValue(new[] { "ui", "title" }, "second");
