@@ -162,7 +162,7 @@ namespace ShoretelIntegration_Part
             Logger.Write("Starting Shoretel integration part");
 
             // Start waits at most 10 s (10 * 1000 ms) for the controller to signal setup.
-            // IsStarted becomes true whether or not the signal arrived.
+            // IsStarted becomes true whether or not the signal arrived, unless the start task failed.
             var setupComplete = new AutoResetEvent(false);
             // LongRunning gives this work its own thread, because the log polling below can sleep
             // for many seconds.
@@ -206,6 +206,11 @@ namespace ShoretelIntegration_Part
             startTask.ContinueWith(Task_Faulted, TaskContinuationOptions.OnlyOnFaulted);
 
             setupComplete.WaitOne(10 * 1000);
+            if (startTask.IsFaulted)
+            {
+                Logger.Write("Shoretel Integration part did not start");
+                return;
+            }
             Logger.Write("Shoretel Integration part Started");
             SetIsStarted(true);
         }
@@ -218,6 +223,12 @@ namespace ShoretelIntegration_Part
             }
 
             Logger.Write("Stopping Shoretel Integration Part");
+
+            if (comm == null)
+            {
+                SetIsStarted(false);
+                return;
+            }
 
             var teardownComplete = new AutoResetEvent(false);
             // Shutdown runs on the controller's own thread. Stop then blocks with no timeout until
