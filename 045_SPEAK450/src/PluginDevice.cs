@@ -250,6 +250,7 @@ namespace SPEAK450
             this.childDeviceAttachedEvent.WaitOne(10000);
             if (this.childDevice == null)
             {
+                this.Dispose();
                 throw new Exception("SPEAK450: Child device not detected");
             }
 
