@@ -184,9 +184,17 @@ namespace SPEAK510Family
             {
                 // Read the Softphone Guid from the Device.
                 string guidString = usbDevice.GetStringParameter((int)IParameter.StringParameter.TARGETSOFTPHONEGUID);
-                // A malformed stored guid throws here, and the exception is rethrown below. The
-                // AvailableSoftphones setter instead falls back to Guid.Empty.
-                Guid spGuid = new Guid(guidString);
+                // As in the AvailableSoftphones setter, a malformed stored guid is logged and
+                // falls back to Guid.Empty.
+                Guid spGuid = Guid.Empty;
+                try
+                {
+                    spGuid = new Guid(guidString);
+                }
+                catch (Exception exception)
+                {
+                    Logger.Write("SPEAK510: Invalid TARGET_SOFTPHONE_GUID value - exception: " + exception);
+                }
 
                 // Update the setting
                 List<string> availableSoftphones =
@@ -299,6 +307,7 @@ namespace SPEAK510Family
                             }
                             else if (softphoneList.Count > 0)
                             {
+                                spGuid = Guid.Empty;
                                 foreach (SoftphoneInfo softphoneInfo in softphoneList)
                                 {
                                     if (!softphoneInfo.IsLyncSoftphone)
@@ -343,6 +352,8 @@ namespace SPEAK510Family
                     deviceSettings[preferredSoftphoneGuid] = new Setting(preferredSoftphoneGuid, preferredSoftphoneSettingName,
                         preferredSoftphoneSettingHelp, true, false, false, true,
                         new ListSettingValue(availableSoftphones, selectedSoftphone));
+
+                    UpdateSettingsGroups();
                 }
                 catch (Exception exception)
                 {
@@ -376,8 +387,9 @@ namespace SPEAK510Family
                     var setting = deviceSettings[preferredSoftphoneGuid].Value as ListSettingValue;
                     // The chosen name is mapped back to its guid. If several softphones share a
                     // name, the first one wins.
-                    guid = availableSoftphoneInfos.Where(delegate(SoftphoneInfo softphoneInfo) { return softphoneInfo.Name == setting.Value; })
-                        .FirstOrDefault().Id;
+                    SoftphoneInfo selectedInfo = availableSoftphoneInfos.Where(delegate(SoftphoneInfo softphoneInfo) { return softphoneInfo.Name == setting.Value; })
+                        .FirstOrDefault();
+                    guid = selectedInfo != null ? selectedInfo.Id : standardSoftphoneGuid;
 
                     device.SetParameter((int)IParameter.StringParameter.TARGETSOFTPHONEGUID, guid.ToString());
 
