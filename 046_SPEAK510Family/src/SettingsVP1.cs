@@ -281,9 +281,17 @@ namespace SPEAK510Family
                         if (device.IsParameterSupported(SPEAK510Defs.TARGET_SOFTPHONE_GUID_PARAM_UID))
                         {
                             var bla = device.GetStringParameter(SPEAK510Defs.TARGET_SOFTPHONE_GUID_PARAM_UID);
-                            // new Guid throws FormatException when the string is not a GUID, and
-                            // that fails the whole update through the rethrow below.
-                            Guid spGuid = new Guid(bla); 
+                            // A string that is not a GUID is logged and leaves spGuid as
+                            // Guid.Empty, so the rest of the update goes on.
+                            Guid spGuid = Guid.Empty;
+                            try
+                            {
+                                spGuid = new Guid(bla);
+                            }
+                            catch (Exception exception)
+                            {
+                                Logger.Write("SPEAK510: Invalid TARGET_SOFTPHONE_GUID value - exception: " + exception);
+                            }
                             preferredSoftphoneSettingEnabled = !protectedParameterIds.Contains(preferredSoftphoneProtectedParameterId);
                             var preferredSoftphoneNames = availableSoftphoneInfos.Select(preferredSoftphoneSettingGuidValue => preferredSoftphoneSettingGuidValue.Name).ToList();
                             var softphone = availableSoftphoneInfos.Where(softphoneInfo => softphoneInfo.Id == spGuid).FirstOrDefault();
@@ -389,7 +397,8 @@ namespace SPEAK510Family
                             var setting = deviceSettings[preferredSoftphoneGuid].Value as ListSettingValue;
                             // The list row stores a display name, so it is mapped back to a GUID.
                             // If two softphones share a name, the first match wins.
-                            Guid spGuid = availableSoftphoneInfos.Where(softphoneInfo => softphoneInfo.Name == setting.Value).FirstOrDefault().Id;
+                            var matchingSoftphone = availableSoftphoneInfos.Where(softphoneInfo => softphoneInfo.Name == setting.Value).FirstOrDefault();
+                            Guid spGuid = matchingSoftphone != null ? matchingSoftphone.Id : standardSoftphoneGuid;
 
                             device.SetParameter(SPEAK510Defs.TARGET_SOFTPHONE_GUID_PARAM_UID, spGuid.ToString());
                             // The device gets both the GUID and a telephony-control flag. The flag
@@ -544,6 +553,7 @@ namespace SPEAK510Family
                             else if (receivedSoftphoneInfos.Count > 0)
                             {
                                 // Try to find a softphone that is not a Lync softphone, if exists.
+                                spGuid = Guid.Empty;
                                 foreach (var softphoneInfo in receivedSoftphoneInfos)
                                 {
                                     if (!softphoneInfo.IsLyncSoftphone)
@@ -584,6 +594,7 @@ namespace SPEAK510Family
                     deviceSettings[preferredSoftphoneGuid] = new Setting(preferredSoftphoneGuid, preferredSoftphoneSettingName, preferredSoftphoneSettingHelp,
                                                                  preferredSoftphoneSettingEnabled, false, false, true,
                                                                  new ListSettingValue(availableSoftphoneNames, preferredSoftphoneName));
+                    UpdateSettingsGroups();
                     // The telephony-control flag is rewritten every time the list arrives, even
                     // when the target was unchanged.
                     device.SetParameter(SPEAK510Defs.DEFAULT_SOFTPHONE_ID_PARAM_UID, ConvertSoftphoneGuidToProprietaryTelephonyControl(spGuid));
@@ -617,7 +628,7 @@ namespace SPEAK510Family
             // Bluetooth group settings
             var bluetoothGroupSettings = new List<Setting>();
             bluetoothGroupSettings.Add(deviceSettings[customNameGuid]);
-            if (usbDevice != null)
+            if (usbDevice != null && deviceSettings.ContainsKey(clearPairingListGuid))
             {
                 bluetoothGroupSettings.Add(deviceSettings[clearPairingListGuid]);
             }
