@@ -202,7 +202,16 @@ namespace SPEAK710
         {
             set
             {
-                settings.ProtectedParameterIds = value;
+                lock (devicePluginLock)
+                {
+                    if (usbHidDevice == null)
+                    {
+                        logger.Write("SPEAK 710: ProtectedParameterIds - Device disposed");
+                        return;
+                    }
+
+                    settings.ProtectedParameterIds = value;
+                }
             }
         }
 
@@ -272,7 +281,7 @@ namespace SPEAK710
         {
             get
             {
-                return settings.SupportsResetSettingsToDefaultValues;
+                return settings != null && settings.SupportsResetSettingsToDefaultValues;
             }
         }
 
@@ -777,8 +786,7 @@ namespace SPEAK710
                     var resp = gnProtocol.SendGnProtocolPacketAndWaitForResponse(req);
                     // The first response byte is skipped. The remaining bytes are read as 32-bit
                     // words in platform byte order.
-                    var actData = Encoding.ASCII.GetString(resp.Data, 1, resp.Data.Length - 1);
-                    var actBytes = Encoding.ASCII.GetBytes(actData);
+                    var actBytes = resp.Data.Skip(1).ToArray();
                     var numberOfBitFlags = BitConverter.ToInt32(actBytes, 0);
 
                     if (numberOfBitFlags == 0)

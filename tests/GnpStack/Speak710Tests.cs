@@ -212,6 +212,14 @@ namespace Fenlario.Tests.GnpStack
         }
 
         [Fact]
+        public void TheDiagnosticsKeepBytesAbove0x7F()
+        {
+            var diagnostics = (DiagnosticsDataFeatureInterface.IDiagnosticsDataFeature)Create("usb");
+            UsbHidDevice.UsbHidDevice.SimulateEvent(Path("usb"), 0x13, new byte[] { 0x10, 0x81 }.Concat(new byte[19]).ToArray());
+            SimulatedLink370.WaitFor(() => diagnostics.DiagnosticsData.Contains("Total error codes:129"));
+        }
+
+        [Fact]
         public void ARefusedConfigModeKeepsConfigSettingsButOthersAreWritten()
         {
             var plugin = Create("usb");
