@@ -55,7 +55,7 @@ namespace SPEAK710.Settings.HidSettings.ProprietaryTelephony
         {
             // When the feature usage is absent, the cached value is returned unchanged and no
             // event is raised.
-            if (topLevelCollection.HasUsage(USAGE_PAGE_GN_TELEPHONY, USAGE_GN_TELEPHONY_CONTROL, UsageType.None, ReportType.Feature))
+            if (topLevelCollection?.HasUsage(USAGE_PAGE_GN_TELEPHONY, USAGE_GN_TELEPHONY_CONTROL, UsageType.None, ReportType.Feature) == true)
             {
                 bool value = topLevelCollection.GetHidButtonFeature(USAGE_PAGE_GN_TELEPHONY, USAGE_GN_TELEPHONY_CONTROL);
                 base.SetValue(new BoolSettingValue(value));
@@ -85,7 +85,7 @@ namespace SPEAK710.Settings.HidSettings.ProprietaryTelephony
             // The cast runs before the usage check, so a non-bool value throws even when the
             // feature is absent. If the feature is absent, HasUnwrittenValue stays true.
             bool newProprietaryTelephonyValue = ((BoolSettingValue)DevicePluginSetting.Value).Value;
-            if (topLevelCollection.HasUsage(USAGE_PAGE_GN_TELEPHONY, USAGE_GN_TELEPHONY_CONTROL, UsageType.None, ReportType.Feature))
+            if (topLevelCollection?.HasUsage(USAGE_PAGE_GN_TELEPHONY, USAGE_GN_TELEPHONY_CONTROL, UsageType.None, ReportType.Feature) == true)
             {
                 topLevelCollection.SetHidButtonFeature(USAGE_PAGE_GN_TELEPHONY, USAGE_GN_TELEPHONY_CONTROL, newProprietaryTelephonyValue);
                 HasUnwrittenValue = false;
