@@ -284,14 +284,18 @@ namespace SPEAK710.Settings
                     // If it refuses, the normal-mode settings written just above stay written.
                     if (GnpDeviceGetConfigModePermission.Read(gnProtocol, gnpDestinationAddress))
                     {
-                        foreach (var deviceSetting in configSettings)
+                        try
                         {
-                            deviceSetting.Write();
+                            foreach (var deviceSetting in configSettings)
+                            {
+                                deviceSetting.Write();
+                            }
                         }
-
-                        // This is reached only after every config-mode write has returned without
-                        // throwing.
-                        GnpDeviceEndConfigMode.Write(gnProtocol, gnpDestinationAddress);
+                        finally
+                        {
+                            // This is reached whether or not the config-mode writes threw.
+                            GnpDeviceEndConfigMode.Write(gnProtocol, gnpDestinationAddress);
+                        }
                     }
                     else
                     {
