@@ -128,7 +128,10 @@ namespace Stealth
       device = obdeRexFactory.CreateInstance(id.ParentDeviceUsbDevicePath);
 
       if (device == null)
+      {
+        Dispose();
         throw new Exception("STEALTH : CreateInstance could not create a dongle instance");
+      }
 
       device.ChildDeviceAttached += OnChildDeviceAttached;
 
@@ -136,7 +139,10 @@ namespace Stealth
       childDeviceAttachedEvent.WaitOne(10000);
 
       if (childDevice == null)
+      {
+        Dispose();
         throw new Exception("STEALTH : Child device not detected");
+      }
 
       // stealth serial number in dongle is not correct.. 
       if (string.IsNullOrEmpty(SerialNumber))
