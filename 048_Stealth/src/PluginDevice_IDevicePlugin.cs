@@ -108,6 +108,7 @@ namespace Stealth
     public void ResetSettingsToDefaultValues()
     {
       settings.ResetSettingsToDefaultValues();
+      NotifyPropertyChanged("Settings");
     }
 
     public void ResetDevicePassword()
