@@ -146,9 +146,17 @@ namespace UCVoiceAFamily_Part
             try
             {
                 var targetSoftphoneSetting = device.GetStringParameter(ParameterId.TARGET_SOFTPHONE_GUID);
-                // A malformed string throws here. It is logged and rethrown below, so the caller
-                // sees the failure.
-                Guid softphoneGuid = new Guid(targetSoftphoneSetting);
+                // A malformed string is logged and leaves softphoneGuid as Guid.Empty, which
+                // shows Standard below.
+                Guid softphoneGuid = Guid.Empty;
+                try
+                {
+                    softphoneGuid = new Guid(targetSoftphoneSetting);
+                }
+                catch (Exception e)
+                {
+                    Logger.Write("UCVoiceAFamily: Invalid TARGET_SOFTPHONE_GUID value - exception: " + e);
+                }
 
                 var spNames = availableSoftphoneInfos.Select(m => m.Name).ToList();
                 var targetSoftphoneInfo = availableSoftphoneInfos.Where(spInfo => softphoneGuid.Equals(spInfo.Id)).FirstOrDefault();
@@ -213,7 +221,8 @@ namespace UCVoiceAFamily_Part
             try
             {
                 var setting = deviceSettings[preferredSoftphoneGuid].Value as ListSettingValue;
-                spGuid = availableSoftphoneInfos.Where(softphoneInfo => softphoneInfo.Name == setting.Value).FirstOrDefault().Id;
+                var selectedInfo = availableSoftphoneInfos.Where(softphoneInfo => softphoneInfo.Name == setting.Value).FirstOrDefault();
+                spGuid = selectedInfo != null ? selectedInfo.Id : availableSoftphoneInfos[0].Id;
 
                 // Both writes must succeed before hasUnsavedChanges is cleared. If either one
                 // throws, the flag stays true and the exception is rethrown, so a later
@@ -347,6 +356,7 @@ namespace UCVoiceAFamily_Part
                                 // Takes the first non-Lync softphone in the order given. If every
                                 // connected softphone is Lync, spGuid stays Guid.Empty and the
                                 // fallback below applies.
+                                spGuid = Guid.Empty;
                                 foreach (var softphoneInfo in softphoneInfos)
                                 {
                                     if (!softphoneInfo.IsLyncSoftphone)

@@ -101,10 +101,11 @@ namespace Fenlario.Tests.DevicePlugins
 		}
 
 		[Fact]
-		public void AnUnreadableTargetSoftphoneFailsTheReadUntilTheSoftphoneListRewritesIt()
+		public void AnUnreadableTargetSoftphoneShowsTheStandardSoftphoneUntilTheSoftphoneListRewritesIt()
 		{
 			IDevicePlugin plugin = Create(Hid(0x343));
-			Assert.Throws<FormatException>(() => plugin.UpdateSettingsFromDevice());
+			plugin.UpdateSettingsFromDevice();
+			Assert.Equal("Standard softphone", Value(plugin, "Preferred softphone"));
 			plugin.AvailableSoftphones = new List<SoftphoneInfo>();
 			plugin.UpdateSettingsFromDevice();
 			Assert.Equal("Standard softphone", Value(plugin, "Preferred softphone"));
