@@ -186,7 +186,8 @@ namespace UCVoiceFamily
 
                 // The selected name is mapped back to its softphone. If names repeat, the first
                 // match wins.
-                guid = (from softphoneInfo in availableSoftphoneInfos where softphoneInfo.Name == setting.Value select softphoneInfo).FirstOrDefault().Id;
+                var selectedInfo = (from softphoneInfo in availableSoftphoneInfos where softphoneInfo.Name == setting.Value select softphoneInfo).FirstOrDefault();
+                guid = selectedInfo != null ? selectedInfo.Id : standardSoftphoneGuid;
                 
                 device.SetParameter(BaseParameterNames.TargetSoftPhoneGuid, guid.ToString());
 
@@ -289,6 +290,7 @@ namespace UCVoiceFamily
                             {
                                 // Searches only the supplied list, so the standard entry is never
                                 // chosen here.
+                                targetSoftphoneGuid = Guid.Empty;
                                 foreach (var item in softphoneInfos)
                                 {
                                     if (item.IsLyncSoftphone == false)
@@ -325,6 +327,8 @@ namespace UCVoiceFamily
                     var preferredSoftphoneName  =    preferredSoftphone != null ? preferredSoftphone.Name : availableSoftphoneInfos[0].Name;
                     // Always enabled here, unlike in the constructor.
                     deviceSettings[preferredSoftphoneGuid] = new Setting(preferredSoftphoneGuid, preferredSoftphoneSettingName, preferredSoftphoneSettingHelp, true, false, false, true, new ListSettingValue(availableSoftphoneNames, preferredSoftphoneName));
+
+                    UpdateSettingsGroups();
                 }
                 catch (Exception e)
                 {
