@@ -859,10 +859,15 @@ namespace BroadSoftIntegration_Part
                 {
                     Log.Write(String.Format("Softphone on hold event fired for callId: {0}", callId));
 
-                    // Without hold support no hold state is tracked; repeated hold events for an
-                    // already held call are ignored.
+                    // Without hold support only a pending hold is completed; repeated hold events
+                    // for an already held call are ignored.
                     if (telephonyDevice == null || !telephonyDevice.IsCallOnHoldSupported)
                     {
+                        ICall heldCall = calls.FindCall(callId);
+                        if (heldCall != null && heldCall.CallState == CallState.OnHoldPending)
+                        {
+                            calls.SetCallState(heldCall.CallId, CallState.OnLocalHold);
+                        }
                         return;
                     }
                  
