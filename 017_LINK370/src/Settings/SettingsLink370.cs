@@ -262,16 +262,21 @@ namespace LINK370.Settings
                 if (lockedSettings.Count > 0)
                 {
                     // The configuration-mode writes only go ahead if the device grants permission,
-                    // and config mode is then ended once they are done. If any of those writes
-                    // throws, the end-config command is skipped.
+                    // and config mode is then ended once they are done, also when one of them throws.
                     bool isConfigZone = LINK370.GnProtocolCommands.GnpDeviceGetConfigModePermission.Read(gnProtocol, gnpDestinationAddress);
                     if (isConfigZone)
                     {
-                        foreach (IPluginSetting s in lockedSettings)
+                        try
                         {
-                            s.Write();
+                            foreach (IPluginSetting s in lockedSettings)
+                            {
+                                s.Write();
+                            }
                         }
-                        LINK370.GnProtocolCommands.GnpDeviceEndConfigMode.Write(gnProtocol, gnpDestinationAddress);
+                        finally
+                        {
+                            LINK370.GnProtocolCommands.GnpDeviceEndConfigMode.Write(gnProtocol, gnpDestinationAddress);
+                        }
                     }
                     else
                     {
