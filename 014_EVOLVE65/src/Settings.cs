@@ -142,6 +142,7 @@ namespace EVOLVE65
                                 }
                                 else if (softphones.Count > 0)
                                 {
+                                    spGuid = Guid.Empty;
                                     foreach (SoftphoneInfo softphoneInfo in softphones)
                                     {
                                         if (softphoneInfo.IsLyncSoftphone == false)
@@ -151,8 +152,8 @@ namespace EVOLVE65
                                         }
                                     }
 
-                                    // Only true when no non-Lync entry was found and spGuid was
-                                    // still Guid.Empty on entry to this branch.
+                                    // Only true when no non-Lync entry was found, because spGuid
+                                    // is cleared before the loop.
                                     if (spGuid.Equals(Guid.Empty))
                                     {
                                         if (lyncSoftphone != null)
@@ -485,7 +486,8 @@ namespace EVOLVE65
 
 						// Matches on display name, so with duplicate names the first entry's Id is
 						// written.
-						var newSoftphoneGuid = availableSoftphoneInfos.Where(softphoneInfo => softphoneInfo.Name == setting.Value).FirstOrDefault().Id;
+						var newSoftphoneInfo = availableSoftphoneInfos.Where(softphoneInfo => softphoneInfo.Name == setting.Value).FirstOrDefault();
+						var newSoftphoneGuid = newSoftphoneInfo != null ? newSoftphoneInfo.Id : standardSoftphoneGuid;
                     
                         device.SetParameter(Parameter.TargetSoftphoneGuid, newSoftphoneGuid.ToString());
                         
@@ -601,9 +603,18 @@ namespace EVOLVE65
 
                     if (device.IsParameterSupported(Parameter.TargetSoftphoneGuid))
                     {
-                        // An unparsable value is not caught here as it is in the
-                        // AvailableSoftphones setter. It aborts the refresh.
-                        Guid spGuid = new Guid(device.GetStringParameter(Parameter.TargetSoftphoneGuid));
+                        // As in the AvailableSoftphones setter, an unparsable value is logged
+                        // and spGuid stays Guid.Empty.
+                        var guidAsString = device.GetStringParameter(Parameter.TargetSoftphoneGuid);
+                        Guid spGuid = Guid.Empty;
+                        try
+                        {
+                            spGuid = new Guid(guidAsString);
+                        }
+                        catch (Exception ex)
+                        {
+                            Logger.Write("EVOLVE 65: Invalid TARGET_SOFTPHONE_GUID value - exception: " + ex);
+                        }
                         List<string> preferredSoftphoneSettingGuidValues = availableSoftphoneInfos.Select(preferredSoftphoneSettingGuidValue => preferredSoftphoneSettingGuidValue.Name).ToList();
                         preferredSoftphoneSettingEnabled = true;
                         var sp = availableSoftphoneInfos.Where(softphoneInfo => spGuid.Equals(softphoneInfo.Id));
