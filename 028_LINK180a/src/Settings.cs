@@ -166,9 +166,17 @@ namespace LINK180a
             try
             {
                 var preferredSoftphone = device.GetStringParameter(TargetSoftphoneGuidParameter, DefaultInstance);
-                // A malformed string throws here. The setting then keeps its previous enabled
-                // state and SoftphoneInFocus is left alone before the exception is rethrown.
-                var spGuid = new Guid(preferredSoftphone);
+                // A malformed string is logged and leaves Guid.Empty, which shows the standard
+                // softphone's name below.
+                var spGuid = Guid.Empty;
+                try
+                {
+                    spGuid = new Guid(preferredSoftphone);
+                }
+                catch (Exception e)
+                {
+                    Logger.Write("LINK180a_Part: Invalid TARGET_SOFTPHONE_GUID value - exception: " + e);
+                }
                 preferredSoftphoneSettingEnabled = true;
 
                 var availableSoftphonesNamesList = availableSoftphoneInfos.Select(preferredSoftphoneSettingGuidValue => preferredSoftphoneSettingGuidValue.Name).ToList();
@@ -223,7 +231,8 @@ namespace LINK180a
                 var setting = deviceSettings[preferredSoftphoneGuid].Value as ListSettingValue;
                 // The choice is matched by display name, so if two softphones share a name, the
                 // first one wins.
-                spGuid = availableSoftphoneInfos.Where(softphoneInfo => softphoneInfo.Name == setting.Value).FirstOrDefault().Id;
+                var selectedInfo = availableSoftphoneInfos.Where(softphoneInfo => softphoneInfo.Name == setting.Value).FirstOrDefault();
+                spGuid = selectedInfo != null ? selectedInfo.Id : standardSoftphoneGuid;
 
                 // The numeric ID is written before the GUID. The unsaved flag is cleared only
                 // after both writes succeed, so a failure leaves the change pending.
@@ -337,6 +346,7 @@ namespace LINK180a
                                     spGuid = lyncSoftphone.Id;
                                 else if (softphoneInfos.Count > 0)
                                 {
+                                    spGuid = Guid.Empty;
                                     foreach (SoftphoneInfo nonLyncSoftphone in softphoneInfos)
                                     {
                                         if (!nonLyncSoftphone.IsLyncSoftphone)
