@@ -141,6 +141,7 @@ namespace LINK30_32_33_41
                             else if(softphoneInfos.Count > 0)
                             {
                                 //Assign the nonLync as default if there is any
+                                spGuid = Guid.Empty;
                                 foreach (SoftphoneInfo nonLyncSoftphone in softphoneInfos)
                                 {
                                     if (!nonLyncSoftphone.IsLyncSoftphone)
@@ -181,6 +182,7 @@ namespace LINK30_32_33_41
 					// because at that point only the standard softphone is known.
 					deviceSettings[preferredSoftphoneGuid] = new Setting(preferredSoftphoneGuid, preferredSoftphoneSettingName, preferredSoftphoneSettingHelp, true, false,
 						false, true, new ListSettingValue(softphoneNames, preferredSoftphoneSettingValue));
+					UpdateSettingsGroups();
 				}
 				// initialization exception
 				catch(Exception e)
@@ -251,10 +253,10 @@ namespace LINK30_32_33_41
 			{
 				//apply preferred softphone
 				ListSettingValue value = deviceSettings[preferredSoftphoneGuid].Value as ListSettingValue;
-                // The selected name must exist in availableSoftphoneInfos, and the first match
-                // wins. If no name matches, FirstOrDefault yields null and reading .Id throws,
-                // which is logged and rethrown below.
-                Guid spGuid = availableSoftphoneInfos.Where(softphoneInfo => softphoneInfo.Name == value.Value).FirstOrDefault().Id;
+                // The selected name is looked up in availableSoftphoneInfos, and the first match
+                // wins. If no name matches, the standard softphone is used.
+                var selectedInfo = availableSoftphoneInfos.Where(softphoneInfo => softphoneInfo.Name == value.Value).FirstOrDefault();
+                Guid spGuid = selectedInfo != null ? selectedInfo.Id : standardSoftphoneGuid;
                 device.SetParameter(activeSoftphoneParameterId, spGuid.ToString());
                 // The flag is cleared only after the device write succeeds. If the write throws,
                 // the change stays pending and a later ApplySettings tries again.
@@ -313,10 +315,17 @@ namespace LINK30_32_33_41
 			{
 				//No other settings to update (currently)
 				string preferredSoftphoneGuidValue = device.GetStringParameter(activeSoftphoneParameterId);
-                // Unlike the AvailableSoftphones setter, this throws FormatException on a non-GUID
-                // value. The exception is logged and rethrown, and the groups are then not
-                // rebuilt.
-                Guid spGuid = new Guid(preferredSoftphoneGuidValue);
+                // As in the AvailableSoftphones setter, a non-GUID value is logged and leaves
+                // Guid.Empty, which shows as the standard softphone below.
+                Guid spGuid = Guid.Empty;
+                try
+                {
+                    spGuid = new Guid(preferredSoftphoneGuidValue);
+                }
+                catch (Exception ex)
+                {
+                    Logger.Write("LINK30_32_33_41: Invalid TARGET_SOFTPHONE_GUID value - exception: " + ex);
+                }
 
                 List<string> softphoneNames = availableSoftphoneInfos.Select(preferredSoftphoneSettingGuidValue => preferredSoftphoneSettingGuidValue.Name).ToList();
                 var softphone = availableSoftphoneInfos.Where(softphoneInfo => softphoneInfo.Id == spGuid).FirstOrDefault();
