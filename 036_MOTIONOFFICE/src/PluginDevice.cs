@@ -687,7 +687,7 @@ namespace MOTIONOFFICE
 
             // The display section is added only when the device reports the parameter as
             // supported.
-            if (device.IsParameterSupported(DEVICE_PARAMETER.PANIC_LOG_DISPLAY_COUNT_AND_DATA))
+            if (device != null && device.IsParameterSupported(DEVICE_PARAMETER.PANIC_LOG_DISPLAY_COUNT_AND_DATA))
             {
                 try
                 {
