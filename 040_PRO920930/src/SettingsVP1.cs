@@ -102,8 +102,8 @@ namespace PRO920_930
         const string headsetRingtoneTypeSettingHelp = "Select ringtone for incoming calls.";
         bool headsetRingtoneTypeSettingEnabled;
         bool headsetRingtoneTypeCanInvoke;
-        readonly string[] headsetRingtoneTypeSettingValueNames;
-        readonly int[] headsetRingtoneTypeSettingValues;
+        readonly string[] headsetRingtoneTypeSettingValueNames = new string[0];
+        readonly int[] headsetRingtoneTypeSettingValues = new int[0];
         #endregion // Headset Settings
 
         #region Base Settings
@@ -116,8 +116,8 @@ namespace PRO920_930
         const string baseRingtoneSettingHelp = "Select ringtone for incoming calls.";
         bool baseRingtoneSettingEnabled;
         bool baseRingtoneTypeCanInvoke;
-        readonly string[] baseRingtoneTypeSettingValueNames;
-        readonly int[] baseRingtoneTypeSettingValues;
+        readonly string[] baseRingtoneTypeSettingValueNames = new string[0];
+        readonly int[] baseRingtoneTypeSettingValues = new int[0];
 
         readonly Guid announceSecondIncomingCallGuid = new Guid("2CD14C15-6044-4868-9E54-21B1C341A4A0");
         const string announceSecondIncomingCallSettingName = "Announce second incoming call";
@@ -208,8 +208,8 @@ namespace PRO920_930
         const string hookLifterSettingName = "Hook lifter type";
         const string hookLifterSettingHelp = "Select which electronic hook lifter is used by your desk phone.";
         bool hookLifterSettingEnabled;
-        readonly string[] hookLifterSettingValueNames;
-        readonly int[] hookLifterSettingValues;
+        readonly string[] hookLifterSettingValueNames = new string[0];
+        readonly int[] hookLifterSettingValues = new int[0];
 
         readonly Guid micLevelGuid = new Guid("4DA6B9CA-CAFE-43E3-BD3F-B6100CB5A129");
         const string micLevelSettingName = "Microphone level";
@@ -244,10 +244,11 @@ namespace PRO920_930
                     Name = noneSoftphoneName
                 }
             };
+            supportedSoftphoneIds = new List<int>();
 
             // Every read in this block can fail independently. A failure part-way leaves later
-            // arrays null and supportedSoftphoneIds possibly unassigned. The settings built below
-            // index into those arrays, so they depend on this block having completed.
+            // arrays and supportedSoftphoneIds empty. The settings built below then show the
+            // first entry of a list, or an empty name when the list is empty.
             try
             {
                 variantId = device.GetIntegerParameter(GNP.HEADSET_VARIANT_ID);
@@ -271,7 +272,6 @@ namespace PRO920_930
                 int dectRegionId = device.GetIntegerParameter(GNP.DECT_REGION); // UInt8, but not bool or enum
                 dectRegion = DeviceApi.Utilities.GetDectRegionName(dectRegionId);
 
-                supportedSoftphoneIds = new List<int>();
                 if (variantId == GNP_ID_SCORPIO_USB_ONLY)
                 {
                     byte[] gnpPreferredSoftphonesData = device.GetByteArrayParameter(GNP.PREFERRED_SOFTPHONES);
@@ -399,7 +399,7 @@ namespace PRO920_930
                 {
                     deviceSettings[headsetRingtoneTypeGuid] = new Setting(headsetRingtoneTypeGuid, headsetRingtoneTypeSettingName, headsetRingtoneTypeSettingHelp,
                         headsetRingtoneTypeSettingEnabled, false, true, headsetRingtoneTypeCanInvoke,
-                        new ListSettingValue(new List<string>(headsetRingtoneTypeSettingValueNames), headsetRingtoneTypeSettingValueNames[0]));
+                        new ListSettingValue(new List<string>(headsetRingtoneTypeSettingValueNames), headsetRingtoneTypeSettingValueNames.FirstOrDefault() ?? string.Empty));
                 }
                 else
                 {
@@ -424,7 +424,7 @@ namespace PRO920_930
             {
                 deviceSettings[baseRingtoneGuid] = new Setting(baseRingtoneGuid, baseRingtoneSettingName, baseRingtoneSettingHelp,
                     baseRingtoneSettingEnabled, false, true, softphoneRingtoneVolumeCanInvoke,
-                    new ListSettingValue(new List<string>(baseRingtoneTypeSettingValueNames), baseRingtoneTypeSettingValueNames[0]));
+                    new ListSettingValue(new List<string>(baseRingtoneTypeSettingValueNames), baseRingtoneTypeSettingValueNames.FirstOrDefault() ?? string.Empty));
 
                 deviceSettings[announceSecondIncomingCallGuid] = new Setting(announceSecondIncomingCallGuid, announceSecondIncomingCallSettingName, announceSecondIncomingCallSettingHelp,
                     announceSecondIncomingCallSettingEnabled, false, false, true, new ListSettingValue(new List<string>(announceSecondIncomingCallSettingValueNames), announceSecondIncomingCallSettingValueNames[0]));
@@ -487,7 +487,7 @@ namespace PRO920_930
                 }
 
                 deviceSettings[hookLifterGuid] = new Setting(hookLifterGuid, hookLifterSettingName, hookLifterSettingHelp,
-                    hookLifterSettingEnabled, false, false, true, new ListSettingValue(new List<string>(hookLifterSettingValueNames), hookLifterSettingValueNames[0]));
+                    hookLifterSettingEnabled, false, false, true, new ListSettingValue(new List<string>(hookLifterSettingValueNames), hookLifterSettingValueNames.FirstOrDefault() ?? string.Empty));
 
                 deviceSettings[micLevelGuid] = new Setting(micLevelGuid, micLevelSettingName, micLevelSettingHelp,
                     micLevelSettingEnabled, false, false, true, new ListSettingValue(new List<string>(micLevelSettingValueNames), micLevelSettingValueNames[0]));
@@ -608,6 +608,7 @@ namespace PRO920_930
                             }
                             else if (value.Count > 0)
                             {
+                                spGuid = Guid.Empty;
                                 foreach (SoftphoneInfo softphoneInfo in value)
                                 {
                                     if (!softphoneInfo.IsLyncSoftphone)
@@ -1042,9 +1043,8 @@ namespace PRO920_930
                                     // the same name resolve to the first one. The Guid is written
                                     // both as the PREFERRED_SOFTPHONE id and as
                                     // TARGET_SOFTPHONE_GUID.
-                                    Guid selectedSoftphoneInfo =
-                                    availableSoftphoneInfos.Where(
-                                    softphoneInfo => softphoneInfo.Name == setting.Value).FirstOrDefault().Id;
+                                    var selectedInfo = availableSoftphoneInfos.Where(softphoneInfo => softphoneInfo.Name == setting.Value).FirstOrDefault();
+                                    Guid selectedSoftphoneInfo = selectedInfo != null ? selectedInfo.Id : standardSoftphoneGuid;
 
                                     device.SetParameter(GNP.PREFERRED_SOFTPHONE, ConvertSoftphoneGuidToPreferredSoftphoneId(selectedSoftphoneInfo));
                                     device.SetParameter(GNP.TARGET_SOFTPHONE_GUID, selectedSoftphoneInfo.ToString()); //To RTC-usb
@@ -1162,7 +1162,7 @@ namespace PRO920_930
                             int headsetRingtoneType = device.GetIntegerParameter(GNP.ALERT_RINGTONE_TYPE);
                             // A random ringtone is shown as the ringtone last played, which
                             // SECURED_RINGTONE_TYPE holds. Array.IndexOf returns -1 for a type
-                            // that is not listed, and indexing with -1 throws.
+                            // that is not listed, and the first entry is then shown.
                             if (headsetRingtoneType == RANDOM_RINGTONE_TYPE)
                             {
                                 headsetRingtoneType = device.GetIntegerParameter(GNP.SECURED_RINGTONE_TYPE);
@@ -1177,14 +1177,14 @@ namespace PRO920_930
                                 deviceSettings[headsetRingtoneTypeGuid] = new Setting(headsetRingtoneTypeGuid,
                                     headsetRingtoneTypeSettingName,
                                     headsetRingtoneTypeSettingHelp,
-                                    headsetRingtoneTypeSettingEnabled, parameterIsProtected, false, true, new ListSettingValue(new List<string>(headsetRingtoneTypeSettingValueNames), headsetRingtoneTypeSettingValueNames[headsetRingtoneTypeSelectedIndex]));
+                                    headsetRingtoneTypeSettingEnabled, parameterIsProtected, false, true, new ListSettingValue(new List<string>(headsetRingtoneTypeSettingValueNames), (headsetRingtoneTypeSelectedIndex >= 0) ? headsetRingtoneTypeSettingValueNames[headsetRingtoneTypeSelectedIndex] : (headsetRingtoneTypeSettingValueNames.FirstOrDefault() ?? string.Empty)));
                             }
                             else
                             {
                                 deviceSettings[headsetRingtoneTypeGuid] = new Setting(headsetRingtoneTypeGuid,
                                     headsetRingtoneTypeSettingName,
                                     headsetRingtoneTypeSettingHelp,
-                                    headsetRingtoneTypeSettingEnabled, parameterIsProtected, false, true, new ListSettingValue(new List<string>(headsetRingtoneTypeSettingValueNames), headsetRingtoneTypeSettingValueNames[headsetRingtoneTypeSettingValueNames.Length - 1]));
+                                    headsetRingtoneTypeSettingEnabled, parameterIsProtected, false, true, new ListSettingValue(new List<string>(headsetRingtoneTypeSettingValueNames), headsetRingtoneTypeSettingValueNames.LastOrDefault() ?? string.Empty));
                             }
                         }
                     }
@@ -1232,7 +1232,7 @@ namespace PRO920_930
                         deviceSettings[baseRingtoneGuid] = new Setting(baseRingtoneGuid, baseRingtoneSettingName,
                             baseRingtoneSettingHelp,
                             baseRingtoneSettingEnabled, parameterIsProtected, baseRingtoneTypeCanInvoke, true,
-                            new ListSettingValue(new List<string>(baseRingtoneTypeSettingValueNames), baseRingtoneTypeSettingValueNames[baseRingtoneSelectedIndex])
+                            new ListSettingValue(new List<string>(baseRingtoneTypeSettingValueNames), (baseRingtoneSelectedIndex >= 0) ? baseRingtoneTypeSettingValueNames[baseRingtoneSelectedIndex] : (baseRingtoneTypeSettingValueNames.FirstOrDefault() ?? string.Empty))
                     );
 
                         // Is this second incoming call announced (and possibly combined with an attendant conference)
@@ -1289,9 +1289,17 @@ namespace PRO920_930
                             softphoneEnableWidebandAudioSettingEnabled, parameterIsProtected, false, true, new BoolSettingValue(softphoneWidebandAudioValue));
 
                         string targetSoftphoneGuidAsString = device.GetStringParameter(GNP.TARGET_SOFTPHONE_GUID);
-                        // Unlike the AvailableSoftphones setter, an invalid Guid string throws
-                        // here and aborts the whole reload.
-                        Guid targetSoftphoneGuid = new Guid(targetSoftphoneGuidAsString);
+                        // As in the AvailableSoftphones setter, an invalid Guid string is logged
+                        // and leaves targetSoftphoneGuid as Guid.Empty.
+                        Guid targetSoftphoneGuid = Guid.Empty;
+                        try
+                        {
+                            targetSoftphoneGuid = new Guid(targetSoftphoneGuidAsString);
+                        }
+                        catch (Exception ex)
+                        {
+                            Logger.Write("PRO920_930: Invalid TARGET_SOFTPHONE_GUID value - exception: " + ex);
+                        }
 
                         var availableSoftphonesAsList = availableSoftphoneInfos.Select(s => s.Name).ToList();
                         SoftphoneInfo softphone = availableSoftphoneInfos.Where(softphoneInfo => softphoneInfo.Id == targetSoftphoneGuid).FirstOrDefault();
@@ -1361,7 +1369,7 @@ namespace PRO920_930
                         hookLifterSettingEnabled = !parameterIsProtected && !autoDetectEhookTypeActive;
                         int ehookTypeSelectedIndex = Array.IndexOf(hookLifterSettingValues, ehookTypeValue);
                         deviceSettings[hookLifterGuid] = new Setting(hookLifterGuid, hookLifterSettingName, hookLifterSettingHelp,
-                            hookLifterSettingEnabled, parameterIsProtected, false, true, new ListSettingValue(new List<string>(hookLifterSettingValueNames),  hookLifterSettingValueNames[ehookTypeSelectedIndex]));
+                            hookLifterSettingEnabled, parameterIsProtected, false, true, new ListSettingValue(new List<string>(hookLifterSettingValueNames),  (ehookTypeSelectedIndex >= 0) ? hookLifterSettingValueNames[ehookTypeSelectedIndex] : (hookLifterSettingValueNames.FirstOrDefault() ?? string.Empty)));
 
                         autoHookLifterDetectionSettingEnabled = !parameterIsProtected;
                         deviceSettings[autoHookLifterDetectionGuid] = new Setting(autoHookLifterDetectionGuid, autoHookLifterDetectionSettingName,
