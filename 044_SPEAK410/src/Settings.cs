@@ -265,6 +265,7 @@ namespace SPEAK410
                     // preferredSoftphoneSettingEnabled keeps whatever value it had, which is false
                     // until UpdateSettingsFromDevice runs.
                     deviceSettings[preferredSoftphoneGuid] = new Setting(preferredSoftphoneGuid, preferredSoftphoneSettingName, preferredSoftphoneSettingHelp, preferredSoftphoneSettingEnabled, ProtectedParameterIds.Contains(PROPRIETARY_TELEPHONY_CONTROL), false, true, new ListSettingValue(preferredSoftphoneSettingValues, spInFocusName));
+                    this.UpdateSettingsGroups();
                     // The call-control mode is rewritten on every assignment, even when the stored
                     // id was kept, so it always matches that id.
                     this.device.SetParameter(PROPRIETARY_TELEPHONY_CONTROL, ConvertSoftphoneGuidToProprietaryTelephonyControl(spGuid));
@@ -294,9 +295,18 @@ namespace SPEAK410
                     {
                         if (this.device.IsParameterSupported(TARGET_SOFTPHONE_GUID))
                         {
-                            // Unlike the AvailableSoftphones setter, an unparsable stored id
-                            // throws here and is rethrown after logging.
-                            Guid spGuid = new Guid(this.device.GetStringParameter(TARGET_SOFTPHONE_GUID));
+                            // As in the AvailableSoftphones setter, an unparsable stored id is
+                            // logged and leaves spGuid as Guid.Empty.
+                            String spGuidString = this.device.GetStringParameter(TARGET_SOFTPHONE_GUID);
+                            Guid spGuid = Guid.Empty;
+                            try
+                            {
+                                spGuid = new Guid(spGuidString);
+                            }
+                            catch (Exception exception)
+                            {
+                                Logger.Write("SPEAK410: Invalid TARGET_SOFTPHONE_GUID value - exception: " + exception);
+                            }
                             // Editing is disabled if either parameter is protected.
                             var protectedSettingValue = (ProtectedParameterIds.Contains(PROPRIETARY_TELEPHONY_CONTROL) || ProtectedParameterIds.Contains(TARGET_SOFTPHONE_GUID));
                             preferredSoftphoneSettingEnabled = !protectedSettingValue;
@@ -359,7 +369,8 @@ namespace SPEAK410
                             {
                                 // The display name is mapped back to an id by the first matching
                                 // name, so duplicate names resolve to the earliest entry.
-                                var spGuid = this.availableSoftphoneInfos.Where(softphoneInfo => softphoneInfo.Name == setting.Value).FirstOrDefault().Id;
+                                var selectedInfo = this.availableSoftphoneInfos.Where(softphoneInfo => softphoneInfo.Name == setting.Value).FirstOrDefault();
+                                var spGuid = selectedInfo != null ? selectedInfo.Id : standardSoftphoneGuid;
                                 // The target id is written before the call-control mode that is
                                 // derived from it.
                                 this.device.SetParameter(TARGET_SOFTPHONE_GUID, spGuid.ToString());
