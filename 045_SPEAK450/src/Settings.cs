@@ -272,9 +272,17 @@ namespace SPEAK450
                         {
                             string tmp = device.GetStringParameter((int)Parameter.TARGET_SOFTPHONE_GUID);
                             
-                            // A malformed string throws here. The exception is logged and rethrown
-                            // below, and UpdateSettingsGroups is then not called.
-                            Guid spGuid = new Guid(tmp);
+                            // A malformed string is logged and leaves spGuid as Guid.Empty, so the
+                            // rest of the read goes on.
+                            Guid spGuid = Guid.Empty;
+                            try
+                            {
+                                spGuid = new Guid(tmp);
+                            }
+                            catch (Exception e)
+                            {
+                                Logger.Write("SPEAK450: Invalid TARGET_SOFTPHONE_GUID value - exception: " + e);
+                            }
 
                             preferredSoftphoneSettingEnabled = true;
                             var names = availableSoftphoneInfos.Select(softphoneInfo => softphoneInfo.Name).ToList();
@@ -376,7 +384,8 @@ namespace SPEAK450
                             var setting = deviceSettings[preferredSoftphoneGuid].Value as ListSettingValue;
                             
                             // Upddate pref softphone setting
-                            var spGuid = availableSoftphoneInfos.Where(softphoneInfo => (softphoneInfo.Name == setting.Value)).FirstOrDefault().Id;
+                            var selectedInfo = availableSoftphoneInfos.Where(softphoneInfo => (softphoneInfo.Name == setting.Value)).FirstOrDefault();
+                            var spGuid = selectedInfo != null ? selectedInfo.Id : standardSoftphoneGuid;
                             device.SetParameter((int)Parameter.TARGET_SOFTPHONE_GUID, spGuid.ToString());
 
                             // TelephonyControlMethod is derived from the TARGET_SOFTPHONE_GUID
@@ -516,6 +525,7 @@ namespace SPEAK450
                         else if (spInfos.Count > 0)
                         {
                             // Try to point to some softphone that is installed and not lync
+                            spGuid = Guid.Empty;
                             foreach (SoftphoneInfo info in spInfos)
                             {
                                 if (!info.IsLyncSoftphone)
@@ -557,6 +567,7 @@ namespace SPEAK450
                     // Enabled comes from preferredSoftphoneSettingEnabled, which stays false until
                     // a refresh finds TARGET_SOFTPHONE_GUID supported.
                     deviceSettings[preferredSoftphoneGuid] = new Setting(preferredSoftphoneGuid, preferredSoftphoneSettingName, preferredSoftphoneSettingHelp, preferredSoftphoneSettingEnabled, false, false, true, new ListSettingValue(names, curSofoneName));
+                    UpdateSettingsGroups();
 
                     // Update TelephonyControlMethod to point to the device the matches target softphone guid
                     device.SetParameter((int)Parameter.TELEPHONY_CONTROL_METHOD, ConvertSoftphoneGuidToProprietaryTelephonyControl(spGuid));
