@@ -19,7 +19,7 @@ namespace CalranexJabberIntegration_Part
         private static readonly Guid IntegrationGuid = new Guid("127C7007-C555-C0FF-EE42-C0FFEEC0FFEE");
         private readonly object Lock;
         private SharedSoftphoneInfoManager _integration;
-        private bool _isIntegrationWorkable;
+        private bool _isIntegrationDisabled;
         private PropertyChangedEventHandler _propertyChangedEventHandler;
         public event ChangedHandler<Exception> ExceptionFromWorkerThread;
         private Guid _softphoneInFocus;
@@ -49,7 +49,7 @@ namespace CalranexJabberIntegration_Part
             }
             // This runs after the install-mode switch and is independent of it. The result is not
             // combined with SetInstalled.
-            _isIntegrationWorkable = CheckIfSoftpohoneInstalled();
+            _isIntegrationDisabled = CheckIfSoftpohoneInstalled();
             // This gives the agent an initial "not connected" message until Start reads the shared
             // state.
             UpdateIntegrationState(new IntegrationState(false, string.Format("Make sure {0} is installed and started", SoftphoneName)));
@@ -170,11 +170,11 @@ namespace CalranexJabberIntegration_Part
         {
             get
             {
-                // When _isIntegrationWorkable is true, every reader gets the fixed "Disabled - you
+                // When _isIntegrationDisabled is true, every reader gets the fixed "Disabled - you
                 // are using multiple softphones" state, whatever _integrationState holds. The flag
                 // comes only from CheckIfSoftpohoneInstalled, which is run once in the
                 // constructor.
-                return _isIntegrationWorkable ? new IntegrationState(false, "Disabled - you are using multiple softphones") : _integrationState;
+                return _isIntegrationDisabled ? new IntegrationState(false, "Disabled - you are using multiple softphones") : _integrationState;
             }
         }
 
