@@ -459,10 +459,10 @@ namespace MOTIONOFFICE
                             NotifyPropertyChanged("Settings");
                             break;
                         case DEVICE_PARAMETER.MOBILE_UNDOCK:
-                            IsHeadsetDocked = true;
+                            IsHeadsetDocked = false;
                             break;
                         case DEVICE_PARAMETER.MOBILE_DOCK:
-                            IsHeadsetDocked = false;
+                            IsHeadsetDocked = true;
                             break;
                         case BATTERY_CHANGED_PARAMETER:
                             UpdateBatteryStatus();

@@ -202,11 +202,14 @@ namespace Fenlario.Tests.DevicePlugins
 			WaitFor(() => headset.IsHeadsetConnected && link.CanSetCommunicationLink);
 
 			PelleNex.GNDeviceInterface.SendEvent(paths[0], 0x0B, 0x01, 0x03, 15);
-			PelleNex.GNDeviceInterface.SendEvent(paths[0], 0x0C, 0x07, 1);
+			PelleNex.GNDeviceInterface.SendEvent(paths[0], 0x0C, 0x06, 1);
 			PelleNex.GNDeviceInterface.SendEvent(paths[0], 0x0C, 0x02, 1);
 			var battery = ((BatteryStatusFeatureInterface.IBatteryStatusFeature)plugin).BatteryStatus;
 			WaitFor(() => battery.PercentageLevel == 15 && battery.Charging && battery.BatteryLow);
-			WaitFor(() => ((DockableHeadsetFeatureInterface.IDockableHeadsetFeature)plugin).IsHeadsetDocked && link.CommunicationLink);
+			var dock = (DockableHeadsetFeatureInterface.IDockableHeadsetFeature)plugin;
+			WaitFor(() => dock.IsHeadsetDocked && link.CommunicationLink);
+			PelleNex.GNDeviceInterface.SendEvent(paths[0], 0x0C, 0x07, 1);
+			WaitFor(() => !dock.IsHeadsetDocked);
 
 			PelleNex.GNDeviceInterface.Remove(paths[1]);
 			WaitFor(() => !headset.IsHeadsetConnected && !link.CanSetCommunicationLink);
