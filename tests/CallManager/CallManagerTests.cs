@@ -173,6 +173,20 @@ namespace Fenlario.Tests.CallManagerLayers
             PelleNex.GNDeviceInterface.SendEvent(CallManagerSession.Office, 0x0B, 0x01, 0x00, 40);
             session.WaitFor(() => Display.StatusBarVM.BatteryIndicatorVM.IndexLevel == 2);
 
+            // While charging the level stays the battery's and the segments above it blink; an
+            // empty, low battery still shows four segments, all blinking. (The segments are
+            // rebuilt off the dispatcher: the blink pattern tells the finished set.)
+            var battery = Display.StatusBarVM.BatteryIndicatorVM;
+            Action<DeviceConfigurationType, bool> store = (type, value) => session.Run(() => CallManagerSession.Config.SetDeviceConfigurationParameter(CallManagerSession.Config.HandleForPrimaryDeviceAttached, type, value));
+            store(DeviceConfigurationType.IsCharging, true);
+            PelleNex.GNDeviceInterface.SendEvent(CallManagerSession.Office, 0x0B, 0x01, 0x00, 60);
+            session.WaitFor(() => battery.IndexLevel == 3 && string.Concat(battery.BatteryIndicatorCollection.Select(b => b.IsBlinking ? 'b' : 's')) == "ssbb");
+            store(DeviceConfigurationType.IsBatteryLow, true);
+            PelleNex.GNDeviceInterface.SendEvent(CallManagerSession.Office, 0x0B, 0x01, 0x00, 0);
+            session.WaitFor(() => battery.IndexLevel == 0 && string.Concat(battery.BatteryIndicatorCollection.Select(b => b.IsBlinking ? 'b' : 's')) == "bbbb");
+            store(DeviceConfigurationType.IsCharging, false);
+            store(DeviceConfigurationType.IsBatteryLow, false);
+
             // Call status (mode, handset, headset, PC): the softphone rings, then all idle again.
             CallManagerSession.Device(CallManagerSession.Office, 0x07, 4, (byte)CallStatus.Ringing, 0, 0, 0);
             session.WaitFor(() => CallStatus.JCM_CST_Ringing.Equals(CallManagerSession.Config.GetDeviceConfigurationParameter(

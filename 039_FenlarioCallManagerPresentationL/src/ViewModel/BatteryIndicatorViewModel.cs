@@ -113,14 +113,14 @@ namespace Fenlario.CallManager.PresentationLayer.ViewModel
         private void AddBatteryIndex()
         {
             BatteryIndicatorCollection.Clear();
-            // While charging, one segment fewer is drawn as solid and the count is stored back
-            // into _IndexLevel. For example, level 3 while charging gives 2 solid segments and 2
+            // While charging, one segment fewer is drawn as solid (none at level 0); IndexLevel
+            // keeps the level. For example, level 3 while charging gives 2 solid segments and 2
             // blinking ones.
-            _IndexLevel = _IsCharging ? _IndexLevel - 1 : _IndexLevel;
+            int lSolidCount = _IsCharging ? Math.Max(_IndexLevel - 1, 0) : _IndexLevel;
             BatteryIndicatorModel lBatteryIndicatorModel;
             // A solid segment blinks only when the low-battery blink flag is set, so
             // UpdateBatteryStatus must set IsLowBatteryBlink before it assigns IndexLevel.
-            for (int lIndex = 0; lIndex < _IndexLevel; lIndex++)
+            for (int lIndex = 0; lIndex < lSolidCount; lIndex++)
             {
                 lBatteryIndicatorModel = new BatteryIndicatorModel();
                 lBatteryIndicatorModel.Index = lIndex;
@@ -135,12 +135,11 @@ namespace Fenlario.CallManager.PresentationLayer.ViewModel
                 BatteryIndicatorCollection.Add(new BatteryIndicatorModel(lBatteryIndicatorModel));
             }
             // While charging, the segments from the solid count up to 4 are added as blinking, so
-            // the indicator always shows 4 segments. Level 0 while charging makes _IndexLevel -1,
-            // and the loop then adds 5 segments.
+            // the indicator always shows 4 segments.
             if (_IsCharging)
             {
                 // The literal 4 matches MAXINDEX, so the two values must be changed together.
-                for (int lIndex = _IndexLevel; lIndex < 4; lIndex++)
+                for (int lIndex = lSolidCount; lIndex < 4; lIndex++)
                 {
                     lBatteryIndicatorModel = new BatteryIndicatorModel();
                     lBatteryIndicatorModel.Index = lIndex;
