@@ -531,6 +531,10 @@ namespace LINK370
                     return null;
                 }
 
+                string bluetoothName = string.Empty;
+
+                // The name is asked only of a device that is not offline; an offline record keeps
+                // its address, type and state with an empty name.
                 if (deviceStatus != GnpConnectionState.Offline)
                 {
                     logger.Write(string.Format("LINK 370: ReadPairingListRecord - GNP_DEVICE_GET_DB_NAME - index ({0}, {1})", index[0], index[1]));
@@ -550,8 +554,6 @@ namespace LINK370
 
                     var namePacket = this.gnp.SendGnProtocolPacketAndWaitForResponse(reqPacket);
 
-                    string bluetoothName = string.Empty;
-
                     try
                     {
                         // The name is every byte after offset 3, read as UTF-8. A missing or short
@@ -569,23 +571,23 @@ namespace LINK370
                     {
                         logger.Write(string.Format("LINK 370: ReadPairingListRecord Exception = {0}", ex.Message));
                     }
-
-                    logger.Write(string.Format("LINK 370: ReadPairingList - reply: btaddr = {0}, btName = {1}, btType = {2}, deviceStatus = {3}, deviceFlags = {4}, gnpAddress = {5}, majorType = {6}, identifier = {7}, deviceDatabaseFlags {8}", bluetoothAddress, bluetoothName, deviceTypeFlags, deviceStatus, deviceFlags, gnpAddress, majorType, identifier, deviceDatabaseFlags));
-                    
-                    pairedDevice.ParentUsbHidDeviceInfo = UsbHidDeviceHelper.CreateDongleUsbHidDeviceInfo(this.id);
-                    pairedDevice.ParentName = this.dongleName;
-                    pairedDevice.ParentSerialNumber = this.dongleSerialNumber;
-                    pairedDevice.MajorType = majorType;
-                    pairedDevice.Identifier = identifier;
-                    pairedDevice.BluetoothAddress = bluetoothAddress;
-                    pairedDevice.BluetoothName = bluetoothName;
-                    pairedDevice.ConnectionInfo.ConnectionState = ScannerHelper.ConvertGnpDeviceStatusToConnectionState(
-                        pairedDevice.ConnectionInfo.ConnectionState,
-                        deviceStatus,
-                        gnpAddress);
-                    pairedDevice.ConnectionInfo.GnpAddress = gnpAddress;
-                    pairedDevice.ConnectionInfo.ConnectionType = BluetoothConnectionType.Classic;
                 }
+
+                logger.Write(string.Format("LINK 370: ReadPairingList - reply: btaddr = {0}, btName = {1}, btType = {2}, deviceStatus = {3}, deviceFlags = {4}, gnpAddress = {5}, majorType = {6}, identifier = {7}, deviceDatabaseFlags {8}", bluetoothAddress, bluetoothName, deviceTypeFlags, deviceStatus, deviceFlags, gnpAddress, majorType, identifier, deviceDatabaseFlags));
+                
+                pairedDevice.ParentUsbHidDeviceInfo = UsbHidDeviceHelper.CreateDongleUsbHidDeviceInfo(this.id);
+                pairedDevice.ParentName = this.dongleName;
+                pairedDevice.ParentSerialNumber = this.dongleSerialNumber;
+                pairedDevice.MajorType = majorType;
+                pairedDevice.Identifier = identifier;
+                pairedDevice.BluetoothAddress = bluetoothAddress;
+                pairedDevice.BluetoothName = bluetoothName;
+                pairedDevice.ConnectionInfo.ConnectionState = ScannerHelper.ConvertGnpDeviceStatusToConnectionState(
+                    pairedDevice.ConnectionInfo.ConnectionState,
+                    deviceStatus,
+                    gnpAddress);
+                pairedDevice.ConnectionInfo.GnpAddress = gnpAddress;
+                pairedDevice.ConnectionInfo.ConnectionType = BluetoothConnectionType.Classic;
 
                 return pairedDevice;
             }

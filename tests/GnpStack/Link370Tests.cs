@@ -97,6 +97,28 @@ namespace Fenlario.Tests.GnpStack
 
                 ((BluetoothDongleFeatureInterface.IBluetoothDongleFeature)plugin).ClearPairingList();
                 WaitFor(() => scanner.PairingList.Count == 0);
+
+                // A paired headset that is offline is listed by its address.
+                var offline = new LINK370.BluetoothDeviceScanner(new OneOfflineRecord(), new object(), new LINK370.Helpers.WorkQueue(),
+                    new ParentDongleInfo { Name = "LINK 370" }, Identifier("pairing"));
+                var record = Assert.Single(offline.PairingList);
+                Assert.Equal("50C2ED000009", record.BluetoothAddress);
+                Assert.Equal(BluetoothConnectionState.Disconnected, record.ConnectionInfo.ConnectionState);
+            }
+        }
+
+        /// <summary>A dongle whose pairing list holds one record, of a headset that is offline (status 5).</summary>
+        private class OneOfflineRecord : GnProtocol.IGnProtocol
+        {
+            public event EventHandler<GnProtocol.GnProtocolPacketInputEventArgs> GnProtocolEventPacketReceived { add { } remove { } }
+
+            public GnProtocol.GnpPacket SendGnProtocolPacketAndWaitForResponse(GnProtocol.GnpPacket packet)
+            {
+                return new GnProtocol.GnpPacket { Data = new byte[] { packet.Data[0], 0xFF, 0xFF, 0x05, 0, 0, 0x01, 0x50, 0xC2, 0xED, 0, 0, 0x09, 0, 1, 61, 0 } };
+            }
+
+            public void Dispose()
+            {
             }
         }
 
