@@ -70,10 +70,10 @@ namespace ObdeRex
 
                     this.parameterValueChangedHandler += value;
 
-                    // The lower device's ParameterChanged is wired to OnParameterChanged on each
-                    // add, in step with the handler being combined into
-                    // parameterValueChangedHandler. The matching remove below undoes one such
-                    // wiring, so adds and removes have to stay paired.
+                    // The lower device's ParameterChanged is wired to OnParameterChanged once,
+                    // however many handlers are combined into parameterValueChangedHandler; the
+                    // remove below unwires it when the last handler goes.
+                    this.device.ParameterChanged -= this.OnParameterChanged;
                     this.device.ParameterChanged += this.OnParameterChanged;
                 }
             }
@@ -88,11 +88,13 @@ namespace ObdeRex
                     }
 
                     // Removing a handler that was never added leaves parameterValueChangedHandler
-                    // unchanged. The line below still unhooks one OnParameterChanged subscription
-                    // from the lower device.
+                    // unchanged.
                     this.parameterValueChangedHandler -= value;
 
-                    this.device.ParameterChanged -= this.OnParameterChanged;
+                    if (this.parameterValueChangedHandler == null)
+                    {
+                        this.device.ParameterChanged -= this.OnParameterChanged;
+                    }
                 }
             }
         }
